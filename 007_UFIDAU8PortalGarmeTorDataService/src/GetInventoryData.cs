@@ -1,0 +1,147 @@
+using System;
+using System.Data;
+using System.Linq;
+using U8Login;
+using UFIDA.U8.Portal.GarmeTor.TimelyDataService;
+
+namespace UFIDA.U8.Portal.GarmeTor.DataService
+{
+    /// <summary>
+    /// Dashboard figures for stock and funds. The two fund fields are cached by GetFundCash and
+    /// GetFundDeposit and reused by GetFundBalances.
+    /// </summary>
+    public class GetInventoryData : IGetInventoryData
+    {
+        double fundCash = 0.00;
+        double fundDeposit = 0.00;
+        clsLogin clsLogin;
+        public double GetInventoryCount(clsLogin clsLogin, DateDimension dd)
+        {
+            double result = 0.00;
+            string wheresql = GetSqlWhere(dd,false);
+            // The date filter is built but not placed in the query because the format string has
+            // no {0}, so the count covers all dates.
+            string sql = string.Format(@"SELECT count (1)  FROM (SELECT DISTINCT(cInvCode) FROM Org_StocksAmount)t", wheresql);
+            object obj = SqlHelper.ExecuteScalar(((_clsLogin)clsLogin).UFDataConnstringForNet, sql);
+
+            // SUM returns DBNull when there are no rows, and DBNull converts to an empty string,
+            // so that case gives 0.
+            if (obj != null &&!string.IsNullOrEmpty(obj.ToString()))
+                result = Double.Parse(obj.ToString());
+            else
+                result = 0.00;
+            return result;
+        }
+
+        public double GetInventoryCost(clsLogin clsLogin, DateDimension dd)
+        {
+            double result = 0.00;
+            string wheresql = GetSqlWhere(dd, false);
+            // Like the count above, this total ignores the chosen date range.
+            string sql = string.Format(@"SELECT SUM(iAtty) FROM Org_StocksAmount ", wheresql);
+            object obj = SqlHelper.ExecuteScalar(((_clsLogin)clsLogin).UFDataConnstringForNet, sql);
+
+            if (obj != null && !string.IsNullOrEmpty(obj.ToString()))
+                result = Double.Parse(obj.ToString());
+            else
+                result = 0.00;
+            return result;
+        }
+
+        /// <summary>
+        /// This only adds the values cached by the last calls to GetFundCash and GetFundDeposit. It
+        /// returns 0 if neither has run yet, so those two must be called first.
+        /// </summary>
+        public double GetFundBalances(clsLogin clsLogin, DateDimension dd)
+        {
+            double result = fundCash + fundDeposit;
+            return result;
+        }
+
+        public double GetFundCash(clsLogin clsLogin, DateDimension dd)
+        {
+            // Any failure, such as a connection or parse error, is swallowed and reported as 0,
+            // and in that case the cached field is left unchanged.
+            try
+            {
+                GetdailyCapitalData TSController = new GetdailyCapitalData(clsLogin);
+                DataTable dt = TSController.GetDateForMainPortal(((_clsLogin)clsLogin).UFDataConnstringForNet, ((_clsLogin)clsLogin).cIYear, ((_clsLogin)clsLogin).cServer.ToString());
+                double fundCash = GetAmount1(dt);
+                this.fundCash = fundCash;
+                return fundCash;
+            }
+            catch
+            {
+                return 0;
+            }
+        }
+        private double GetAmount1(DataTable dt)
+        {
+            double fundCash = 0.00;
+            DataRow[] dr1 = dt.Select("ccode='1001'");
+            foreach (DataRow dr in dr1)
+            {
+                fundCash += Convert.ToDouble(dr["me_f"]);
+            }
+            return fundCash;
+        }
+        public double GetFundDeposit(clsLogin clsLogin, DateDimension dd)
+        {
+            try
+            {
+                GetdailyCapitalData TSController = new GetdailyCapitalData(clsLogin);
+                DataTable dt = TSController.GetDateForMainPortal(((_clsLogin)clsLogin).UFDataConnstringForNet, ((_clsLogin)clsLogin).cIYear, ((_clsLogin)clsLogin).cServer.ToString());
+                double fundDeposit = GetAmount2(dt);
+                this.fundDeposit = fundDeposit;
+                return fundDeposit;
+            }
+            catch
+            {
+                return 0;
+            }
+        }
+        public double GetAmount2(DataTable dt)
+        {
+            double fundDeposit = 0.00;
+            // Account code 1002 sums the me_f column, the same way as GetAmount1 does.
+            DataRow[] dr1 = dt.Select("ccode='1002'");
+            foreach (DataRow dr in dr1)
+            {
+                fundDeposit += Convert.ToDouble(dr["me_f"]);
+            }
+            return fundDeposit;
+        }
+        /// <summary>
+        /// The and flag replaces "WHERE" with "And" so the filter can be added after an existing
+        /// WHERE clause.
+        /// </summary>
+        private string GetSqlWhere(DateDimension dd, bool and=false)
+        {
+            string month = ((_clsLogin)clsLogin).CurDate.Month.ToString();
+            string year = ((_clsLogin)clsLogin).CurDate.Year.ToString();
+            string result = "";
+            switch (dd)
+            {
+                case DateDimension.Month:
+                    result = string.Format(@"WHERE MONTH(fdtmDate) = {0} ", month) + string.Format(@" AND YEAR(fdtmDate) = {0}", year);
+                    break;
+                case DateDimension.Quarter:
+                    // CurDate is formatted with the current culture and put inside quotes, so SQL
+                    // Server has to be able to parse that text as a date.
+                    result = string.Format(@"WHERE DATEPART(qq,fdtmDate) = DATEPART(qq, '{0}') ", ((_clsLogin)clsLogin).CurDate) + string.Format(@" AND YEAR(fdtmDate) = {0}", year);
+                    break;
+                case DateDimension.Year:
+                    result = string.Format(@"WHERE YEAR(fdtmDate) = {0}", year);
+                    break;
+            }
+            if (and)
+                result = result.Replace("WHERE", "And");
+            return result;
+        }
+
+        public GetInventoryData(clsLogin clsLogin)
+        {
+            this.clsLogin = clsLogin;
+        }
+    }
+}

@@ -1,0 +1,210 @@
+using System;
+using System.Collections.Generic;
+using System.Data.SqlClient;
+using System.Linq;
+using System.Runtime.InteropServices;
+using UFSoft.U8.Framework.Login.UI;
+using NLog;
+
+namespace peldavik.U8.GC.ArchivesService
+{
+	/// <summary>
+	/// Holds the paired .NET and COM login objects that one task run uses.
+	/// </summary>
+	internal class TaskContext
+	{
+		private TaskContext()
+		{
+		}
+
+		public clsLogin NetLogin {
+			get;
+			private set;
+		}
+		public U8Login.clsLogin VBLogin {
+			get;
+			private set;
+		}
+
+		/// <summary>
+		/// Returns null rather than throwing; every failure is logged here.
+		/// </summary>
+		public static TaskContext Init()
+		{
+			try
+			{
+				string conn = peldavik.U8.GC.ArchivesEntity.Context.GetSqlConnStr(null, null, "ufsystem");
+				bool flag = string.IsNullOrEmpty(conn);
+				if (flag)
+				{
+					throw new Exception("档案无法获取默认数据库连接。");
+				}
+				peldavik.U8.GC.ArchivesEntity.Context.MainSysConnStr = conn;
+				string mainAccount = peldavik.U8.GC.ArchivesEntity.GroupData.GetMainAccount(conn);
+				bool flag2 = string.IsNullOrEmpty(mainAccount);
+				if (flag2)
+				{
+					throw new Exception("档案无法获取集团管控主账套。");
+				}
+				clsLogin netLogin = new clsLogin();
+				// Built-in service account signed in against the local server on the group's main
+				// ledger.
+				bool ok = netLogin.login("DP", "asuser", "asuser", "127.0.0.1", "1899-01-01", mainAccount, null, false);
+				bool flag3 = !ok;
+				if (flag3)
+				{
+					throw new Exception(netLogin.ErrDescript);
+				}
+				U8Login.clsLogin vbLogin = new U8Login.clsLogin();
+				bool flag4 = !vbLogin.ConstructLoginEx(netLogin.userToken, netLogin.GetLoginInfo());
+				if (flag4)
+				{
+					throw new Exception("档案构造VBLogin对象失败。");
+				}
+				SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder(vbLogin.UFDataConnstringForNet);
+				// Same server and credentials as the ledger connection, switched to the system
+				// database.
+				builder.InitialCatalog = "ufsystem";
+				peldavik.U8.GC.ArchivesEntity.Context.Init(vbLogin.UFDataConnstringForNet, builder.ConnectionString, vbLogin.UfDbName);
+				log.Info("档案服务环境初始化成功。");
+				return new TaskContext
+				{
+					NetLogin = netLogin,
+					VBLogin = vbLogin
+				};
+			}
+			catch (Exception ex)
+			{
+				log.Error(string.Format("档案初始化服务环境错误：{0}", ex));
+			}
+			return null;
+		}
+
+		public void Reset()
+		{
+			try
+			{
+				bool flag = this.NetLogin != null;
+				if (flag)
+				{
+					// SubLogout runs only when a DP sub-login exists, because Init never makes one
+					// and Rebuild always does.
+					bool flag2 = !string.IsNullOrEmpty(this.NetLogin.GetTaskID("DP"));
+					if (flag2)
+					{
+						this.NetLogin.SubLogout("DP");
+					}
+					this.NetLogin.ShutDown();
+				}
+				bool flag3 = this.VBLogin != null;
+				if (flag3)
+				{
+					// Release the COM object at once so the login is not held until the finalizer
+					// runs.
+					Marshal.ReleaseComObject(this.VBLogin);
+					this.VBLogin = null;
+				}
+			}
+			catch (Exception ex)
+			{
+				log.Warn(string.Format("档案注销登录对象异常：{0}", ex));
+			}
+		}
+
+		public void Rebuild(string appserver, string account, string date, string user, string pwd)
+		{
+			// Release the previous session first so two logins never stay open under one context.
+			this.Reset();
+			bool flag = string.IsNullOrEmpty(user);
+			if (flag)
+			{
+				user = "asuser";
+				pwd = "asuser";
+			}
+			this.NetLogin = new clsLogin();
+			bool ok = this.NetLogin.login("DP", user, pwd, appserver, date, account, null, false);
+			bool flag2 = !ok;
+			if (flag2)
+			{
+				throw new Exception(this.NetLogin.ErrDescript);
+			}
+			// The DP sub-login must exist before GetTaskID can return the task id handed to
+			// VBLogin below.
+			this.NetLogin.SubLogin("DP");
+			this.VBLogin = new U8Login.clsLogin();
+			bool flag3 = !this.VBLogin.ConstructLoginEx(this.NetLogin.userToken, this.NetLogin.GetLoginInfo());
+			if (flag3)
+			{
+				throw new Exception("构造VBLogin对象失败。");
+			}
+			U8Login.clsLogin vbLogin = this.VBLogin;
+			string text = this.NetLogin.GetTaskID("DP");
+			vbLogin.set_TaskId(ref text);
+			log.Info(string.Format("服务登录上下文重新构造成功：AppServer={0},Account={1}", appserver, account));
+		}
+
+		internal static bool DevelopMode
+		{
+			get
+			{
+				return Environment.GetCommandLineArgs().Contains("-dev");
+			}
+		}
+
+		private static NLog.Logger log = LogManager.GetCurrentClassLogger();
+	}
+
+	public class TaskExec
+	{
+		public void Run()
+		{
+			log.Info("开始执行档案同步。");
+			TaskContext ctx = null;
+			long dMinId = 0L;
+			long dMaxId = 0L;
+			try
+			{
+				ctx = TaskContext.Init();
+				log.Info("档案协同任务开始:取出全部就绪任务");
+				IEnumerable<peldavik.U8.GC.ArchivesEntity.GCTask> gCTasks = peldavik.U8.GC.ArchivesEntity.TaskData.GetTask(peldavik.U8.GC.ArchivesEntity.TaskStatus.TNew);
+				bool flag = gCTasks != null && gCTasks.Count<peldavik.U8.GC.ArchivesEntity.GCTask>() > 0;
+				if (flag)
+				{
+					// Only used to log the id range; both stay 0 when no tasks are pending.
+					dMinId = gCTasks.Min((peldavik.U8.GC.ArchivesEntity.GCTask GCTask) => GCTask.autoId);
+					dMaxId = gCTasks.Max((peldavik.U8.GC.ArchivesEntity.GCTask GCTask) => GCTask.autoId);
+				}
+				log.Info(string.Format("待协同档案任务数：{0} ({1}--{2})", gCTasks.Count<peldavik.U8.GC.ArchivesEntity.GCTask>(), dMinId, dMaxId));
+				int succNum = 0;
+				foreach (peldavik.U8.GC.ArchivesEntity.GCTask task in gCTasks)
+				{
+					// VBLogin is cleared only by Reset, so a null here means the session was torn
+					// down and a fresh login is needed before the next task.
+					bool flag2 = ctx.VBLogin == null;
+					if (flag2)
+					{
+						// Init returns null on failure, so the ctx.VBLogin check on the next task
+						// throws and ends the whole run in the outer catch.
+						ctx = TaskContext.Init();
+					}
+					succNum += (AutoTransTask.Execute(task, ctx) ? 1 : 0);
+				}
+				log.Info(string.Format("协同档案任务完成数：{0}", succNum));
+			}
+			catch (Exception ex)
+			{
+				log.Error(string.Format("自动协同档案因异常中止：{0}", ex));
+			}
+			finally
+			{
+				bool flag4 = ctx != null;
+				if (flag4)
+				{
+					ctx.Reset();
+				}
+			}
+		}
+
+		private static NLog.Logger log = LogManager.GetCurrentClassLogger();
+	}
+}
