@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using SelsaRo.U8.Framework.ServiceMarkable;
+using UFSoft.U8.Framework.ServiceMarkable;
 using System.IO;
 using Microsoft.Win32;
 
