@@ -1,5 +1,9 @@
 using System;
 using System.IO;
+using Xunit;
+
+// 测试共用进程级环境（注册表目录、登录设置、SQL 替身端口），不并行运行
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Enterprise.Tests
 {
