@@ -9,7 +9,7 @@ namespace ADODB
     /// Base interface of _Connection; both declare ConnectionString on DispId 0 so either view
     /// resolves to the same property.
     /// </summary>
-    [Guid("00000515-0000-0010-8000-00AA006D2EA4"), DefaultMember("ConnectionString"), TypeIdentifier, ComImport]
+    [Guid("00000515-0000-0010-8000-00AA006D2EA4"), DefaultMember("ConnectionString"), ComImport]
     public interface Connection15 : _ADO
     {
         [DispId(0)]

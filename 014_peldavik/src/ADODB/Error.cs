@@ -8,7 +8,7 @@ namespace ADODB
     /// <summary>
     /// Only Description is declared; further members need their matching DispIds.
     /// </summary>
-    [Guid("00000500-0000-0010-8000-00AA006D2EA4"), ComImport, DefaultMember("Description"), TypeIdentifier]
+    [Guid("00000500-0000-0010-8000-00AA006D2EA4"), ComImport, DefaultMember("Description")]
     public interface Error
     {
         [DispId(0)]

@@ -9,7 +9,7 @@ namespace ADODB
     /// The GUID and DispIds must match the registered ADO interface; a wrong value breaks COM calls
     /// at run time.
     /// </summary>
-    [DefaultMember("ConnectionString"), TypeIdentifier, Guid("00000550-0000-0010-8000-00AA006D2EA4")]
+    [DefaultMember("ConnectionString"), Guid("00000550-0000-0010-8000-00AA006D2EA4")]
     [ComImport]
     public interface _Connection : Connection15
     {
