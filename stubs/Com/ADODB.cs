@@ -20,9 +20,9 @@ namespace ADODB
     public enum ObjectStateEnum { adStateClosed = 0, adStateOpen = 1 }
 
     /// <summary>
-    /// 数据库连接：Open 接受 OLE DB 连接串，去掉提供程序后用 SqlClient 打开。
+    /// 数据库连接（实现共用声明中的 _Connection）：Open 接受 OLE DB 连接串，去掉提供程序后用 SqlClient 打开。
     /// </summary>
-    public class Connection
+    public class Connection : _Connection
     {
         internal SqlConnection SqlConnection { get; private set; }
 
