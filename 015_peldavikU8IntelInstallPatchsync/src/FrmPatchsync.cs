@@ -254,7 +254,6 @@ namespace peldavik.U8.IntelInstall.Patchsync
                         serverDataTable.Columns.Add("bFromClient");
                         string path = string.Empty;
 
-                        if (clientFilesDictionary.Count > 0)
                         {
                             foreach (DataRow serverDr in serverDataTable.Rows)
                             {
@@ -478,7 +477,7 @@ namespace peldavik.U8.IntelInstall.Patchsync
             System.Diagnostics.Trace.WriteLine("将服务端补丁guid同步写入到客户注册表中");
 
             //通过servicecallsrv写入注册表一个值，vista下普通用户无权修改注册表
-            string strRegGuidSubKey = @"SOFTWARE\Ufsoft\WF\V8.700\Install\SmartGuid";
+            string strRegGuidSubKey = @"SOFTWARE\Selsaro\WF\V8.700\Install\SmartGuid";
             bResult = ServiceCallSrv.WriteRegistry(strRegGuidSubKey, "SmartClient", strAppServerPatchGuid, out errMsg);
             if (!bResult)
             {

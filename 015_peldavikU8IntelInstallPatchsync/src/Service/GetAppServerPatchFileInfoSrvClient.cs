@@ -17,7 +17,7 @@ namespace peldavik.U8.IntelInstall.Patchsync.Service
             result.Namespace = "http://service.example";
             result.Name = "compactBinding";
             result.SendTimeout = new System.TimeSpan(0, 20, 0);
-            SelsaRo.U8.Framework.WCFClientConfiguration.CompactMessageEncodingBindingElement compactMsgEncodingBindEle1 = new SelsaRo.U8.Framework.WCFClientConfiguration.CompactMessageEncodingBindingElement();
+            UFSoft.U8.Framework.WCFClientConfiguration.CompactMessageEncodingBindingElement compactMsgEncodingBindEle1 = new UFSoft.U8.Framework.WCFClientConfiguration.CompactMessageEncodingBindingElement();
             System.ServiceModel.Channels.BinaryMessageEncodingBindingElement binMsgEncodingBindEle1 = null;
             binMsgEncodingBindEle1 = new System.ServiceModel.Channels.BinaryMessageEncodingBindingElement();
             binMsgEncodingBindEle1.ReaderQuotas.MaxStringContentLength = int.MaxValue;
