@@ -48,7 +48,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
         /// <summary>
         /// Same as the overload above but with no parameters; strSQL is run exactly as given.
         /// </summary>
-        internal static DataTable FillDataTable(string strCon, string strSQL)
+        public static DataTable FillDataTable(string strCon, string strSQL)
         {
             using (SqlConnection conn = new SqlConnection(strCon))
             {
@@ -64,6 +64,20 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
                 dt.Load(reader);
                 return dt;
 
+            }
+        }
+
+        /// <summary>
+        /// Runs strSQL as given and returns the first column of the first row: null when there is no
+        /// row, DBNull when the value is NULL.
+        /// </summary>
+        public static object ExecuteScalar(string strCon, string strSQL)
+        {
+            using (SqlConnection conn = new SqlConnection(strCon))
+            {
+                SqlCommand cmd = new SqlCommand(strSQL, conn);
+                conn.Open();
+                return cmd.ExecuteScalar();
             }
         }
 

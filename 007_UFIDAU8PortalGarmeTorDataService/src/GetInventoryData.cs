@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using System.Linq;
 using U8Login;
-using UFIDA.U8.Portal.GarmeTor.TimelyDataService;
 
 namespace UFIDA.U8.Portal.GarmeTor.DataService
 {
@@ -22,7 +21,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
             // The date filter is built but not placed in the query because the format string has
             // no {0}, so the count covers all dates.
             string sql = string.Format(@"SELECT count (1)  FROM (SELECT DISTINCT(cInvCode) FROM Org_StocksAmount)t", wheresql);
-            object obj = SqlHelper.ExecuteScalar(((_clsLogin)clsLogin).UFDataConnstringForNet, sql);
+            object obj = DbHelper.ExecuteScalar(((_clsLogin)clsLogin).UFDataConnstringForNet, sql);
 
             // SUM returns DBNull when there are no rows, and DBNull converts to an empty string,
             // so that case gives 0.
@@ -39,7 +38,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
             string wheresql = GetSqlWhere(dd, false);
             // Like the count above, this total ignores the chosen date range.
             string sql = string.Format(@"SELECT SUM(iAtty) FROM Org_StocksAmount ", wheresql);
-            object obj = SqlHelper.ExecuteScalar(((_clsLogin)clsLogin).UFDataConnstringForNet, sql);
+            object obj = DbHelper.ExecuteScalar(((_clsLogin)clsLogin).UFDataConnstringForNet, sql);
 
             if (obj != null && !string.IsNullOrEmpty(obj.ToString()))
                 result = Double.Parse(obj.ToString());

@@ -39,12 +39,12 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
                     GROUP BY cOrgCode
                     
                     SELECT ISNULL(t1.cOrgCode,t2.cOrgCode) AS cOrgCode,t1.发货收入,t2.开票收入 INTO #temp3 FROM            #temp1  AS    t1 FULL JOIN #temp2 t2 ON t1.cOrgCode = t2.cOrgCode
-                    SELECT IDENTITY( INT,1,1 ) AS 排名,t.gcCode AS 组织编码 ,t.gcName AS 组织名称,t3.发货收入,t3.开票收入 INTO #result FROM #temp3 t3 LEFT JOIN [GC_AccountRegister] t WITH (NOLOCK) ON t3.cOrgCode = t.account
+                    SELECT IDENTITY( INT,1,1 ) AS 排名,t3.cOrgCode AS 组织编码 ,t.gcName AS 组织名称,t3.发货收入,t3.开票收入 INTO #result FROM #temp3 t3 LEFT JOIN [GC_AccountRegister] t WITH (NOLOCK) ON t3.cOrgCode = t.account
                     order by t3.发货收入 desc ,t3.开票收入 desc
                     SELECT * FROM #result"
                 , sqlwhere);
 
-            DataTable dt = SqlHelper.FillDataTable(((_clsLogin)clsLogin).UFDataConnstringForNet, sql);
+            DataTable dt = DbHelper.FillDataTable(((_clsLogin)clsLogin).UFDataConnstringForNet, sql);
             // After the inserts the columns are rank, code, name, shipping, shipping growth,
             // invoicing, invoicing growth. The loop below relies on these fixed positions.
             dt.Columns.Add("同比增长1", typeof(string)).SetOrdinal(4);
@@ -56,8 +56,8 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
             for (int i = 0; i < dt.Rows.Count; i++)
             {
                 DataRow dr = dt.Rows[i];
-                // dr[1] is the organisation code gcCode, but GetIncrease compares it with
-                // cOrgCode.
+                // dr[1] is the organisation's account code cOrgCode, the key that GetIncrease
+                // filters on.
                 dr[4] = GetIncrease(datedimension, dr[1].ToString(), "0").ToString("##0.00") + "%";
                 dr[6] = GetIncrease(datedimension, dr[1].ToString(), "1").ToString("##0.00") + "%";
             }
@@ -123,7 +123,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
                     break;
             }
 
-            object obj = SqlHelper.ExecuteScalar(((_clsLogin)clsLogin).UFDataConnstringForNet, sql);
+            object obj = DbHelper.ExecuteScalar(((_clsLogin)clsLogin).UFDataConnstringForNet, sql);
 
             // A NULL result, for example when there was no income last year, is shown as 100%
             // growth.
@@ -161,7 +161,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
         public string GetAccInfo()
         {
             string sql = "SELECT top 1 gccode FROM GC_AccountRegister WHERE bMainAccount = 1";
-            object obj = SqlHelper.ExecuteScalar(((_clsLogin)clsLogin).UFDataConnstringForNet, sql);
+            object obj = DbHelper.ExecuteScalar(((_clsLogin)clsLogin).UFDataConnstringForNet, sql);
             // If there is no main account the label has no name. Note that ExecuteScalar returns
             // DBNull, not null, for a NULL value.
             if (obj == null)
@@ -173,7 +173,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
             sql = string.Format("SELECT top 1 gcname FROM GC_AccountRegister where gccode = '{0}'", gccode.Replace("'", "''"));
 
             // ToString throws if no row matches, because ExecuteScalar then returns null.
-            string gcname = SqlHelper.ExecuteScalar(((_clsLogin)clsLogin).UFDataConnstringForNet, sql).ToString();
+            string gcname = DbHelper.ExecuteScalar(((_clsLogin)clsLogin).UFDataConnstringForNet, sql).ToString();
 
             return "组织：(" + gccode.Trim() + ")"+ gcname.Trim();
         }
@@ -181,7 +181,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
         public string GetDataTime()
         {
             string sql = "SELECT cValue FROM AccInformation with(nolock) WHERE cName='U8_Org_UploadDate'";
-            object obj = SqlHelper.ExecuteScalar(((_clsLogin)clsLogin).UFDataConnstringForNet, sql);
+            object obj = DbHelper.ExecuteScalar(((_clsLogin)clsLogin).UFDataConnstringForNet, sql);
             
             if(obj != null)
             {

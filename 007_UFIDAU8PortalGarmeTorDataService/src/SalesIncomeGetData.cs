@@ -45,7 +45,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
                             GROUP BY CONVERT(VARCHAR(7), fdtmDate, 120)) t2
                             ON t1.日期 = t2.日期";
 
-            dt = SqlHelper.FillDataTable(clsLogin.UFDataConnstringForNet, sql);
+            dt = DbHelper.FillDataTable(clsLogin.UFDataConnstringForNet, sql);
             return dt;
 
             
@@ -96,7 +96,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
             string sql = string.Format(@"SELECT SUM(isum) FROM Org_DispatchListData 
                                          WHERE MONTH(fdtmDate) = {1} AND YEAR(fdtmDate) = {0}
                                          GROUP BY CONVERT(VARCHAR(7), fdtmDate, 120)", year, month);
-            object count = SqlHelper.ExecuteScalar(clsLogin.UFDataConnstringForNet, sql);
+            object count = DbHelper.ExecuteScalar(clsLogin.UFDataConnstringForNet, sql);
             // A month with no shipments gives no group, so a null or empty result returns 0.
             if (count != null && !string.IsNullOrEmpty(count.ToString()))
             {
@@ -116,7 +116,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
             string sql = string.Format(@"SELECT SUM(isum) FROM Org_SaleBillVouchData 
                                          WHERE MONTH(fdtmDate) = {1} AND YEAR(fdtmDate) = {0}
                                          GROUP BY CONVERT(VARCHAR(7), fdtmDate, 120)", year, month);
-            object count = SqlHelper.ExecuteScalar(clsLogin.UFDataConnstringForNet, sql);
+            object count = DbHelper.ExecuteScalar(clsLogin.UFDataConnstringForNet, sql);
             // As with shipments, a month without invoices returns 0.
             if (count != null && !string.IsNullOrEmpty(count.ToString()))
             {

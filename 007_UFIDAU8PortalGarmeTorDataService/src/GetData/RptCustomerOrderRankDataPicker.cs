@@ -50,7 +50,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService.GetData
                                                 CAST(订单金额 AS FLOAT) AS 订单金额
                                         FROM    #temp", count < 10 ? count : 10, GetSqlWhere(datedimension));
 
-                dt = UFIDA.U8.Portal.GarmeTor.DataService.SqlHelper.FillDataTable(((_clsLogin)clsLogin).UFDataConnstringForNet, sql);
+                dt = DbHelper.FillDataTable(((_clsLogin)clsLogin).UFDataConnstringForNet, sql);
                 dt.Columns.Add("占比", typeof(string));
 
                 double i = 0;
@@ -116,7 +116,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService.GetData
             int result = 0;
             string sql = string.Format(@"SELECT COUNT(*) FROM
                                         (SELECT cCusName FROM Org_SO_SOdata {0} GROUP BY cCusName ) t", GetSqlWhere(datedimension));
-            object obj = SqlHelper.ExecuteScalar(((_clsLogin)clsLogin).UFDataConnstringForNet, sql);
+            object obj = DbHelper.ExecuteScalar(((_clsLogin)clsLogin).UFDataConnstringForNet, sql);
 
             if (obj != null)
                 result = int.Parse(obj.ToString());
@@ -128,7 +128,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService.GetData
         {
             double result = 0.00;
             string sql = string.Format(@"SELECT SUM(isum) FROM    Org_SO_SOdata {0}", GetSqlWhere(datedimension));
-            object obj = SqlHelper.ExecuteScalar(((_clsLogin)clsLogin).UFDataConnstringForNet, sql);
+            object obj = DbHelper.ExecuteScalar(((_clsLogin)clsLogin).UFDataConnstringForNet, sql);
 
             if (obj != null &&!string.IsNullOrEmpty(obj.ToString()))
                 result = Double.Parse(obj.ToString());
