@@ -10,15 +10,19 @@ namespace UFIDA.U8.Portal.Proxy.supports
         /// <summary>显示内嵌页面的门户主窗口（门户替身设置）。</summary>
         public PortalFrame Frame { get; set; }
 
+        /// <summary>门户登录的账套（COM 登录对象，插件交给报表控件）。</summary>
+        public U8Login.clsLogin Login { get; set; }
+
         /// <summary>菜单调用；插件重写。</summary>
         public virtual object CallFunction(string cMenuId, string cMenuName, string cAuthId, string cCmdLine)
         {
             return null;
         }
 
+        /// <summary>门户已登录（持有登录对象）即成功。</summary>
         public virtual bool SubSysLogin()
         {
-            return true;
+            return Login != null;
         }
 
         public virtual bool SubSysLogOff()
