@@ -103,6 +103,12 @@ namespace ADODB
             State = (int)ObjectStateEnum.adStateOpen;
         }
 
+        /// <summary>当前行向后移动 NumRecords 行（参照 UFReferC 用它定位到选中的行）。</summary>
+        public void Move(int NumRecords)
+        {
+            position += NumRecords;
+        }
+
         public void Close()
         {
             schema = null;
