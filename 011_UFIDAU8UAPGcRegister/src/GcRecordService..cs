@@ -41,7 +41,7 @@ namespace UFIDA.U8.UAP.GcRegister
             // The key is the main account's application server, a tab, and the value from
             // GenerateKeyEx.
             string key = appSever + "\t" + GcRegisterCommon.GenerateKeyEx();
-            string conn = new SelsaRo.U8.Framework.Login.UI.clsLogin().GetDataSourceConnstring(key, datasource_main);
+            string conn = new UFSoft.U8.Framework.Login.UI.clsLogin().GetDataSourceConnstring(key, datasource_main);
             // The OLE DB provider prefix is removed so the string can be used with SqlClient.
             // GetAccountDataName removes it again, which does nothing once it is gone.
             conn = conn.Replace("PROVIDER=SQLOLEDB;", "");
@@ -86,7 +86,7 @@ namespace UFIDA.U8.UAP.GcRegister
             string account_main = dr["nAccount"].ToString();
 
             string key = appSever + "\t" + GcRegisterCommon.GenerateKeyEx();
-            string conn = new SelsaRo.U8.Framework.Login.UI.clsLogin().GetDataSourceConnstring(key, datasource_main);
+            string conn = new UFSoft.U8.Framework.Login.UI.clsLogin().GetDataSourceConnstring(key, datasource_main);
             conn = conn.Replace("PROVIDER=SQLOLEDB;", "");
             string dbName = GcRegisterCommon.GetAccountDataName(account_main, login.cIYear, conn);
             if (dbName == "")
@@ -119,7 +119,7 @@ namespace UFIDA.U8.UAP.GcRegister
             string account_main = dr["nAccount"].ToString();
 
             string key = appSever + "\t" + GcRegisterCommon.GenerateKeyEx();
-            string conn = new SelsaRo.U8.Framework.Login.UI.clsLogin().GetDataSourceConnstring(key, datasource_main);
+            string conn = new UFSoft.U8.Framework.Login.UI.clsLogin().GetDataSourceConnstring(key, datasource_main);
             conn = conn.Replace("PROVIDER=SQLOLEDB;", "");
             string dbName = GcRegisterCommon.GetAccountDataName(account_main, login.cIYear, conn);
             if (dbName == "")
@@ -150,7 +150,7 @@ namespace UFIDA.U8.UAP.GcRegister
             string account_main = dr["nAccount"].ToString();
 
             string key = appSever + "\t" + GcRegisterCommon.GenerateKeyEx();
-            string conn = new SelsaRo.U8.Framework.Login.UI.clsLogin().GetDataSourceConnstring(key, datasource_main);
+            string conn = new UFSoft.U8.Framework.Login.UI.clsLogin().GetDataSourceConnstring(key, datasource_main);
             conn = conn.Replace("PROVIDER=SQLOLEDB;", "");
             string dbName = GcRegisterCommon.GetAccountDataName(account_main, login.cIYear, conn);
             if (dbName == "")
@@ -185,7 +185,7 @@ namespace UFIDA.U8.UAP.GcRegister
             string account_main = dr["nAccount"].ToString();
 
             string key = appSever + "\t" + GcRegisterCommon.GenerateKeyEx();
-            string conn = new SelsaRo.U8.Framework.Login.UI.clsLogin().GetDataSourceConnstring(key, datasource_main);
+            string conn = new UFSoft.U8.Framework.Login.UI.clsLogin().GetDataSourceConnstring(key, datasource_main);
             conn = conn.Replace("PROVIDER=SQLOLEDB;", "");
             string dbName = GcRegisterCommon.GetAccountDataName(account_main, login.cIYear, conn);
             if (dbName == "")
@@ -221,7 +221,7 @@ namespace UFIDA.U8.UAP.GcRegister
             string account_main = dr["nAccount"].ToString();
 
             string key = appSever + "\t" + GcRegisterCommon.GenerateKeyEx();
-            string conn = new SelsaRo.U8.Framework.Login.UI.clsLogin().GetDataSourceConnstring(key, datasource_main);
+            string conn = new UFSoft.U8.Framework.Login.UI.clsLogin().GetDataSourceConnstring(key, datasource_main);
             conn = conn.Replace("PROVIDER=SQLOLEDB;", "");
             string dbName = GcRegisterCommon.GetAccountDataName(account_main, login.cIYear, conn);
             if (dbName == "")
@@ -254,7 +254,7 @@ namespace UFIDA.U8.UAP.GcRegister
             string account_main = dr["nAccount"].ToString();
 
             string key = appSever + "\t" + GcRegisterCommon.GenerateKeyEx();
-            string conn = new SelsaRo.U8.Framework.Login.UI.clsLogin().GetDataSourceConnstring(key, datasource_main);
+            string conn = new UFSoft.U8.Framework.Login.UI.clsLogin().GetDataSourceConnstring(key, datasource_main);
             conn = conn.Replace("PROVIDER=SQLOLEDB;", "");
             string dbName = GcRegisterCommon.GetAccountDataName(account_main, login.cIYear, conn);
             if (dbName == "")
