@@ -7,7 +7,7 @@ namespace UFIDA.U8.UAP.GcRegister
     using UFIDA.U8.UAP.Common;
     using UFIDA.U8.UAP.UI.Runtime.Common;
     using UFIDA.U8.UAP.UI.Runtime.Model;
-    using UFIDA.U8.Portal.GarmeTor.TimelyDataService;
+    using UFIDA.U8.Portal.GarmeTor.DataService;
 
     public class GcRegisterBtnCloseMainAcc : IButtonEventHandler
     {
@@ -44,7 +44,7 @@ namespace UFIDA.U8.UAP.GcRegister
             ReceiptObject.ExcuteVoucherPortalButton("btnRefresh");
 
             #region 更新协同通道配置时间
-            UFIDA.U8.Portal.GarmeTor.TimelyDataService.SqlConnHelper.SetIniUploadTime(((U8Login._clsLogin)ReceiptObject.VBLoginObject).UFDataConnstringForNet,
+            UFIDA.U8.Portal.GarmeTor.DataService.SqlConnHelper.SetIniUploadTime(((U8Login._clsLogin)ReceiptObject.VBLoginObject).UFDataConnstringForNet,
             ((U8Login._clsLogin)ReceiptObject.VBLoginObject).cIYear, ((U8Login._clsLogin)ReceiptObject.VBLoginObject).cServer.ToString());
             #endregion
 
