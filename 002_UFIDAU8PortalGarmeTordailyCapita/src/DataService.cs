@@ -211,9 +211,9 @@ namespace UFIDA.U8.Portal.GarmeTor.dailyCapital
         /// <returns></returns>
         public System.Data.DataTable GetData(clsLogin clsLogin)
         {
-            // Data comes from TimelyDataService; the columns used later are ccode, ccode_name,
+            // Data comes from 007 DataService; the columns used later are ccode, ccode_name,
             // cOrgCode, cOrgName, mb_f, md, mc and me_f.
-            return ((TimelyDataService.IGetData)new TimelyDataService.GetdailyCapitalData(clsLogin)).GetData();
+            return ((GarmeTor.DataService.IGetData)new GarmeTor.DataService.GetdailyCapitalData(clsLogin)).GetData();
         }
         /// <summary>
         /// 获取组织名称
@@ -227,7 +227,7 @@ namespace UFIDA.U8.Portal.GarmeTor.dailyCapital
             // Single quotes are doubled so an account name that contains a quote stays inside the
             // SQL string literal.
             string tempSql = string.Format("select gcName+'(' + gcCode + ')' as gcName from GC_AccountRegister where accountName = '{0}'", accName.Replace("'", "''"));
-            System.Data.DataTable tempDt = TimelyDataService.SqlHelper.FillDataTable(((_clsLogin)clsLogin).UFDataConnstringForNet, tempSql);
+            System.Data.DataTable tempDt = GarmeTor.DataService.DbHelper.FillDataTable(((_clsLogin)clsLogin).UFDataConnstringForNet, tempSql);
 
             // Returns the first match as "name(code)"; with no match the result is the empty
             // string.

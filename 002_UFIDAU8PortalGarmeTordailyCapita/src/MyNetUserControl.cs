@@ -60,11 +60,24 @@ namespace UFIDA.U8.Portal.GarmeTor.dailyCapital
             return true;
         }
         /// <summary>
-        /// usercontrol1 is never assigned in this class, so this throws if it is ever called.
+        /// usercontrol1 is set by CreateControl, so this throws if it is called before the portal asks for the control.
         /// </summary>
         private void pnlPlayerList_Scroll(object sender, ScrollEventArgs e)
         {
             usercontrol1.VerticalScroll.Value = e.NewValue;
+        }
+
+        /// <summary>
+        /// 门户要显示页面时调用：建资金日报控件，交给它登录的账套并加载数据。
+        /// </summary>
+        public Control CreateControl()
+        {
+            usercontrol1 = new UserControl_daily();
+            DataService dataService = new DataService();
+            dataService.u8login = MyLoginable.GlobalParameters.gLoginable.Login;
+            dataService.Init(usercontrol1);
+            usercontrol1.SetTitle(dataService.sOrgName, dataService.f1001, dataService.f1002);
+            return usercontrol1;
         }
 
         /// <summary>
