@@ -109,8 +109,8 @@ namespace U8GCClient
                     }
                 }
                 // An existing task is re-registered in place. A collaboration node goes back to
-                // faild, waiting for final approval, because the voucher was edited. A plain node
-                // is set straight to sucess.
+                // Prepare, waiting for final approval, because the voucher was edited. A plain node
+                // is set straight to Successed.
                 if (task != null)
                 {
                     task.cVoucherNo = v.VoucherCode;
@@ -127,16 +127,16 @@ namespace U8GCClient
                             throw new Exception("当前客商映射关系对应的接收组织不存在。");
                         if (!targetGroup.Enabled)
                             throw new Exception("当前客商映射关系对应的接收组织未启用。");
-                        task.cStatus = Utils.Value(TaskStatus.faild);
+                        task.cStatus = Utils.Value(TaskStatus.Prepare);
                         task.cErrorDesc = "单据已修改，等待终审";
                     }
                     else
                     {
-                        task.cStatus = Utils.Value(TaskStatus.sucess);
+                        task.cStatus = Utils.Value(TaskStatus.Successed);
                         task.cErrorDesc = "单据已修改";
                     }
 
-                    return TaskData.Update(task, ref message, "注册");
+                    return TaskData.Update(task, out message, "注册");
                 }
                 else
                 {
@@ -159,7 +159,7 @@ namespace U8GCClient
                     {
                         GCTask newTask = TaskData.Generate(v, route, startNode, null);
                         newTask.cPk = serverGroup.Code;
-                        return TaskData.Add(newTask, ref message);
+                        return TaskData.Add(newTask, out message);
                     }
                     GCTask mainTask = null;
                     // A root task id supplied through the ROOT_TASK_ID process environment
@@ -189,7 +189,7 @@ namespace U8GCClient
                         {
                             if (mapping != null)
                             {
-                                srcGroupCode = v.TraderType == TraderType.vender ? mapping.Vender.GroupCode : mapping.Customer.GroupCode;
+                                srcGroupCode = v.TraderType == TraderType.Vender ? mapping.Customer.GroupCode : mapping.Vender.GroupCode;
                             }
                             else
                                 srcGroupCode = TraderData.GetStartGroupCode(login, serverGroup, v.TraderType, v.TraderCode);
@@ -207,7 +207,7 @@ namespace U8GCClient
                     
                     GCTask newSubTask = TaskData.Generate(v, route, startNode, mainTask);
                     newSubTask.cPk = serverGroup.Code;
-                    return TaskData.Add(newSubTask, ref message);
+                    return TaskData.Add(newSubTask, out message);
                 }
             }
             catch (Exception ex)
@@ -240,11 +240,11 @@ namespace U8GCClient
                 {
                     // A collaboration task that has already succeeded cannot be closed. A plain
                     // task can always be closed.
-                    if (task.bGCTask && task.cStatus == Utils.Value(TaskStatus.sucess))
+                    if (task.bGCTask && task.cStatus == Utils.Value(TaskStatus.Successed))
                         throw new Exception("单据已完成协同，无法取消。");
                     task.cErrorDesc = "单据已删除";
-                    task.cStatus = Utils.Value(TaskStatus.closed);
-                    if (TaskData.Update(task, ref message, "终止"))
+                    task.cStatus = Utils.Value(TaskStatus.Abort);
+                    if (TaskData.Update(task, out message, "终止"))
                     {
                         // After this task closes, the parent task one grid level up is also
                         // closed, but only when that parent is itself a collaboration task. This
@@ -256,8 +256,8 @@ namespace U8GCClient
                             if (parentTask != null && parentTask.bGCTask)
                             {
                                 parentTask.cErrorDesc = string.Format("协同单据{0}[{1}]在账套[{2}]中已删除。", task.cVoucherId, task.cVoucherType,task.cAccId);
-                                parentTask.cStatus = Utils.Value(TaskStatus.closed);
-                                return TaskData.Update(parentTask, ref message, "终止");
+                                parentTask.cStatus = Utils.Value(TaskStatus.Abort);
+                                return TaskData.Update(parentTask, out message, "终止");
                             }
                         }
                     }
@@ -292,11 +292,11 @@ namespace U8GCClient
                 GCTask task = TaskData.GetTask(login.DataSource, routeId, cardnumber, voucherId);
                 if (task != null)
                 {
-                    // A collaboration task moves to waitting, ready to be pushed downstream. A
+                    // A collaboration task moves to Ready, ready to be pushed downstream. A
                     // plain task is finished as soon as it receives final approval.
-                    task.cStatus = task.bGCTask ? Utils.Value(TaskStatus.waitting) : Utils.Value(TaskStatus.sucess);
+                    task.cStatus = task.bGCTask ? Utils.Value(TaskStatus.Ready) : Utils.Value(TaskStatus.Successed);
                     task.cErrorDesc = task.bGCTask ? "单据已终审，等待协同" : "单据已终审";
-                    return TaskData.Update(task, ref message, "终审");
+                    return TaskData.Update(task, out message, "终审");
                 }
                 return true;
             }
@@ -330,7 +330,7 @@ namespace U8GCClient
                 {
                     // Without force, a collaboration task that has completed is protected from
                     // rollback.
-                    if (task.bGCTask && task.cStatus == Utils.Value(TaskStatus.sucess) && !force) throw new Exception("单据已完成协同任务，无法回退。");
+                    if (task.bGCTask && task.cStatus == Utils.Value(TaskStatus.Successed) && !force) throw new Exception("单据已完成协同任务，无法回退。");
                     VoucherInfo iif = VoucherData.GetVoucherInfo(infoEle.Element("cardnumber").Value);
                     Voucher v = VoucherData.GetVoucherData(iif, long.Parse(voucherId), false);
                     // The voucher is reloaded to see whether it still exists. A voucher that has
@@ -338,15 +338,15 @@ namespace U8GCClient
                     if (v == null)
                     {
                         task.cErrorDesc = "单据已删除";
-                        task.cStatus = Utils.Value(TaskStatus.closed);
+                        task.cStatus = Utils.Value(TaskStatus.Abort);
                     }
                     else
                     {
                         object audit = v.GetValue<object>(iif.AuditField);
-                        task.cStatus = task.bGCTask ? Utils.Value(TaskStatus.faild) : Utils.Value(TaskStatus.sucess);
+                        task.cStatus = task.bGCTask ? Utils.Value(TaskStatus.Prepare) : Utils.Value(TaskStatus.Successed);
                         task.cErrorDesc = task.bGCTask ? "单据已保存，等待终审" : "单据已保存";
                     }
-                    return TaskData.Update(task, ref message, "回退");
+                    return TaskData.Update(task, out message, "回退");
                 }
                 return true;
             }
@@ -381,7 +381,7 @@ namespace U8GCClient
                     if (v == null)
                     {
                         task.cErrorDesc = "单据已删除";
-                        task.cStatus = Utils.Value(TaskStatus.closed);
+                        task.cStatus = Utils.Value(TaskStatus.Abort);
                     }
                     else
                     {
@@ -391,16 +391,16 @@ namespace U8GCClient
                         // after a plain save.
                         if (audit + "" != "" )
                         {
-                            task.cStatus = task.bGCTask ? Utils.Value(TaskStatus.waitting) : Utils.Value(TaskStatus.sucess);
+                            task.cStatus = task.bGCTask ? Utils.Value(TaskStatus.Ready) : Utils.Value(TaskStatus.Successed);
                             task.cErrorDesc = task.bGCTask ? "单据已终审，等待协同" : "单据已终审";
                         }
                         else
                         {
-                            task.cStatus = task.bGCTask ? Utils.Value(TaskStatus.faild) : Utils.Value(TaskStatus.sucess);
+                            task.cStatus = task.bGCTask ? Utils.Value(TaskStatus.Prepare) : Utils.Value(TaskStatus.Successed);
                             task.cErrorDesc = task.bGCTask ? "单据已保存，等待终审" : "单据已保存";
                         }
                     }
-                    return TaskData.Update(task, ref message, "恢复");
+                    return TaskData.Update(task, out message, "恢复");
                 }
                 else
                 {
@@ -449,23 +449,23 @@ namespace U8GCClient
                 if (v == null)
                 {
                     task.cErrorDesc = "单据已删除";
-                    task.cStatus = Utils.Value(TaskStatus.closed);
+                    task.cStatus = Utils.Value(TaskStatus.Abort);
                 }
                 else
                 {
                     object audit = v.GetValue<object>(iif.AuditField);
                     if (audit + "" != "")
                     {
-                        task.cStatus = task.bGCTask ? Utils.Value(TaskStatus.waitting) : Utils.Value(TaskStatus.sucess);
+                        task.cStatus = task.bGCTask ? Utils.Value(TaskStatus.Ready) : Utils.Value(TaskStatus.Successed);
                         task.cErrorDesc = task.bGCTask ? "单据已终审，等待协同" : "单据已终审";
                     }
                     else
                     {
-                        task.cStatus = task.bGCTask ? Utils.Value(TaskStatus.faild) : Utils.Value(TaskStatus.sucess);
+                        task.cStatus = task.bGCTask ? Utils.Value(TaskStatus.Prepare) : Utils.Value(TaskStatus.Successed);
                         task.cErrorDesc = task.bGCTask ? "单据已保存，等待终审" : "单据已保存";
                     }
                 }
-                return TaskData.Update(task, ref message, "重发");
+                return TaskData.Update(task, out message, "重发");
             }
             catch (Exception ex)
             {

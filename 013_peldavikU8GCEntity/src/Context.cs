@@ -1,7 +1,7 @@
 namespace peldavik.U8.GC.Entity {
     using System;
     using System.Collections;
-    using System.Data.OleDb;
+    using System.Data.Common;
     using System.Data.SqlClient;
     using System.Linq;
     using System.Net;
@@ -81,16 +81,16 @@ namespace peldavik.U8.GC.Entity {
             return new SqlConnection(MainSysConnStr);
         }
 
-        public static string GetSqlConnStr(string appServer, string dataSource, string dbName) {
+        public static string GetSqlConnStr(this string appServer, string dataSource, string dbName) {
             string oleDbStr = GetOleDbConnStr(appServer, dataSource, dbName);
             return GetSqlConnStrByOle(oleDbStr);
         }
 
         public static string GetSqlConnStrByOle(string oleDbStr) {
-            OleDbConnectionStringBuilder raw = new OleDbConnectionStringBuilder(oleDbStr);
+            DbConnectionStringBuilder raw = new DbConnectionStringBuilder { ConnectionString = oleDbStr };
             // The provider keyword is cleared so SqlConnectionStringBuilder accepts the remaining
             // keywords.
-            raw.Provider = "";
+            raw.Remove("Provider");
             SqlConnectionStringBuilder sql = new SqlConnectionStringBuilder(raw.ToString());
             return sql.ToString();
         }
@@ -117,7 +117,7 @@ namespace peldavik.U8.GC.Entity {
                 m += "\tzh-CN";
                 cs = l.GetDataSourceConnstring(m, dataSource);
             }
-            var csb = new OleDbConnectionStringBuilder(cs);
+            var csb = new DbConnectionStringBuilder { ConnectionString = cs };
             // Only the catalog is replaced; server and credentials come from the login component.
             csb["Initial Catalog"] = dbName;
             return csb.ToString();

@@ -9,6 +9,11 @@ namespace peldavik.U8.GC.Entity
     public class GCTask
     {
         /// <summary>
+        /// 正在执行的协同任务（自动协同在执行前设置，结束后清空）
+        /// </summary>
+        public static GCTask Current { get; set; }
+
+        /// <summary>
         /// Lower-case member names match the GC_TASK columns for direct mapping.
         /// </summary>
         public long autoId { get; set; }

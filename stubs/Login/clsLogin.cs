@@ -140,12 +140,12 @@ namespace UFSoft.U8.Framework.Login.UI
         }
 
         /// <summary>
-        /// 数据源的系统库连接串（OLE DB，以 PROVIDER=SQLOLEDB; 开头）。
+        /// 数据源的系统库连接串（OLE DB，以 PROVIDER=SQLOLEDB; 开头）。dataSource 也可写成 "数据源@账套号"（013、014 这样传）。
         /// </summary>
         public string GetDataSourceConnstring(string key, string dataSource)
         {
             LoginSettings s = Server(key);
-            if (!s.Accounts.Any(a => a.DataSource == dataSource))
+            if (!s.Accounts.Any(a => a.DataSource == dataSource.Split('@')[0]))
                 throw new Exception($"数据源[{dataSource}]不存在");
             return s.OleDbConnString("UFSystem");
         }

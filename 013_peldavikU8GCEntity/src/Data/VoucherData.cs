@@ -159,7 +159,7 @@ namespace peldavik.U8.GC.Entity.Data
                     var d = new DOMDocument();
                     rs.Save(d, PersistFormatEnum.adPersistXML);
                     xml = d.xml;
-                    Marshal.ReleaseComObject(d);
+                    if (Marshal.IsComObject(d)) Marshal.ReleaseComObject(d);
                 }
                 rs.Close();
                 rs.Open($"select * from {voucher.SubTable} where {voucher.MainKey} = {voucherId}", conn, CursorTypeEnum.adOpenKeyset, LockTypeEnum.adLockOptimistic, -1);
@@ -169,7 +169,7 @@ namespace peldavik.U8.GC.Entity.Data
                     var d = new DOMDocument();
                     rs.Save(d, PersistFormatEnum.adPersistXML);
                     xml1 = d.xml;
-                    Marshal.ReleaseComObject(d);
+                    if (Marshal.IsComObject(d)) Marshal.ReleaseComObject(d);
                 }
                 rs.Close();
                 data.Add(xml);
@@ -189,7 +189,7 @@ namespace peldavik.U8.GC.Entity.Data
                 if (conn != null && conn.State == 1)
                     conn.Close();
                 // If the Connection constructor threw, conn is still null at this point.
-                Marshal.ReleaseComObject(conn);
+                if (Marshal.IsComObject(conn)) Marshal.ReleaseComObject(conn);
             }
         }
 
