@@ -1,0 +1,2 @@
+-- UFSystem 系统库的表结构（SQL 替身首次用到 UFSystem 库时执行本文件）。
+-- 写法：T-SQL 的 CREATE TABLE 子集，语句之间用 ; 或单独一行的 GO 分隔。各部分在此追加自己的表。
