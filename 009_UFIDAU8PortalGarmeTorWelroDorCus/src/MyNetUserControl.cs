@@ -64,8 +64,19 @@ namespace UFIDA.U8.Portal.GarmeTor.WelroDor.CustomerOrderRank
             rptUserControl.VerticalScroll.Value = e.NewValue;
         }
 
+        /// <summary>
+        /// 门户要显示页面时调用：建客户订货排名控件，交给它登录的账套并加载数据。
+        /// </summary>
+        public System.Windows.Forms.Control CreateControl()
+        {
+            rptUserControl = new RptCustomerOrderRankUserControl();
+            rptUserControl.SetLogin(MyLoginable4CustomerOrderRank.GlobalParameters.gLoginable.Login);
+            rptUserControl.InitData();
+            return rptUserControl;
+        }
+
         //网页模式下，通过此方法设置工具栏。
-        public UFIDA.U8.Portal.Proxy.Actions.NetAction[] CreateToolbar(SelsaRo.U8.Framework.Login.UI.clsLogin login)
+        public UFIDA.U8.Portal.Proxy.Actions.NetAction[] CreateToolbar(UFSoft.U8.Framework.Login.UI.clsLogin login)
         {
             return null;            
         }

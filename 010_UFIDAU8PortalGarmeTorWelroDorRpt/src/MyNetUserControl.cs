@@ -62,12 +62,23 @@ namespace UFIDA.U8.Portal.GarmeTor.WelroDor.RptSaleRank
         }
 
         /// <summary>
-        /// rptUserControl must already be assigned when this fires, because it is null until then.
-        /// The scroll position is copied across unchanged.
+        /// rptUserControl is set by CreateControl, so this throws if it fires before the portal asks
+        /// for the control. The scroll position is copied across unchanged.
         /// </summary>
         private void pnlPlayerList_Scroll(object sender, ScrollEventArgs e)
         {
             rptUserControl.VerticalScroll.Value = e.NewValue;
+        }
+
+        /// <summary>
+        /// 门户要显示页面时调用：建商品销售排行控件，交给它登录的账套并加载数据。
+        /// </summary>
+        public Control CreateControl()
+        {
+            rptUserControl = new RptSaleRankUserControl();
+            rptUserControl.SetLogin(MyLoginable4SaleRank.GlobalParameters.gLoginable.Login);
+            rptUserControl.InitData();
+            return rptUserControl;
         }
 
         /// <summary>
