@@ -1,2 +1,24 @@
 -- 账套库（UFDATA_xxx_yyyy 等其他全部数据库）的表结构（SQL 替身首次用到某库时执行本文件）。
 -- 写法：T-SQL 的 CREATE TABLE 子集，语句之间用 ; 或单独一行的 GO 分隔。各部分在此追加自己的表。
+
+-- 004/013：单据卡片元数据与 013 认得的单据（17 销售订单、88 采购订单、24 到货通知、0303 发货通知、01 发货单）：
+-- 主键、单号、审核、往来单位、日期，以及协同用的 cGCRouteCode、GCSourceId、GCUpId
+CREATE TABLE vouchers (
+  CardNumber NVARCHAR(30) PRIMARY KEY, ccardname NVARCHAR(60), BTQName NVARCHAR(60), BWQName NVARCHAR(60),
+  ReceiptNOFieldName NVARCHAR(60), VchTblPrimarykeyNames NVARCHAR(60), cDefWhere NVARCHAR(255)
+);
+INSERT INTO vouchers (CardNumber,ccardname,BTQName,BWQName,ReceiptNOFieldName,VchTblPrimarykeyNames) VALUES ('17',N'销售订单','SaleOrder','SaleOrderDetail','ccode','id');
+INSERT INTO vouchers (CardNumber,ccardname,BTQName,BWQName,ReceiptNOFieldName,VchTblPrimarykeyNames) VALUES ('88',N'采购订单','PurchaseOrder','PurchaseOrderDetail','ccode','poid');
+INSERT INTO vouchers (CardNumber,ccardname,BTQName,BWQName,ReceiptNOFieldName,VchTblPrimarykeyNames) VALUES ('24',N'到货通知','ArrivalNotice','ArrivalNoticeDetail','ccode','id');
+INSERT INTO vouchers (CardNumber,ccardname,BTQName,BWQName,ReceiptNOFieldName,VchTblPrimarykeyNames) VALUES ('0303',N'发货通知','DeliveryNotice','DeliveryNoticeDetail','ccode','id');
+INSERT INTO vouchers (CardNumber,ccardname,BTQName,BWQName,ReceiptNOFieldName,VchTblPrimarykeyNames) VALUES ('01',N'发货单','Dispatch','DispatchDetail','ccode','id');
+CREATE TABLE SaleOrder (id INT PRIMARY KEY, ccode NVARCHAR(30), ddate DATETIME, ccuscode NVARCHAR(20), dverifydate DATETIME, cGCRouteCode NVARCHAR(30));
+CREATE TABLE SaleOrderDetail (autoid INT PRIMARY KEY, id INT, cinvcode NVARCHAR(30), iquantity FLOAT, GCSourceId INT, GCUpId INT);
+CREATE TABLE PurchaseOrder (poid INT PRIMARY KEY, ccode NVARCHAR(30), dpodate DATETIME, cvencode NVARCHAR(20), cauditdate DATETIME, cGCRouteCode NVARCHAR(30));
+CREATE TABLE PurchaseOrderDetail (id INT PRIMARY KEY, poid INT, cinvcode NVARCHAR(30), iquantity FLOAT, GCSourceId INT, GCUpId INT);
+CREATE TABLE ArrivalNotice (id INT PRIMARY KEY, ccode NVARCHAR(30), ddate DATETIME, cvencode NVARCHAR(20), dveridate DATETIME, cGCRouteCode NVARCHAR(30));
+CREATE TABLE ArrivalNoticeDetail (autoid INT PRIMARY KEY, id INT, irowno INT, cinvcode NVARCHAR(30), iquantity FLOAT, GCSourceId INT, GCUpId INT);
+CREATE TABLE DeliveryNotice (id INT PRIMARY KEY, ccode NVARCHAR(30), ddate DATETIME, ccuscode NVARCHAR(20), dveridate DATETIME, cGCRouteCode NVARCHAR(30));
+CREATE TABLE DeliveryNoticeDetail (autoid INT PRIMARY KEY, id INT, cinvcode NVARCHAR(30), iquantity FLOAT, GCSourceId INT, GCUpId INT);
+CREATE TABLE Dispatch (id INT PRIMARY KEY, ccode NVARCHAR(30), ddate DATETIME, ccuscode NVARCHAR(20), cAuditDate DATETIME, cGCRouteCode NVARCHAR(30));
+CREATE TABLE DispatchDetail (autoid INT PRIMARY KEY, id INT, cinvcode NVARCHAR(30), iquantity FLOAT, GCSourceId INT, GCUpId INT);

@@ -1,2 +1,20 @@
 -- UFSystem 系统库的表结构（SQL 替身首次用到 UFSystem 库时执行本文件）。
 -- 写法：T-SQL 的 CREATE TABLE 子集，语句之间用 ; 或单独一行的 GO 分隔。各部分在此追加自己的表。
+
+-- 004/013：协同任务（autoid 供 output Inserted.autoid）、任务操作日志、协同路线与路线节点
+CREATE TABLE GC_SynergismTaskLog (
+  autoid BIGINT IDENTITY(1,1) PRIMARY KEY,
+  bMainTask BIT, bGCTask BIT, fatherId BIGINT, cSourceId BIGINT, cVoucherId BIGINT,
+  cVoucherType NVARCHAR(30), cVoucherNo NVARCHAR(60), cDatabaseName NVARCHAR(60), cLineNo NVARCHAR(30),
+  cAccId NVARCHAR(60), cPk NVARCHAR(60), dInputTime DATETIME, dMakeTime DATETIME, cErrorDesc NVARCHAR(4000),
+  iErrorCounts INT, iGride INT, cStatus NVARCHAR(10), bAutoAudit BIT, cMem NVARCHAR(255)
+);
+CREATE TABLE GC_OperationLogs (
+  autoid BIGINT IDENTITY(1,1) PRIMARY KEY, taskid BIGINT, operation NVARCHAR(60), message NVARCHAR(4000),
+  logtime DATETIME DEFAULT GETDATE()
+);
+CREATE TABLE GC_Route (cCode NVARCHAR(30) PRIMARY KEY, cName NVARCHAR(60), bEnable BIT);
+CREATE TABLE GC_Routedetail (
+  iAutoId INT IDENTITY(1,1) PRIMARY KEY, cRouteCode NVARCHAR(30), cCardNum NVARCHAR(30), cSourceCardNum NVARCHAR(30),
+  bOtherUnit BIT, cBillStatus NVARCHAR(30)
+);
