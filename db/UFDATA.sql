@@ -22,3 +22,14 @@ CREATE TABLE DeliveryNotice (id INT PRIMARY KEY, ccode NVARCHAR(30), ddate DATET
 CREATE TABLE DeliveryNoticeDetail (autoid INT PRIMARY KEY, id INT, cinvcode NVARCHAR(30), iquantity FLOAT, GCSourceId INT, GCUpId INT);
 CREATE TABLE Dispatch (id INT PRIMARY KEY, ccode NVARCHAR(30), ddate DATETIME, ccuscode NVARCHAR(20), cAuditDate DATETIME, cGCRouteCode NVARCHAR(30));
 CREATE TABLE DispatchDetail (autoid INT PRIMARY KEY, id INT, cinvcode NVARCHAR(30), iquantity FLOAT, GCSourceId INT, GCUpId INT);
+
+-- 011：集团登记（实体 U870_0014_E001，一行一个登记的账套）与往来单位映射（客户 U870_0015、供应商 U870_0016，表头与子表）
+CREATE TABLE GC_AccountRegister (
+  U870_0014_E001_PK NVARCHAR(50) PRIMARY KEY, gcCode NVARCHAR(30), gcName NVARCHAR(255), appServer NVARCHAR(100),
+  nDatasource NVARCHAR(100), account NVARCHAR(30), accountName NVARCHAR(255), dataServer NVARCHAR(100),
+  defaultOperator NVARCHAR(20), defaultOperatorName NVARCHAR(40), bUsed BIT DEFAULT 0, bMainAccount BIT DEFAULT 0
+);
+CREATE TABLE GC_AccountCustomer (U870_0015_E001_PK NVARCHAR(50) PRIMARY KEY, gcStart NVARCHAR(30));
+CREATE TABLE GC_AccountCustomerSub (U870_0015_E002_PK NVARCHAR(50), U870_0015_E001_PK NVARCHAR(50), gcStartCusCode NVARCHAR(20), gcReceive NVARCHAR(30), gcReceiveVendor NVARCHAR(20));
+CREATE TABLE GC_AccountVendor (U870_0016_E001_PK NVARCHAR(50) PRIMARY KEY, gcStart NVARCHAR(30));
+CREATE TABLE GC_AccountVendorSub (U870_0016_E002_PK NVARCHAR(50), U870_0016_E001_PK NVARCHAR(50), vendorStart NVARCHAR(20), gcReceive NVARCHAR(30), customerReceive NVARCHAR(20));

@@ -18,3 +18,10 @@ CREATE TABLE GC_Routedetail (
   iAutoId INT IDENTITY(1,1) PRIMARY KEY, cRouteCode NVARCHAR(30), cCardNum NVARCHAR(30), cSourceCardNum NVARCHAR(30),
   bOtherUnit BIT, cBillStatus NVARCHAR(30)
 );
+
+-- 011：账套、账套的子系统启用（cSub_Id='gc' 且 iYear=9999 为集团管控）、年度库、用户、集团主账套（每个数据源一行）
+CREATE TABLE UA_Account (cAcc_Id NVARCHAR(3) PRIMARY KEY, cAcc_Name NVARCHAR(120), iSysID INT);
+CREATE TABLE UA_Account_sub (cAcc_Id NVARCHAR(3), iYear INT, cSub_Id NVARCHAR(2), dSubSysUsed DATETIME);
+CREATE TABLE UA_AccountDatabase (cAcc_Id NVARCHAR(3), cDatabase NVARCHAR(128), iBeginYear INT, iEndYear INT);
+CREATE TABLE UA_User (cUser_Id NVARCHAR(20) PRIMARY KEY, cUser_Name NVARCHAR(40), cDept NVARCHAR(60), iAdmin INT DEFAULT 0, nState INT);
+CREATE TABLE GC_MainAccount (nAppServer NVARCHAR(100), nDataSource NVARCHAR(100), nAccount NVARCHAR(3), iSysID INT);
