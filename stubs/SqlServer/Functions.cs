@@ -349,8 +349,8 @@ namespace SqlServerStandIn
             if (vals.Count > 0 && vals.All(v => v is long)) c.Type = vals.All(v => (long)v >= int.MinValue && (long)v <= int.MaxValue) ? TdsType.Int : TdsType.BigInt;
             else if (vals.Count > 0 && vals.All(v => v is long || v is double)) c.Type = TdsType.Float;
             else if (vals.Count > 0 && vals.All(v => v is byte[])) c.Type = TdsType.VarBinary;
-            // 复制日期列建的表（CREATE TABLE AS）声明为 NUM：按存储格式认出日期
-            else if (decl != null && vals.Count > 0 && vals.All(v => v is string s && Regex.IsMatch(s, @"^\d{4}-\d\d-\d\d \d\d:\d\d:\d\d\.\d{3}$"))) c.Type = TdsType.DateTime;
+            // 没有可用声明类型（表达式、CREATE TABLE AS 复制的日期列）：按日期的存储格式认出日期
+            else if (vals.Count > 0 && vals.All(v => v is string s && Regex.IsMatch(s, @"^\d{4}-\d\d-\d\d \d\d:\d\d:\d\d\.\d{3}$"))) c.Type = TdsType.DateTime;
             else c.Type = TdsType.NVarChar;
             foreach (var r in rows)
                 if (r[i] != null) r[i] = c.Type == TdsType.Int ? (int)(long)r[i] : c.Type == TdsType.Float ? System.Convert.ToDouble(r[i]) : Convert(c, r[i]);
