@@ -242,7 +242,8 @@ namespace SqlServerStandIn
                     string orig = IdentityType(conn, origin[i]);
                     if (orig != null) { d = orig; identity = true; }
                 }
-                var c = new Column { Name = names[i], Identity = identity };
+                var c = new Column { Name = names[i], Identity = identity, BaseDb = origin[i].db, BaseTable = origin[i].table, BaseColumn = origin[i].col };
+                if (c.BaseTable != null && BaseColumns(conn, origin[i].db, origin[i].table).TryGetValue(origin[i].col, out var info)) { c.Key = info.key; c.NotNull = info.notNull; }
                 // 不带别名的表达式列在 SQL Server 中没有名字
                 if (origin[i].col == null && !Regex.IsMatch(c.Name, @"^[\p{L}_][\p{L}\p{N}_]*$")) c.Name = "";
                 if (!(d != null && FromDecl(c, d, rows, i))) FromValues(c, rows, i, d);
@@ -261,6 +262,19 @@ namespace SqlServerStandIn
             using var r = cmd.ExecuteReader();
             while (r.Read()) d[r.GetString(0)] = r.GetString(1);
             return d;
+        }
+
+        /// <summary>基表各列是否主键、是否 NOT NULL（主键列总是 NOT NULL）。</summary>
+        static Dictionary<string, (bool key, bool notNull)> BaseColumns(SqliteConnection conn, string db, string table)
+        {
+            var cols = new Dictionary<string, (bool, bool)>(StringComparer.OrdinalIgnoreCase);
+            using var cmd = conn.CreateCommand();
+            cmd.CommandText = "SELECT name, pk, \"notnull\" FROM pragma_table_info(@t, @s)";
+            cmd.Parameters.AddWithValue("@t", table);
+            cmd.Parameters.AddWithValue("@s", db);
+            using var r = cmd.ExecuteReader();
+            while (r.Read()) cols[r.GetString(0)] = (r.GetInt64(1) > 0, r.GetInt64(1) > 0 || r.GetInt64(2) != 0);
+            return cols;
         }
 
         static string IdentityType(SqliteConnection conn, (string db, string table, string col) o)

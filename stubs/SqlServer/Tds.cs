@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net.Sockets;
 using System.Text;
 
@@ -247,7 +248,7 @@ namespace SqlServerStandIn
                 session.ExecuteBatch(sql, pars, item =>
                 {
                     if (session.Database != before) { w.EnvChange(1, session.Database, before); before = session.Database; }
-                    if (item.Columns != null) w.ResultSet(item.Columns, item.Rows, Collation);
+                    if (item.Columns != null) w.ResultSet(item.Columns, item.Rows, Collation, session.Browse);
                     ushort st = (ushort)(0x01 | (item.Counted ? 0x10 : 0));
                     w.Done(doneTok, st, item.Command, item.Count);
                     any = true;
@@ -476,12 +477,15 @@ namespace SqlServerStandIn
             Byte(0x26); Byte(4); Byte(4); Int(value);
         }
 
-        public void ResultSet(IList<Column> cols, IList<object[]> rows, byte[] collation)
+        public void ResultSet(IList<Column> cols, IList<object[]> rows, byte[] collation, bool browse)
         {
             Byte(0x81); UShort(cols.Count);
             foreach (var c in cols)
             {
-                Int(0); UShort(0x0001 | (c.Identity ? 0x0010 : 0x0008));
+                // NOT NULL 的定长类型像 SQL Server 一样以不可空的定长类型发送（值前没有长度字节）；其余一律标为可空
+                bool fixedLen = c.NotNull && (c.Type == TdsType.Int || c.Type == TdsType.BigInt || c.Type == TdsType.Float || c.Type == TdsType.Bit || c.Type == TdsType.DateTime);
+                Int(0); UShort((fixedLen ? 0 : 0x0001) | (c.Identity ? 0x0010 : 0x0008));
+                if (fixedLen) { Byte(c.Type == TdsType.Int ? 0x38 : c.Type == TdsType.BigInt ? 0x7F : c.Type == TdsType.Float ? 0x3E : c.Type == TdsType.Bit ? 0x32 : 0x3D); BVarChar(c.Name); continue; }
                 switch (c.Type)
                 {
                     case TdsType.Int: Byte(0x26); Byte(4); break;
@@ -496,11 +500,47 @@ namespace SqlServerStandIn
                 }
                 BVarChar(c.Name);
             }
+            if (browse) BrowseInfo(cols);
             foreach (var row in rows)
             {
                 Byte(0xD1);
-                for (int i = 0; i < cols.Count; i++) Value(cols[i], row[i]);
+                for (int i = 0; i < cols.Count; i++)
+                {
+                    int at = (int)ms.Length;
+                    Value(cols[i], row[i]);
+                    if (cols[i].NotNull && row[i] != null && cols[i].Type is TdsType.Int or TdsType.BigInt or TdsType.Float or TdsType.Bit or TdsType.DateTime)
+                    {
+                        // 定长类型：去掉刚写的长度字节
+                        var buf = ms.GetBuffer(); int end = (int)ms.Length;
+                        Buffer.BlockCopy(buf, at + 1, buf, at, end - at - 1);
+                        ms.SetLength(end - 1);
+                    }
+                }
             }
+        }
+
+        /// <summary>NO_BROWSETABLE（CommandBehavior.KeyInfo）时：TABNAME 与 COLINFO（基表、基列、主键）。</summary>
+        void BrowseInfo(IList<Column> cols)
+        {
+            var tables = cols.Where(c => c.BaseTable != null).Select(c => (c.BaseDb, c.BaseTable)).Distinct().ToList();
+            var t = new TdsWriter();
+            foreach (var (db, table) in tables)
+            {
+                var parts = db == "main" || db == "temp" ? new[] { table } : new[] { db, "dbo", table };
+                t.Byte(parts.Length);
+                foreach (var p in parts) t.UsVarChar(p);
+            }
+            var d = t.ToArray(); Byte(0xA4); UShort(d.Length); Bytes(d);
+            t = new TdsWriter();
+            for (int i = 0; i < cols.Count; i++)
+            {
+                var c = cols[i];
+                int tn = c.BaseTable == null ? 0 : tables.IndexOf((c.BaseDb, c.BaseTable)) + 1;
+                bool diff = tn > 0 && c.BaseColumn != c.Name;
+                t.Byte(i + 1); t.Byte(tn); t.Byte((tn == 0 ? 0x04 : 0) | (c.Key ? 0x08 : 0) | (diff ? 0x20 : 0));
+                if (diff) t.BVarChar(c.BaseColumn);
+            }
+            d = t.ToArray(); Byte(0xA5); UShort(d.Length); Bytes(d);
         }
 
         void Value(Column c, object v)
@@ -553,6 +593,8 @@ namespace SqlServerStandIn
         public byte Scale;
         public bool Max;
         public bool Identity;
+        public string BaseDb, BaseTable, BaseColumn;
+        public bool Key, NotNull;
     }
 
     /// <summary>以 SQL Server 错误号报告给客户端的错误。</summary>
