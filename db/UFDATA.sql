@@ -33,3 +33,12 @@ CREATE TABLE GC_AccountCustomer (U870_0015_E001_PK NVARCHAR(50) PRIMARY KEY, gcS
 CREATE TABLE GC_AccountCustomerSub (U870_0015_E002_PK NVARCHAR(50), U870_0015_E001_PK NVARCHAR(50), gcStartCusCode NVARCHAR(20), gcReceive NVARCHAR(30), gcReceiveVendor NVARCHAR(20));
 CREATE TABLE GC_AccountVendor (U870_0016_E001_PK NVARCHAR(50) PRIMARY KEY, gcStart NVARCHAR(30));
 CREATE TABLE GC_AccountVendorSub (U870_0016_E002_PK NVARCHAR(50), U870_0016_E001_PK NVARCHAR(50), vendorStart NVARCHAR(20), gcReceive NVARCHAR(30), customerReceive NVARCHAR(20));
+
+-- 007：各组织上传的业务数据（cOrgCode 为组织的账套号）、资金日报、账套信息（组织登记 GC_AccountRegister 见上）
+CREATE TABLE Org_StocksAmount (cInvCode NVARCHAR(60), iAtty FLOAT);
+CREATE TABLE Org_SO_SOdata (cOrgCode NVARCHAR(30), csocode NVARCHAR(30), cInvCode NVARCHAR(60), cInvName NVARCHAR(255), cCusName NVARCHAR(255), iSum FLOAT, fdtmDate DATETIME);
+CREATE TABLE Org_PO_PoData (cOrgCode NVARCHAR(30), cPOID NVARCHAR(30), iSum FLOAT, fdtmDate DATETIME);
+CREATE TABLE Org_DispatchListData (cOrgCode NVARCHAR(30), iSum FLOAT, fdtmDate DATETIME);
+CREATE TABLE Org_SaleBillVouchData (cOrgCode NVARCHAR(30), iSum FLOAT, fdtmDate DATETIME);
+CREATE TABLE Org_DailyCapital (cOrgCode NVARCHAR(30), iYear INT, fdtmDate DATETIME, ccode NVARCHAR(40), ccode_name NVARCHAR(255), mb_f FLOAT, md FLOAT, mc FLOAT, me_f FLOAT);
+CREATE TABLE AccInformation (cName NVARCHAR(60), cValue NVARCHAR(255));
