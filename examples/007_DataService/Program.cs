@@ -1,9 +1,10 @@
 // 007 示例：经登录替身登录账套，打印各取数类在本月、本季、本年的结果。
-// 给出 seed 时先向账套库写入几行示例数据（两个组织、两个月、上年同月）。
+// 给出 --seed 时先向账套库重写几行示例数据（两个组织、本月与上月、上年同月）。
 using System;
 using System.Collections;
 using System.Data;
 using System.Data.SqlClient;
+using System.Linq;
 using UFIDA.U8.Portal.GarmeTor.DataService;
 using UFIDA.U8.Portal.GarmeTor.DataService.GetData;
 
@@ -11,21 +12,20 @@ class Program
 {
     static int Main(string[] args)
     {
-        if (args.Length < 2)
-        {
-            Console.WriteLine("用法: mono Example007.exe <数据源@账套号> <登录日期 yyyy-MM-dd> [seed]");
-            return 1;
-        }
+        bool seed = args.Length > 0 && args[0] == "--seed";
+        if (seed) args = args.Skip(1).ToArray();
+        string account = args.Length > 0 ? args[0] : "(default)@001", date = args.Length > 1 ? args[1] : "2024-05-15";
         var netLogin = new UFSoft.U8.Framework.Login.UI.clsLogin();
-        if (!netLogin.login("DP", "demo", "", "127.0.0.1", args[1], args[0], null, false))
+        if (!netLogin.login("DP", "demo", "", "127.0.0.1", date, account, null, false))
         {
             Console.WriteLine("登录失败: " + netLogin.ErrDescript);
+            Console.WriteLine("用法: mono Example007.exe [--seed] [数据源@账套号] [登录日期 yyyy-MM-dd]");
             return 1;
         }
         var login = new U8Login.clsLogin();
         login.ConstructLoginEx(netLogin.userToken, netLogin.GetLoginInfo());
         Console.WriteLine($"账套 {login.cAcc_Id} {login.cAccName} {login.cIYear}，日期 {login.CurDate:yyyy-MM-dd}");
-        if (args.Length > 2 && args[2] == "seed") Seed(login.UFDataConnstringForNet, login.CurDate);
+        if (seed) Seed(login.UFDataConnstringForNet, login.CurDate);
 
         var income = new IncomeRankGetData(login);
         Console.WriteLine(income.GetAccInfo() + "  上传时间: " + income.GetDataTime());
@@ -60,6 +60,12 @@ class Program
     static void Seed(string conn, DateTime d)
     {
         DateTime m = new DateTime(d.Year, d.Month, 1), prev = m.AddMonths(-1), last = m.AddYears(-1);
+        Exec(conn, "DELETE FROM GC_AccountRegister WHERE gcCode IN ('G01', 'G02')");
+        foreach (string table in new[] { "Org_SO_SOdata", "Org_PO_PoData", "Org_DispatchListData", "Org_SaleBillVouchData", "Org_DailyCapital" })
+            Exec(conn, "DELETE FROM " + table + " WHERE cOrgCode IN ('001', '002')");
+        Exec(conn, "DELETE FROM Org_StocksAmount WHERE cInvCode IN ('I01', 'I02')");
+        Exec(conn, "DELETE FROM AccInformation WHERE cName = 'U8_Org_UploadDate'");
+        Exec(conn, "INSERT INTO AccInformation (cName, cValue) VALUES ('U8_Org_UploadDate', @a)", new object[] { d.ToString("yyyy-MM-dd 08:00:00") });
         Exec(conn, "INSERT INTO GC_AccountRegister (gcCode, gcName, account, accountName, bMainAccount) VALUES (@a, @b, @c, @d, @e)",
             new object[] { "G01", "华东公司", "001", "演示账套", true }, new object[] { "G02", "华南公司", "002", "华南账套", false });
         Exec(conn, "INSERT INTO Org_SO_SOdata (cOrgCode, csocode, cInvCode, cInvName, cCusName, iSum, fdtmDate) VALUES (@a, @b, @c, @d, @e, @f, @g)",
@@ -81,7 +87,7 @@ class Program
         using (var c = new SqlConnection(conn))
         {
             c.Open();
-            foreach (object[] row in rows)
+            foreach (object[] row in rows.Length == 0 ? new[] { new object[0] } : rows)
             {
                 var cmd = new SqlCommand(sql, c);
                 for (int i = 0; i < row.Length; i++) cmd.Parameters.AddWithValue("@" + (char)('a' + i), row[i]);
