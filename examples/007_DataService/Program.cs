@@ -66,7 +66,7 @@ class Program
         Exec(conn, "DELETE FROM Org_StocksAmount WHERE cInvCode IN ('I01', 'I02')");
         Exec(conn, "DELETE FROM AccInformation WHERE cName = 'U8_Org_UploadDate'");
         Exec(conn, "INSERT INTO AccInformation (cName, cValue) VALUES ('U8_Org_UploadDate', @a)", new object[] { d.ToString("yyyy-MM-dd 08:00:00") });
-        Exec(conn, "INSERT INTO GC_AccountRegister (gcCode, gcName, account, accountName, bMainAccount) VALUES (@a, @b, @c, @d, @e)",
+        Exec(conn, "INSERT INTO GC_AccountRegister (U870_0014_E001_PK, gcCode, gcName, account, accountName, bMainAccount) VALUES (@a, @a, @b, @c, @d, @e)",
             new object[] { "G01", "华东公司", "001", "演示账套", true }, new object[] { "G02", "华南公司", "002", "华南账套", false });
         Exec(conn, "INSERT INTO Org_SO_SOdata (cOrgCode, csocode, cInvCode, cInvName, cCusName, iSum, fdtmDate) VALUES (@a, @b, @c, @d, @e, @f, @g)",
             new object[] { "001", "SO1", "I01", "衬衫", "客户甲", 500.0, m }, new object[] { "001", "SO2", "I02", "长裤", "客户乙", 300.0, m },
