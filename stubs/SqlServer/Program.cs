@@ -29,12 +29,13 @@ namespace SqlServerStandIn
             var stop = new ManualResetEventSlim();
             Console.CancelKeyPress += (s, e) => { e.Cancel = true; stop.Set(); };
             AppDomain.CurrentDomain.ProcessExit += (s, e) => stop.Set();
-            // 标准输入结束（父进程关闭管道）时停止
-            new Thread(() =>
-            {
-                try { while (Console.In.ReadLine() != null) { } } catch { }
-                stop.Set();
-            }) { IsBackground = true }.Start();
+            // 标准输入是管道时，管道结束（父进程关闭它）即停止；/dev/null 或终端不算
+            if (StdinIsPipe())
+                new Thread(() =>
+                {
+                    try { while (Console.In.ReadLine() != null) { } } catch { }
+                    stop.Set();
+                }) { IsBackground = true }.Start();
             new Thread(() =>
             {
                 while (true)
@@ -47,6 +48,12 @@ namespace SqlServerStandIn
             stop.Wait();
             listener.Stop();
             return 0;
+        }
+
+        static bool StdinIsPipe()
+        {
+            try { var t = new FileInfo("/proc/self/fd/0").LinkTarget; return t == null || t.StartsWith("pipe:") || t.StartsWith("socket:"); }
+            catch { return true; }
         }
 
         static Dictionary<string, string> ReadSettings(string file)
