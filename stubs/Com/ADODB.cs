@@ -11,11 +11,11 @@ using System.Xml.Linq;
 
 namespace ADODB
 {
-    public enum CursorTypeEnum { adOpenUnspecified = -1, adOpenForwardOnly = 0, adOpenKeyset = 1, adOpenDynamic = 2, adOpenStatic = 3 }
+    public enum CursorTypeEnum { adOpenUnspecified = -1, adOpenKeyset = 1 }
 
-    public enum LockTypeEnum { adLockUnspecified = -1, adLockReadOnly = 1, adLockPessimistic = 2, adLockOptimistic = 3, adLockBatchOptimistic = 4 }
+    public enum LockTypeEnum { adLockUnspecified = -1, adLockOptimistic = 3 }
 
-    public enum PersistFormatEnum { adPersistADTG = 0, adPersistXML = 1 }
+    public enum PersistFormatEnum { adPersistXML = 1 }
 
     public enum ObjectStateEnum { adStateClosed = 0, adStateOpen = 1 }
 
@@ -137,17 +137,6 @@ namespace ADODB
             return rows[position][i];
         }
 
-        internal int FieldIndex(object index)
-        {
-            if (index is string)
-            {
-                for (int i = 0; i < FieldCount; i++)
-                    if (string.Equals(FieldName(i), (string)index, StringComparison.OrdinalIgnoreCase)) return i;
-                throw new IndexOutOfRangeException(string.Format("记录集中没有字段 {0}。", index));
-            }
-            return Convert.ToInt32(index);
-        }
-
         private string ToXml()
         {
             XNamespace s = "uuid:BDC6E3F0-6DA3-11d1-A2A3-00AA00C14882";
@@ -232,10 +221,10 @@ namespace ADODB
             get { return owner.FieldCount; }
         }
 
-        /// <summary>按序号（从 0 起）或字段名取字段。</summary>
-        public Field this[object index]
+        /// <summary>按序号（从 0 起）取字段。</summary>
+        public Field this[int index]
         {
-            get { return new Field(owner, owner.FieldIndex(index)); }
+            get { return new Field(owner, index); }
         }
     }
 
