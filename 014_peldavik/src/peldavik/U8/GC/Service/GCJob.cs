@@ -1,6 +1,7 @@
 using NLog;
 using Quartz;
 using System;
+using System.Threading.Tasks;
 using peldavik.U8.GC.TaskManager.TaskUtility;
 
 
@@ -19,7 +20,7 @@ namespace peldavik.U8.GC.Service
         /// 定时服务调度入口
         /// </summary>
         /// <param name="context"></param>
-        public void Execute(IJobExecutionContext context)
+        public Task Execute(IJobExecutionContext context)
         {
             try
             {
@@ -38,6 +39,7 @@ namespace peldavik.U8.GC.Service
                 // Exceptions are only logged so the scheduler keeps firing on later triggers.
                 log.Error($"协同定时任务启动异常：{ex}");
             }
+            return Task.CompletedTask;
         }
     }
 }

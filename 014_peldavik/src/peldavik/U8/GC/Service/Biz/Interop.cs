@@ -6,11 +6,8 @@ namespace peldavik.U8.GC.Service.Biz
     {
         public static object CreateComObject(string className)
         {
-            // A ProgID not registered on this machine yields a null type, so CreateInstance fails
-            // instead of returning null.
-            Type t = Type.GetTypeFromProgID(className);
-            object obj = Activator.CreateInstance(t);
-            return obj;
+            // 按 ProgID 创建 COM 对象；未注册的 ProgID 抛出异常而不是返回 null
+            return Microsoft.VisualBasic.Interaction.CreateObject(className);
         }
     }
 }

@@ -74,7 +74,8 @@ namespace peldavik.U8.GC.Service.Core
 
                 var loginInfo = netLogin.GetLoginInfo();
 
-                var vbLogin = (U8Login.clsLogin)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("72A6FADA-FE26-46BD-A921-BFD1179C1E1E")));
+                // 经 CoClass 创建登录组件（CLSID 72A6FADA-FE26-46BD-A921-BFD1179C1E1E），与按 CLSID 激活相同
+                var vbLogin = new U8Login.clsLogin();
                 if (!vbLogin.ConstructLoginEx(netLogin.userToken, loginInfo)) throw new Exception("构造VBLogin对象失败。");
 
                 // Points the same server and credentials at the ufsystem catalog to form the
@@ -171,7 +172,7 @@ namespace peldavik.U8.GC.Service.Core
             loginInfo.Auditor.AuditorId = loginInfo.UserId;
             loginInfo.Auditor.AuditorName = loginInfo.UserName;
 
-            VBLogin = (U8Login.clsLogin)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("72A6FADA-FE26-46BD-A921-BFD1179C1E1E")));
+            VBLogin = new U8Login.clsLogin();
             if (!VBLogin.ConstructLoginEx(NetLogin.userToken, loginInfo)) throw new Exception("构造VBLogin对象失败。");
 
             log.Info($"登录用户已指定为{VBLogin.cUserId}");

@@ -28,7 +28,7 @@ namespace peldavik.U8.GC.Service.Trans
                 context = TaskContext.Init();
                 if (context == null) throw new Exception("环境上下文初始化异常。");
 
-                var tasks = TaskData.GetTasks(TaskStatus.WaitingForProcess);
+                var tasks = TaskData.GetTasks(TaskStatus.Ready);
                 log.Info($"待协同任务：{tasks.Count()}");
 
                 int success = 0;

@@ -29,7 +29,7 @@ namespace peldavik.U8.GC.Service.Trans
                 context = TaskContext.Init();
                 if (context == null) throw new Exception("环境上下文初始化异常。");
 
-                var tasks = TaskData.GetTasks(TaskStatus.WaitingForSyncStatus);
+                var tasks = TaskData.GetTasks(TaskStatus.Prepare);
                 log.Info($"待同步任务：{tasks.Count()}");
                 int success = 0;
 

@@ -51,7 +51,7 @@ namespace peldavik.U8.GC.Service.Trans
             if (ctask != null)
             {
                 var tagetVoucherInfo = nextNode.Voucher;
-                var vch = VoucherData.GetVoucherData(tagetVoucherInfo, ctask.cVoucherId.Value, false, context.VBLogin.UFDataConnstringForNet, null);
+                var vch = VoucherData.GetVoucherData(tagetVoucherInfo, ctask.cVoucherId.Value, false, context.VBLogin.UFDataConnstringForNet);
                 if (vch != null)
                 {
                     log.Info("任务目标单据已存在但任务状态未更新，仅更新状态。");
@@ -150,7 +150,7 @@ namespace peldavik.U8.GC.Service.Trans
                 if (route == null)
                 {
                     log.Info($"协同路线[{task.cLineNo}]未定义。");
-                    UpdateStatus(task, TaskStatus.Interrupted);
+                    UpdateStatus(task, TaskStatus.Abort);
                     return true;
                 }
 
@@ -159,7 +159,7 @@ namespace peldavik.U8.GC.Service.Trans
                 if (!route.Enabled)
                 {
                     log.Info("协同路线已停用。");
-                    UpdateStatus(task, TaskStatus.Interrupted);
+                    UpdateStatus(task, TaskStatus.Abort);
                     return true;
                 }
 
@@ -168,14 +168,14 @@ namespace peldavik.U8.GC.Service.Trans
                 if (group == null)
                 {
                     log.Info("无法获取任务单据所属组织。");
-                    UpdateStatus(task, TaskStatus.Interrupted);
+                    UpdateStatus(task, TaskStatus.Abort);
                     return true;
                 }
 
                 if (string.IsNullOrEmpty(task.cDatabaseName))
                 {
                     log.Info("任务未设置单据账套库名称。");
-                    UpdateStatus(task, TaskStatus.Interrupted);
+                    UpdateStatus(task, TaskStatus.Abort);
                     return true;
                 }
 
@@ -193,7 +193,7 @@ namespace peldavik.U8.GC.Service.Trans
                 if (voucher == null)
                 {
                     log.Info("任务单据不存在或已删除。");
-                    UpdateStatus(task, TaskStatus.Interrupted);
+                    UpdateStatus(task, TaskStatus.Abort);
                     return true;
                 }
 
@@ -202,7 +202,7 @@ namespace peldavik.U8.GC.Service.Trans
                 if (route.Code != voucher.GetValue<string>("cGCRouteCode") && !TaskContext.DevelopMode)
                 {
                     log.Info("单据协同路线已修改。");
-                    UpdateStatus(task, TaskStatus.Interrupted);
+                    UpdateStatus(task, TaskStatus.Abort);
                     return true;
                 }
 
@@ -210,10 +210,10 @@ namespace peldavik.U8.GC.Service.Trans
                 if (string.IsNullOrEmpty(voucher.GetValue<string>(routeVoucherInfo.AuditField)))
                 {
                     // A task in process state is moved back to wait for sync until approval.
-                    if (task.cStatus == Utils.Value(TaskStatus.WaitingForProcess))
+                    if (task.cStatus == Utils.Value(TaskStatus.Ready))
                     {
                         log.Info("单据未终审。");
-                        UpdateStatus(task, TaskStatus.WaitingForSyncStatus);
+                        UpdateStatus(task, TaskStatus.Prepare);
                         return true;
                     }
 
@@ -226,7 +226,7 @@ namespace peldavik.U8.GC.Service.Trans
                     log.Info("单据已终审。");
                     // Once approved, the task goes back to WaitingForProcess so the next
                     // conversion run picks it up.
-                    UpdateStatus(task, TaskStatus.WaitingForProcess);
+                    UpdateStatus(task, TaskStatus.Ready);
                     return true;
                 }
             }
@@ -246,7 +246,7 @@ namespace peldavik.U8.GC.Service.Trans
             task.cStatus = Utils.Value(status);
             string msg;
 
-            if (status == TaskStatus.Failed)
+            if (status == TaskStatus.Fail)
             {
                 task.iErrorCounts = (task.iErrorCounts ?? 0) + 1;
             }
@@ -263,7 +263,7 @@ namespace peldavik.U8.GC.Service.Trans
         {
             log.Info(message);
             task.cErrorDesc = message;
-            UpdateStatus(task, TaskStatus.Interrupted);
+            UpdateStatus(task, TaskStatus.Abort);
 
             log.Warn("单据未协同。");
             return false;
@@ -273,7 +273,7 @@ namespace peldavik.U8.GC.Service.Trans
         {
             log.Error($"{message} {ex}");
             task.cErrorDesc = message;
-            UpdateStatus(task, TaskStatus.Failed);
+            UpdateStatus(task, TaskStatus.Fail);
 
             log.Warn("单据未协同。");
             return false;
@@ -283,7 +283,7 @@ namespace peldavik.U8.GC.Service.Trans
         {
             // The given message is logged only; the stored description is fixed.
             task.cErrorDesc = "单据已协同";
-            UpdateStatus(task, TaskStatus.Normal);
+            UpdateStatus(task, TaskStatus.Successed);
 
             log.Info($"单据协同成功:{message}");
             return true;
