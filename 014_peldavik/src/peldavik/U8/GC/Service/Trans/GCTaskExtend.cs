@@ -19,6 +19,39 @@ namespace peldavik.U8.GC.Service.Trans
         static Logger log = LogManager.GetCurrentClassLogger();
 
         /// <summary>
+        /// 执行协同任务：按任务的路线（cLineNo）找到任务单据的节点（cVoucherType）和它的下一节点，
+        /// 从任务所属账套读取源单据后交给 ExecuteInternal；失败记为 Fail。
+        /// </summary>
+        public static bool Execute(this GCTask task, TaskContext context)
+        {
+            try
+            {
+                log.Info("--------------------------------------------------");
+                log.Info($"开始执行单据协同 {task}");
+
+                var route = RouteData.GetRoute(task.cLineNo);
+                if (route == null) return task.Fail($"协同路线[{task.cLineNo}]未定义。");
+
+                var thisNode = route.FindNode(task.cVoucherType);
+                var nextNode = thisNode == null ? null : route.FindNodeBySource(task.cVoucherType);
+                if (nextNode == null) return task.Fail($"协同路线{route}中没有单据[{task.cVoucherType}]的下一节点。");
+
+                var group = GroupData.GetGroup(context.VBLogin, task.cPk);
+                if (group == null) return task.Fail("无法获取任务单据所属组织。");
+
+                var sqlConnStr = Context.GetSqlConnStrByOle(Context.GetOleDbConnStr(group.AppServer, group.DataSource, task.cDatabaseName));
+                var voucher = VoucherData.GetVoucherData(thisNode.Voucher, task.cVoucherId.Value, true, sqlConnStr);
+                if (voucher == null) return task.Fail("任务单据不存在或已删除。");
+
+                return ExecuteInternal(task, context, voucher, thisNode, nextNode);
+            }
+            catch (Exception ex)
+            {
+                return task.Fail($"单据协同发生异常：{ex.Message}", ex);
+            }
+        }
+
+        /// <summary>
         /// Saves the source voucher as the next node's document in the receiving account, then
         /// notifies and optionally approves it. Returns true only on Complete.
         /// </summary>
@@ -33,6 +66,8 @@ namespace peldavik.U8.GC.Service.Trans
             var ctask = TaskData.GetTask(task.fatherId ?? task.autoId, nextNode.Voucher.CardNumber, task.cVoucherId);
             string runType = $"{thisNode.Voucher.CardNumber}To{nextNode.Voucher.CardNumber}";
             var newVC = VoucherCOFactory.GetVoucherCO(runType);
+            // 没有 XToY 转换服务时，用目标单据的保存服务，保存源单据经 GCMapping 映射后的表头与表体（见保存前）
+            bool mapDoms = newVC == null && (newVC = VoucherCOFactory.GetVoucherCO(nextNode.Voucher.CardNumber)) != null;
             if (newVC == null) return task.Fail("无法获取单据保存服务。");
 
             DateTime date = DateTime.Now;
@@ -42,6 +77,11 @@ namespace peldavik.U8.GC.Service.Trans
             {
                 log.Warn("未能解析协同源单据的业务日期，将尝试使用当前日期登录目标账套。");
             }
+
+            // 映射所需的源单据连接与目标客商在切换登录前取得
+            string sourceOleConnStr = Context.GetOleDbConnStr(group.AppServer, group.DataSource, task.cDatabaseName);
+            var trader = mapDoms ? TraderData.GetMapping(context.VBLogin, group, thisNode.Voucher.TraderType,
+                voucher.GetValue<string>(thisNode.Voucher.TraderField))?.GetTarget(thisNode.Voucher.TraderType) : null;
 
             // Rebuild replaces the context's login, so every later call in this method runs
             // against the receiving account.
@@ -63,6 +103,18 @@ namespace peldavik.U8.GC.Service.Trans
                 ctask.Abort("单据已删除");
             }
 
+            string domHead = voucher.VoucherId.ToString(), domBody = null;
+            if (mapDoms)
+            {
+                var doms = VoucherData.GetVoucherData(thisNode.Voucher, voucher.VoucherId, sourceOleConnStr)?.ToList();
+                if (doms == null || trader == null) return task.Fail("无法获取协同源单据数据或客商对照关系。");
+                string mapMessage;
+                if (!VoucherMapping.GCMapping(group, task.cLineNo, thisNode.Voucher, voucher, trader, nextNode.Voucher, doms, out mapMessage))
+                    return task.Fail($"协同单据数据映射失败：{mapMessage}");
+                domHead = doms[0];
+                domBody = doms[1];
+            }
+
             // The save service reads these process-wide variables; they are overwritten per task,
             // which is sound only because tasks run one at a time.
             Environment.SetEnvironmentVariable("GCUpId", task.cVoucherId.ToString());
@@ -72,7 +124,7 @@ namespace peldavik.U8.GC.Service.Trans
             Environment.SetEnvironmentVariable("GCSourceId", voucher.GetValue<string>("GCSourceId", 0));
 
             string cVouchId;
-            if (!newVC.Save(context.VBLogin, voucher.VoucherId.ToString(), null, out cVouchId))
+            if (!newVC.Save(context.VBLogin, domHead, domBody, out cVouchId))
                 return task.Fail($"单据保存服务返回错误：{cVouchId}");
 
             #region 单据联系人信息更新
