@@ -22,8 +22,9 @@ namespace peldavik.U8.GC.Entity.Data
                 var sql = @"select cCode code,cName name, bEnable enabled from GC_Route with(nolock) where cCode = @code 
 select * from GC_Routedetail with(nolock) where cRouteCode = @code order by iAutoId";
                 using (var multi = conn.QueryMultiple(sql, new {code = routeId}, commandType: System.Data.CommandType.Text)) {
-                    // Single throws when the route code is unknown.
-                    var route = multi.Read<GCRoute>().Single();
+                    // 路线编码不存在时返回 null
+                    var route = multi.Read<GCRoute>().SingleOrDefault();
+                    if (route == null) return null;
                     var nodes = multi.Read<RouteNodeEntity>().ToList();
                     route.Nodes = new List<RouteNode>();
                     for (var i = 0; i < nodes.Count; i++) {

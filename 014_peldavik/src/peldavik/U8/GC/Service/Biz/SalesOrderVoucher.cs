@@ -104,7 +104,7 @@ namespace peldavik.U8.GC.Service.Biz
                 {
                     // Every COM object created here is released explicitly, including after an
                     // exception, since each was added to the list right after creation.
-                    if (com != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(com);
+                    if (com != null && System.Runtime.InteropServices.Marshal.IsComObject(com)) System.Runtime.InteropServices.Marshal.ReleaseComObject(com);
                 });
             }
         }
@@ -162,7 +162,7 @@ namespace peldavik.U8.GC.Service.Biz
                 //释放一下中间生成的COM
                 list.ForEach((com) =>
                 {
-                    if (com != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(com);
+                    if (com != null && System.Runtime.InteropServices.Marshal.IsComObject(com)) System.Runtime.InteropServices.Marshal.ReleaseComObject(com);
                 });
             }
         }

@@ -101,7 +101,7 @@ namespace peldavik.U8.GC.Service.Biz
 
                 glbObjCol.ForEach(com =>
                 {
-                    if (com != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(com);
+                    if (com != null && System.Runtime.InteropServices.Marshal.IsComObject(com)) System.Runtime.InteropServices.Marshal.ReleaseComObject(com);
                 });
             }
         }
@@ -158,7 +158,7 @@ namespace peldavik.U8.GC.Service.Biz
             {
                 glbObjCol.ForEach(com =>
                 {
-                    if (com != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(com);
+                    if (com != null && System.Runtime.InteropServices.Marshal.IsComObject(com)) System.Runtime.InteropServices.Marshal.ReleaseComObject(com);
                 });
             }
         }

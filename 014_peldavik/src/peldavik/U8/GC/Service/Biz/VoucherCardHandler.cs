@@ -98,7 +98,7 @@ namespace peldavik.U8.GC.Service.Biz {
             }
             finally {
                 comObjects.ForEach(com => {
-                    if (com != null) {
+                    if (com != null && Marshal.IsComObject(com)) {
                         Marshal.ReleaseComObject(com);
                     }
                 });
@@ -126,7 +126,7 @@ namespace peldavik.U8.GC.Service.Biz {
             }
             finally {
                 comObjects.ForEach(com => {
-                    if (com != null) {
+                    if (com != null && Marshal.IsComObject(com)) {
                         Marshal.ReleaseComObject(com);
                     }
                 });

@@ -126,7 +126,7 @@ namespace peldavik.U8.GC.Service.Core
                     VBLogin.ShutDown();
                     // Releases the COM reference now instead of waiting for finalisation; VBLogin
                     // is nulled so a second Reset skips it.
-                    Marshal.ReleaseComObject(VBLogin);
+                    if (Marshal.IsComObject(VBLogin)) Marshal.ReleaseComObject(VBLogin);
                     VBLogin = null;
                 }
             }
