@@ -25,3 +25,6 @@ CREATE TABLE UA_Account_sub (cAcc_Id NVARCHAR(3), iYear INT, cSub_Id NVARCHAR(2)
 CREATE TABLE UA_AccountDatabase (cAcc_Id NVARCHAR(3), cDatabase NVARCHAR(128), iBeginYear INT, iEndYear INT);
 CREATE TABLE UA_User (cUser_Id NVARCHAR(20) PRIMARY KEY, cUser_Name NVARCHAR(40), cDept NVARCHAR(60), iAdmin INT DEFAULT 0, nState INT);
 CREATE TABLE GC_MainAccount (nAppServer NVARCHAR(100), nDataSource NVARCHAR(100), nAccount NVARCHAR(3), iSysID INT);
+
+-- 005：上传提醒的客户信息（只用到服务号）
+CREATE TABLE OMI_Customer (chrServiceId NVARCHAR(100) NULL);
