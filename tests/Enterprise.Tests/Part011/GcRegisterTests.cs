@@ -228,6 +228,19 @@ namespace Enterprise.Tests.Part011
         }
 
         [Fact]
+        public void CloseMainAcc_ClearsMainFlagsAndMainAccount_AndResetsUploadTime()
+        {
+            Register("a", "G01", "001", true);
+            Exec("UFSystem", $"insert into GC_MainAccount (nAppServer, nDataSource, nAccount, iSysID) values ('{Host}', '(default)', '001', 11)");
+            VoucherProxy v = Open();
+            Assert.True(Answer(() => v.ExcuteVoucherPortalButton("btnCloseMainacc"), Yes), v.LastMessage);
+            Assert.Equal(false, Query(Db, "select bMainAccount from GC_AccountRegister").Rows[0][0]);
+            Assert.Equal("False", Cell(v, "a", "bMainAccount"));
+            Assert.Equal(0, Query("UFSystem", "select * from GC_MainAccount").Rows.Count);
+            Assert.Equal("2024-01-01 00:00:00", Query(Db, "select cValue from AccInformation where cName = 'U8_Org_UploadDate'").Rows[0][0]);
+        }
+
+        [Fact]
         public void GcRecordService_LooksUpInMainAccountDatabaseForLoginYear()
         {
             Register("a", "G01", "001", true);
