@@ -24,7 +24,7 @@ namespace Enterprise.Tests.Part009
         {
             TestEnv.Init();
             LoginSettings.Write(sql);
-            sql.Execute("UFDATA_001_2024", "INSERT INTO GC_AccountRegister (account) VALUES ('001')");
+            sql.Execute("UFDATA_001_2024", "INSERT INTO GC_AccountRegister (U870_0014_E001_PK, account) VALUES ('R1', '001')");
             int first = (Today.Month - 1) / 3 * 3 + 1;
             SameQuarter = new DateTime(Today.Year, Today.Month == first ? first + 1 : first, 1);
             SameYear = new DateTime(Today.Year, first == 1 ? 12 : 1, 1);
