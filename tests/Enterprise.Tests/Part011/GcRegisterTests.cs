@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Windows.Forms;
@@ -29,12 +28,7 @@ namespace Enterprise.Tests.Part011
         {
             TestEnv.Init();
             this.sql = sql;
-            string settings = Path.Combine(TestEnv.NewTempDir("login011"), "LoginSettings.xml");
-            File.WriteAllText(settings, "<LoginSettings appServer=\"127.0.0.1\" sqlServer=\"127.0.0.1," + sql.Port + "\" sqlUser=\"sa\" sqlPassword=\"\">"
-                + "<DataSource name=\"(default)\"><Account id=\"001\" name=\"总部\" year=\"2024\" database=\"UFDATA_001_2024\"/>"
-                + "<Account id=\"002\" name=\"分部\" year=\"2024\" database=\"UFDATA_002_2024\"/><Account id=\"003\" name=\"门店\" year=\"2024\" database=\"UFDATA_003_2024\"/></DataSource>"
-                + "<User id=\"demo\" name=\"演示\"/></LoginSettings>");
-            Environment.SetEnvironmentVariable("U8_LOGIN_SETTINGS", settings);
+            LoginSettings.Write(sql, "(default)@001/2024", "(default)@002/2024", "(default)@003/2024");
             Exec("UFSystem", @"delete from UA_Account; delete from UA_Account_sub; delete from UA_AccountDatabase; delete from UA_User; delete from GC_MainAccount; delete from GC_SynergismTaskLog;
                 insert into UA_Account (cAcc_Id, cAcc_Name, iSysID) values ('001', '总部', 11);
                 insert into UA_Account_sub (cAcc_Id, iYear, cSub_Id, dSubSysUsed) values ('001', 9999, 'gc', '2024-01-01'), ('002', 9999, 'gc', '2024-01-01'), ('003', 9999, 'gc', NULL);
@@ -113,7 +107,7 @@ namespace Enterprise.Tests.Part011
             Assert.False(Answer(() => v.ExcuteVoucherPortalButton("btnAddVoucher"), Yes));
             string key = v.Businesses[0].CurrentPKValue;
             Assert.Equal(1, v.Businesses[0].Rows.Count);
-            Assert.Equal(new[] { Host, "001", "总部", "(default)", "True" }, new[] { "appServer", "account", "accountName", "nDatasource", "bMainAccount" }.Select(c => Cell(v, key, c)));
+            Assert.Equal(new[] { Host, "001", "账套001", "(default)", "True" }, new[] { "appServer", "account", "accountName", "nDatasource", "bMainAccount" }.Select(c => Cell(v, key, c)));
             Assert.Equal(VoucherStateEnum.ModifyState, v.VoucherState);
 
             Assert.True(v.EditCell(key, "gcCode", "G01"));
@@ -152,7 +146,7 @@ namespace Enterprise.Tests.Part011
             string key = v.Businesses[0].CurrentPKValue;
 
             Assert.Equal(new[] { "002" }, Pick(v, key, "account", "002"));
-            Assert.Equal(new[] { "002", "分部", "(default)" }, new[] { "account", "accountName", "nDatasource" }.Select(c => Cell(v, key, c)));
+            Assert.Equal(new[] { "002", "账套002", "(default)" }, new[] { "account", "accountName", "nDatasource" }.Select(c => Cell(v, key, c)));
             Assert.Equal(new[] { "u1" }, Pick(v, key, "defaultOperator", "u1"));
             Assert.Equal("张三", Cell(v, key, "defaultOperatorName"));
 
@@ -180,7 +174,7 @@ namespace Enterprise.Tests.Part011
                 Assert.Contains(bad[1], v.LastMessage);
             }
             Assert.True(v.EditCell(key, "account", "002"));
-            Assert.Equal("分部", Cell(v, key, "accountName"));
+            Assert.Equal("账套002", Cell(v, key, "accountName"));
             Assert.False(v.EditCell(key, "defaultOperator", "admin"));
             Assert.Equal("不能使用系统管理员", v.LastMessage);
             Assert.False(v.EditCell(key, "defaultOperator", "u2"));
