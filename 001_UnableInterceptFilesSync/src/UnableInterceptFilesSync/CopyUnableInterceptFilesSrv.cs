@@ -305,9 +305,9 @@ namespace UnableInterceptFilesSync
         {
             try
             {
-                // An empty base becomes the current drive root. Appending one "\" makes "C:\U8"
+                // An empty base becomes the current drive root. Appending one separator makes "C:\U8"
                 // not match "C:\U81\x", and GetFullPath resolves ".." before the prefix test.
-                string fullBase = Path.GetFullPath(string.IsNullOrEmpty(baseDir) ? "\\" : baseDir).TrimEnd('\\', '/') + "\\";
+                string fullBase = Path.GetFullPath(string.IsNullOrEmpty(baseDir) ? "\\" : baseDir).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
                 string fullPath = Path.GetFullPath(path);
                 return fullPath.StartsWith(fullBase, StringComparison.OrdinalIgnoreCase);
             }

@@ -48,6 +48,14 @@ namespace peldavik.U8.IntelInstall.Patchsync.DBUtility.SQLite
         /// <summary>
         /// 二级制对像
         /// </summary>
-        BLOB
+        BLOB,
+        /// <summary>
+        /// 不限长度的nvarchar类型
+        /// </summary>
+        Nvarchar,
+        /// <summary>
+        /// 不限长度的varchar类型
+        /// </summary>
+        Varchar
     }
 }
