@@ -10,7 +10,8 @@ namespace Enterprise.Tests
     /// <summary>
     /// 启动客户端服务替身（stubs/SmartClientService，与测试同目录）：根目录下 files（应用服务器文件目录）、
     /// tmp（子进程的 TMPDIR：管道套接字与补丁临时目录在此）、work（子进程的当前目录）、service.log。
-    /// sharedTemp=true 时服务用测试进程自己的临时目录，供本进程内的 ServiceCallSrv 连接。Dispose 时停止并删除目录。
+    /// sharedTemp=true 时服务用测试进程自己的临时目录，供本进程内的 ServiceCallSrv 连接；serviceRegistry 另给服务一个
+    /// 注册表目录（MONO_REGISTRY_PATH）。Dispose 时停止并删除目录。
     /// </summary>
     public sealed class SmartClientServiceFixture : IDisposable
     {
@@ -23,17 +24,17 @@ namespace Enterprise.Tests
         public string LogFile => Path.Combine(Root, "service.log");
         public string Log => File.Exists(LogFile) ? File.ReadAllText(LogFile) : string.Empty;
 
-        public SmartClientServiceFixture(bool sharedTemp = false)
+        public SmartClientServiceFixture(bool sharedTemp = false, string serviceRegistry = null)
         {
             TestEnv.Init();
             this.sharedTemp = sharedTemp;
             Root = TestEnv.NewTempDir("smartclient");
             Directory.CreateDirectory(Files); Directory.CreateDirectory(Tmp); Directory.CreateDirectory(Work);
-            service = Start("SmartClientService.exe", "folder=\"" + Files + "\" log=\"" + LogFile + "\"", true);
+            service = Start("SmartClientService.exe", "folder=\"" + Files + "\" log=\"" + LogFile + "\"", true, serviceRegistry);
             if (service.StandardOutput.ReadLine() == null) throw new InvalidOperationException("客户端服务替身没有启动");
         }
 
-        Process Start(string exe, string args, bool redirect)
+        Process Start(string exe, string args, bool redirect, string registry = null)
         {
             var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exe) + "\" " + args)
             {
@@ -43,6 +44,7 @@ namespace Enterprise.Tests
             };
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
             if (!sharedTemp) psi.EnvironmentVariables["TMPDIR"] = Tmp;
+            if (registry != null) psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = registry;
             return Process.Start(psi);
         }
 

@@ -169,6 +169,31 @@ namespace Enterprise.Tests.Part001
         }
 
         [Fact]
+        public void J01b_ServiceAnswersError_StopsBeforeCopying()
+        {
+            // 服务写不了注册表，回答错误文本（首字符不是 0）：ServiceCallSrv 判失败，001 不复制也不置成功标志
+            string notAFolder = Path.Combine(Path.GetTempPath(), "not-a-registry-" + System.Guid.NewGuid().ToString("N"));
+            File.WriteAllText(notAFolder, "");
+            try
+            {
+                using (var s = new SmartClientServiceFixture(serviceRegistry: notAFolder))
+                {
+                    string inst = Install(s), temp = Path.Combine(s.Tmp, "U8PatchFiles");
+                    using (RegistryKey key = Registry.LocalMachine.CreateSubKey(Guid)) key.DeleteValue("patchFileCopySuccess", false);
+                    Write(Path.Combine(temp, "a.dll"), "a");
+                    File.WriteAllText(Path.Combine(temp, "PatchFilesInfo.xml"), "<NewDataSet>" + Row("Target\\a.dll", "COM", true, false) + "</NewDataSet>");
+
+                    s.Run001(Return, Cmd, "0");
+
+                    Assert.Contains("\"patchFileCopySuccess\" \"0\" => 错误：", s.Log);
+                    Assert.False(File.Exists(Path.Combine(inst, "a.dll")));
+                    Assert.Null(Reg(Guid, "patchFileCopySuccess"));
+                }
+            }
+            finally { File.Delete(notAFolder); }
+        }
+
+        [Fact]
         public void J01b_NoPatchFiles_RestartsPortalOnSmartClient()
         {
             using (var s = new SmartClientServiceFixture())

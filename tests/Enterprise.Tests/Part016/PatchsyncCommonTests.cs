@@ -10,7 +10,7 @@ using Xunit;
 namespace Enterprise.Tests.Part016
 {
     /// <summary>
-    /// 016 的 DataAccess（本地 SQLite 库）与 ServiceCallSrv 的回答规则（首字符 0 为成功）。
+    /// 016 的 DataAccess（本地 SQLite 库）。
     /// </summary>
     public class PatchsyncCommonTests
     {
@@ -67,24 +67,6 @@ namespace Enterprise.Tests.Part016
             Assert.False(DataAccess.Excute(conn, new List<string> { "insert into PatchInstalledFiles(cPath) values('x');", "insert into NoSuchTable values(1);" }));
             Assert.Equal(0, Count(conn, "select count(*) from PatchInstalledFiles where cPath='x'"));
             Assert.Null(DataAccess.GetData(conn, "select * from NoSuchTable"));
-        }
-
-        [Fact]
-        public void ServiceCallSrv_SucceedsOnlyOnRepliesStartingWithZero()
-        {
-            using (var service = new SmartClientServiceFixture(sharedTemp: true))
-            {
-                File.WriteAllText(Path.Combine(service.Files, "a.dll"), "a");
-                string target = Path.Combine(service.Root, "client", "a.dll");
-                Assert.True(ServiceCallSrv.DownloadFileFromU8AppServer("127.0.0.1", "\\A.DLL", target, out string err));
-                Assert.Equal("a", File.ReadAllText(target));
-                Functions.sbImportantError.Length = 0;
-                Assert.False(ServiceCallSrv.DownloadFileFromU8AppServer("127.0.0.1", "\\none.dll", target + "2", out err));
-                Assert.Contains("应用服务器上没有文件", err);
-                Assert.Contains("none.dll", Functions.sbImportantError.ToString());
-                Assert.True(ServiceCallSrv.GetFilesHandle(target, out string result, out err));
-                Assert.Equal("0 0", result);
-            }
         }
     }
 }
