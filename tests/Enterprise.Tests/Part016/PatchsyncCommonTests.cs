@@ -48,7 +48,7 @@ namespace Enterprise.Tests.Part016
         }
 
         [Fact]
-        public void Excute_RetriesWhileLocked_AndRollsBackOnOtherErrors()
+        public void Excute_WritesOnceLockIsReleased_AndRollsBackOnOtherErrors()
         {
             NewInstall();
             string conn = DataAccess.PatchSyncDataSource;
