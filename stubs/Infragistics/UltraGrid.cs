@@ -11,7 +11,7 @@ using Infragistics.Win;
 
 namespace Infragistics.Win.UltraWinGrid
 {
-    public enum CellClickAction { Default, Edit, RowSelect, CellSelect }
+    public enum CellClickAction { Default, RowSelect }
 
     /// <summary>
     /// 表格控件：DataBind 把 DataSource（DataTable 或 DataView）的列与行填进内部的 DataGridView。
@@ -227,7 +227,7 @@ namespace Infragistics.Win.UltraWinGrid
         }
     }
 
-    public class ColumnsCollection : IEnumerable
+    public class ColumnsCollection
     {
         private readonly List<UltraGridColumn> columns;
 
@@ -237,13 +237,6 @@ namespace Infragistics.Win.UltraWinGrid
         }
 
         public UltraGridColumn this[int index] { get { return columns[index]; } }
-
-        public int Count { get { return columns.Count; } }
-
-        public IEnumerator GetEnumerator()
-        {
-            return columns.GetEnumerator();
-        }
     }
 
     public class UltraGridColumn
@@ -258,7 +251,7 @@ namespace Infragistics.Win.UltraWinGrid
                 column.DefaultCellStyle.Alignment = Alignment(CellAppearance.TextHAlign, CellAppearance.TextVAlign);
         }
 
-        public string Key { get { return column.Name; } }
+        internal string Key { get { return column.Name; } }
 
         public int Width { get { return column.Width; } set { column.Width = value; } }
 
