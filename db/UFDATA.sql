@@ -42,3 +42,24 @@ CREATE TABLE Org_DispatchListData (cOrgCode NVARCHAR(30), iSum FLOAT, fdtmDate D
 CREATE TABLE Org_SaleBillVouchData (cOrgCode NVARCHAR(30), iSum FLOAT, fdtmDate DATETIME);
 CREATE TABLE Org_DailyCapital (cOrgCode NVARCHAR(30), iYear INT, fdtmDate DATETIME, ccode NVARCHAR(40), ccode_name NVARCHAR(255), mb_f FLOAT, md FLOAT, mc FLOAT, me_f FLOAT);
 CREATE TABLE AccInformation (cName NVARCHAR(60), cValue NVARCHAR(255));
+
+-- 012：档案协同设置（哪些档案表参与协同）与协同的档案表；相关行以主档案的编码字段关联
+CREATE TABLE GC_ArchivesCooperate (cTableName NVARCHAR(60) PRIMARY KEY, cCNTableName NVARCHAR(60), bCooperate BIT DEFAULT 0);
+CREATE TABLE Department (cDepCode NVARCHAR(20) PRIMARY KEY, cDepName NVARCHAR(60));
+CREATE TABLE hr_ct000 (cCode NVARCHAR(20) PRIMARY KEY, cName NVARCHAR(60));
+CREATE TABLE fitem (cItem_Class NVARCHAR(20) PRIMARY KEY, cItem_Name NVARCHAR(60));
+CREATE TABLE tradeclass (cTCCode NVARCHAR(20) PRIMARY KEY, cTCName NVARCHAR(60));
+CREATE TABLE foreigncurrency (cExch_Code NVARCHAR(20) PRIMARY KEY, cExch_Name NVARCHAR(60));
+CREATE TABLE customerrank (cCRCode NVARCHAR(20) PRIMARY KEY, cCRName NVARCHAR(60));
+CREATE TABLE Inventory (cInvCode NVARCHAR(60) PRIMARY KEY, cInvName NVARCHAR(255), iInvRCost FLOAT, dSDate DATETIME, bSale BIT);
+CREATE TABLE Inventory_Pic (cInvCode NVARCHAR(60), iNo INT, Picture VARBINARY(MAX));
+CREATE TABLE Customer (cCusCode NVARCHAR(20) PRIMARY KEY, cCusName NVARCHAR(255), dCusDevDate DATETIME);
+CREATE TABLE Customer_Pic (cCusCode NVARCHAR(20), iNo INT, Picture VARBINARY(MAX));
+CREATE TABLE SA_InvUPrice (cInvCode NVARCHAR(60), dStartDate DATETIME, iInvNowCost FLOAT);
+CREATE TABLE hr_hi_person (cPsn_Num NVARCHAR(20) PRIMARY KEY, cPsn_Name NVARCHAR(60), cDept_num NVARCHAR(20), dBirthDate DATETIME);
+CREATE TABLE hr_hi_personpic (cPsn_Num NVARCHAR(20), Picture VARBINARY(MAX));
+CREATE TABLE hr_hi_jobinfo (cPsn_Num NVARCHAR(20), cJobCode NVARCHAR(20), dBeginDate DATETIME);
+CREATE TABLE HR_HI_BankAccount (cPsn_Num NVARCHAR(20), cBank NVARCHAR(60), cAccount NVARCHAR(60));
+CREATE TABLE HR_TM_PersonDutyClass (cPsn_Num NVARCHAR(20), cDutyClass NVARCHAR(20), dBeginDate DATETIME);
+CREATE TABLE Person (cPsn_Num NVARCHAR(20), cPersonName NVARCHAR(60), cDepCode NVARCHAR(20));
+CREATE TABLE UserHrPersonContro (cPsn_Num NVARCHAR(20), cUser_Id NVARCHAR(20));

@@ -28,3 +28,11 @@ CREATE TABLE GC_MainAccount (nAppServer NVARCHAR(100), nDataSource NVARCHAR(100)
 
 -- 005：上传提醒的客户信息（只用到服务号）
 CREATE TABLE OMI_Customer (chrServiceId NVARCHAR(100) NULL);
+
+-- 012：档案协同任务（来源账套的一条档案行到目标账套；cOperativeType 1 新增、2 修改、3 删除；cStatus 同 013 的数值）
+CREATE TABLE GC_ArchivesTaskLog (
+  autoId BIGINT IDENTITY(1,1) PRIMARY KEY, cPk NVARCHAR(60), cTargetPk NVARCHAR(60), cDatabaseName NVARCHAR(60),
+  cTargetDatabaseName NVARCHAR(60), cTargetAccId NVARCHAR(60), cTableName NVARCHAR(60), cCodeID NVARCHAR(60),
+  cIDFieldName NVARCHAR(60), cOperativeType NVARCHAR(2), dLandDate DATETIME, cStatus NVARCHAR(10) DEFAULT '0',
+  iErrorCounts INT DEFAULT 0, cErrorDesc NVARCHAR(4000), dInputTime DATETIME DEFAULT GETDATE(), dMakeTime DATETIME
+);

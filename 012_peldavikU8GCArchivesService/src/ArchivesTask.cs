@@ -1,5 +1,6 @@
 using System;
 using System.Text;
+using System.Threading.Tasks;
 using Quartz;
 using peldavik.U8.GC.TaskManager.TaskUtility;
 using NLog;
@@ -20,7 +21,7 @@ namespace peldavik.U8.GC.ArchivesService
 		/// </summary>
         private static Logger log = LogManager.GetCurrentClassLogger();
 
-        public void Execute(IJobExecutionContext context)
+        public Task Execute(IJobExecutionContext context)
         {
            
             try
@@ -39,6 +40,7 @@ namespace peldavik.U8.GC.ArchivesService
                 // run.
                 log.Error(string.Format("档案数据协同任务启动异常：{0}", ex));
             }
+            return Task.CompletedTask;
         }
     }
 }

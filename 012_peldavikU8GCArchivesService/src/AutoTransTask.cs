@@ -2,6 +2,9 @@ using ADODB;
 using System;
 using NLog;
 using peldavik.U8.GC.ArchivesEntity;
+using Context = peldavik.U8.GC.Entity.Context;
+using Group = peldavik.U8.GC.Entity.Group;
+using GroupData = peldavik.U8.GC.Entity.Data.GroupData;
 
 namespace peldavik.U8.GC.ArchivesService
 {
@@ -65,7 +68,7 @@ namespace peldavik.U8.GC.ArchivesService
                 // helper classes get the SQL form.
                 string destconnstr = Context.GetOleDbConnStr(targetGroup.AppServer, targetGroup.DataSource, task.cTargetDatabaseName);
                 string destSqlConn = Context.GetSqlConnStrByOle(destconnstr);
-                dynamic archiveObject = Activator.CreateInstance(Type.GetTypeFromProgID("U8SrvTrans.IClsCommon"));
+                dynamic archiveObject = Microsoft.VisualBasic.Interaction.CreateObject("U8SrvTrans.IClsCommon");
 
                 //设置登陆日期
                 string datetimestr = string.Empty;

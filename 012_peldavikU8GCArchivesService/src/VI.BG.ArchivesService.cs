@@ -33,14 +33,14 @@ namespace peldavik.U8.GC.ArchivesService
 		{
 			try
 			{
-				string conn = peldavik.U8.GC.ArchivesEntity.Context.GetSqlConnStr(null, null, "ufsystem");
+				string conn = peldavik.U8.GC.Entity.Context.GetSqlConnStr(null, null, "ufsystem");
 				bool flag = string.IsNullOrEmpty(conn);
 				if (flag)
 				{
 					throw new Exception("档案无法获取默认数据库连接。");
 				}
-				peldavik.U8.GC.ArchivesEntity.Context.MainSysConnStr = conn;
-				string mainAccount = peldavik.U8.GC.ArchivesEntity.GroupData.GetMainAccount(conn);
+				peldavik.U8.GC.Entity.Context.MainSysConnStr = conn;
+				string mainAccount = peldavik.U8.GC.Entity.Data.GroupData.GetMainAccount(conn);
 				bool flag2 = string.IsNullOrEmpty(mainAccount);
 				if (flag2)
 				{
@@ -65,7 +65,7 @@ namespace peldavik.U8.GC.ArchivesService
 				// Same server and credentials as the ledger connection, switched to the system
 				// database.
 				builder.InitialCatalog = "ufsystem";
-				peldavik.U8.GC.ArchivesEntity.Context.Init(vbLogin.UFDataConnstringForNet, builder.ConnectionString, vbLogin.UfDbName);
+				peldavik.U8.GC.Entity.Context.Init(vbLogin.UFDataConnstringForNet, builder.ConnectionString, vbLogin.UfDbName);
 				log.Info("档案服务环境初始化成功。");
 				return new TaskContext
 				{
@@ -100,8 +100,8 @@ namespace peldavik.U8.GC.ArchivesService
 				if (flag3)
 				{
 					// Release the COM object at once so the login is not held until the finalizer
-					// runs.
-					Marshal.ReleaseComObject(this.VBLogin);
+					// runs; the managed login object has nothing to release.
+					if (Marshal.IsComObject(this.VBLogin)) Marshal.ReleaseComObject(this.VBLogin);
 					this.VBLogin = null;
 				}
 			}
