@@ -164,8 +164,7 @@ namespace peldavik.U8.IntelInstall.Patchsync
 
         private void ShowSyncInfoAndReportProgress(string strInfo,int percent)
         {
-            this.lblSyncInfo.Text = strInfo;
-            this.backgroundWorker1.ReportProgress(percent);
+            this.backgroundWorker1.ReportProgress(percent, strInfo);
         }
 
         /// <summary>
@@ -529,7 +528,7 @@ namespace peldavik.U8.IntelInstall.Patchsync
             errMsg = string.Empty;
 
             System.Diagnostics.Trace.WriteLine("SyncUnableInterceptPatchFiles begin");
-            lblSyncInfo.Text = "SyncUnableInterceptPatchFiles begin";
+            ShowSyncInfoAndReportProgress("SyncUnableInterceptPatchFiles begin", 40);
 
             DataRow[] rows;
             //如果是智能客户端，则只下载标记“无法拦截”的文件
@@ -542,7 +541,7 @@ namespace peldavik.U8.IntelInstall.Patchsync
 
             System.Diagnostics.Trace.WriteLine("服务端无法拦截的文件个数：" + rows.Count().ToString());
 
-            lblSyncInfo.Text = "服务端无法拦截的文件个数：" + rows.Count().ToString();
+            ShowSyncInfoAndReportProgress("服务端无法拦截的文件个数：" + rows.Count().ToString(), 40);
 
             if (rows.Count() > 0)
             {
@@ -561,7 +560,7 @@ namespace peldavik.U8.IntelInstall.Patchsync
                 Dictionary<string, string> needdealFileList = new Dictionary<string, string>();
 
                 System.Diagnostics.Trace.WriteLine("开始下载无法拦截的文件到临时目录");
-                lblSyncInfo.Text = "开始下载无法拦截的文件到临时目录";
+                ShowSyncInfoAndReportProgress("开始下载无法拦截的文件到临时目录", 40);
 
                 //调用ServiceCallSrv对文件进行断点下载
                 ServiceCallSrv.Begin();
@@ -574,7 +573,7 @@ namespace peldavik.U8.IntelInstall.Patchsync
                         continue;
 
                     System.Diagnostics.Trace.WriteLine("strServerFilePath:" + strServerFilePath);
-                    lblSyncInfo.Text = "strServerFilePath:" + strServerFilePath;
+                    ShowSyncInfoAndReportProgress("strServerFilePath:" + strServerFilePath, 40);
 
                     //如果字典中存在，说明是重复文件
                     if (needdealFileList.ContainsKey(strServerFilePath))
@@ -684,6 +683,7 @@ namespace peldavik.U8.IntelInstall.Patchsync
         private void backgroundWorker1_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
             this.progressBar1.Value = e.ProgressPercentage;
+            if (e.UserState != null) this.lblSyncInfo.Text = e.UserState.ToString();
         }
 
         private void backgroundWorker1_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)

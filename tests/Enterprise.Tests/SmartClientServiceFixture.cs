@@ -70,7 +70,7 @@ namespace Enterprise.Tests
         }
 
         /// <summary>向显示器上按标题找到的顶层窗口发送一次按键（DISPLAY 未设时什么也不做）</summary>
-        static class X11
+        internal static class X11
         {
             [DllImport("libX11.so.6")] static extern IntPtr XOpenDisplay(IntPtr name);
             [DllImport("libX11.so.6")] static extern IntPtr XDefaultRootWindow(IntPtr d);
