@@ -36,13 +36,7 @@ namespace Enterprise.Tests.Part004
         static bool Seed()
         {
             sql = new SqlServerFixture();
-            settings = System.IO.Path.Combine(TestEnv.NewTempDir("gc-login"), "LoginSettings.xml");
-            new XElement("LoginSettings", new XAttribute("appServer", "127.0.0.1"), new XAttribute("sqlServer", "127.0.0.1," + sql.Port), new XAttribute("sqlPassword", "sa"),
-                new XElement("DataSource", new XAttribute("name", "(default)"),
-                    new XElement("Account", new XAttribute("id", "001"), new XAttribute("name", "A"), new XAttribute("year", 2024), new XAttribute("database", "UFDATA_001_2024")),
-                    new XElement("Account", new XAttribute("id", "002"), new XAttribute("name", "B"), new XAttribute("year", 2024), new XAttribute("database", "UFDATA_002_2024"))),
-                new XElement("User", new XAttribute("id", "demo"), new XAttribute("name", "demo")),
-                new XElement("User", new XAttribute("id", "asuser"), new XAttribute("name", "asuser"))).Save(settings);
+            settings = LoginSettings.Write(sql, "(default)@001/2024", "(default)@002/2024");
             Exec("UFSystem", "insert into GC_MainAccount (nAppServer,nDataSource,nAccount) values (@s,'(default)','001')", "@s", Server);
             Exec("UFSystem", "insert into UA_AccountDatabase (cAcc_Id,iBeginYear,cDatabase) values ('001',2024,'UFDATA_001_2024'); insert into UA_AccountDatabase (cAcc_Id,iBeginYear,cDatabase) values ('002',2024,'UFDATA_002_2024')");
             Exec("UFSystem", "insert into GC_Route (cCode,cName,bEnable) values ('R1','集团购销',1); insert into GC_Route (cCode,cName,bEnable) values ('R2','停用路线',0)");

@@ -39,7 +39,7 @@ namespace peldavik.U8.GC.Service.Trans
                 var group = GroupData.GetGroup(context.VBLogin, task.cPk);
                 if (group == null) return task.Fail("无法获取任务单据所属组织。");
 
-                var sqlConnStr = Context.GetSqlConnStrByOle(Context.GetOleDbConnStr(group.AppServer, group.DataSource, task.cDatabaseName));
+                var sqlConnStr = group.AppServer.GetSqlConnStr(group.DataSource, task.cDatabaseName);
                 var voucher = VoucherData.GetVoucherData(thisNode.Voucher, task.cVoucherId.Value, true, sqlConnStr);
                 if (voucher == null) return task.Fail("任务单据不存在或已删除。");
 
@@ -78,8 +78,7 @@ namespace peldavik.U8.GC.Service.Trans
                 log.Warn("未能解析协同源单据的业务日期，将尝试使用当前日期登录目标账套。");
             }
 
-            // 映射所需的源单据连接与目标客商在切换登录前取得
-            string sourceOleConnStr = Context.GetOleDbConnStr(group.AppServer, group.DataSource, task.cDatabaseName);
+            // 映射所需的目标客商在切换登录前取得
             var trader = mapDoms ? TraderData.GetMapping(context.VBLogin, group, thisNode.Voucher.TraderType,
                 voucher.GetValue<string>(thisNode.Voucher.TraderField))?.GetTarget(thisNode.Voucher.TraderType) : null;
 
@@ -106,7 +105,8 @@ namespace peldavik.U8.GC.Service.Trans
             string domHead = voucher.VoucherId.ToString(), domBody = null;
             if (mapDoms)
             {
-                var doms = VoucherData.GetVoucherData(thisNode.Voucher, voucher.VoucherId, sourceOleConnStr)?.ToList();
+                var doms = VoucherData.GetVoucherData(thisNode.Voucher, voucher.VoucherId,
+                    Context.GetOleDbConnStr(group.AppServer, group.DataSource, task.cDatabaseName))?.ToList();
                 if (doms == null || trader == null) return task.Fail("无法获取协同源单据数据或客商对照关系。");
                 string mapMessage;
                 if (!VoucherMapping.GCMapping(group, task.cLineNo, thisNode.Voucher, voucher, trader, nextNode.Voucher, doms, out mapMessage))
