@@ -41,6 +41,15 @@ namespace Enterprise.Tests.Part006
             return mark;
         }
 
+        static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
         static byte[] BuildUpdater()
         {
             string output = Path.Combine(TestEnv.NewTempDir("u8upd"), "U8UpLoadUpdater.exe");
@@ -55,10 +64,7 @@ namespace Enterprise.Tests.Part006
         public void SelfUpdate_DownloadsUpdater_ClearsDlls_StartsItWithOver()
         {
             byte[] updater = BuildUpdater();
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            int port = FreePort();
             var http = new HttpListener();
             http.Prefixes.Add("http://127.0.0.1:" + port + "/");
             http.Start();
@@ -85,10 +91,7 @@ namespace Enterprise.Tests.Part006
         {
             string mark = NewMark();
             // 无人监听的端口：下载失败
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            int port = FreePort();
             string log = Run(mark, "http://127.0.0.1:" + port + "/U8UpLoadUpdater.exe", "1");
             Assert.Contains("--测试升级错误:", log);
             Assert.Contains("a.dll", File.ReadAllText(mark + "UploadConfig.config"));
