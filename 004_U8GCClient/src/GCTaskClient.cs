@@ -69,7 +69,7 @@ namespace U8GCClient
                 string serverGroupCode = GroupData.GetGroupCode(login,
                     string.Format("{0}", login.cServer), Utils.GetDataSourceName(login.DataSource), login.cAcc_Id);
                 Group serverGroup = null;
-                if (serverGroupCode != null) serverGroup = GroupData.GetGroup(login, serverGroupCode);
+                if (!string.IsNullOrEmpty(serverGroupCode)) serverGroup = GroupData.GetGroup(login, serverGroupCode);
                 // When no group is configured for this account, the method returns true with only
                 // a message. Vouchers outside group control therefore save normally. When the
                 // group exists but is disabled, the method returns false and blocks the save.
@@ -521,7 +521,7 @@ namespace U8GCClient
                 string serverGroupCode = GroupData.GetGroupCode(login,
                     string.Format("{0}", login.cServer), Utils.GetDataSourceName(login.DataSource), login.cAcc_Id);
                 Group serverGroup = null;
-                if (serverGroupCode != null) serverGroup = GroupData.GetGroup(login, serverGroupCode);
+                if (!string.IsNullOrEmpty(serverGroupCode)) serverGroup = GroupData.GetGroup(login, serverGroupCode);
                 if (serverGroup == null)
                 {
                     message = "当前账套未设置为集团管控组织。";

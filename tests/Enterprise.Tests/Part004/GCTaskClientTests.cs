@@ -152,6 +152,14 @@ namespace Enterprise.Tests.Part004
             Assert.Equal("已设置协同路线但未匹配客商对照关系。", msg);
             Assert.False(client.Register(A, GcData.Info("R1", "17", GcData.SaleOrder("C03")), out msg));
             Assert.Equal("当前客商映射关系对应的接收组织未启用。", msg);
+
+            // 未注册为集团管控组织的账套：保存照常（不建任务），也不是协同单据
+            var unregistered = GcData.Login("005");
+            int so = GcData.SaleOrder("C01", "R1", "UFDATA_005_2024");
+            Assert.True(client.Register(unregistered, GcData.Info("R1", "17", so), out msg));
+            Assert.Equal(("当前账套未设置为集团管控组织。", null), (msg, GcData.Task("005", "17", so)));
+            Assert.False(client.IsGCVoucher(unregistered, GcData.Info("R1", "17", so), out msg));
+            Assert.Equal("当前账套未设置为集团管控组织。", msg);
         }
     }
 }

@@ -7,7 +7,7 @@ using peldavik.U8.GC.Entity.Data;
 namespace Enterprise.Tests.Part004
 {
     /// <summary>
-    /// 协同测试数据（每个测试进程写一次）：账套 001（主组织 A）、002（组织 B）、003（未启用的组织 C）；
+    /// 协同测试数据（每个测试进程写一次）：账套 001（主组织 A）、002（组织 B）、003（未启用的组织 C）、005（未注册）；
     /// 客户 C01 -> B 的供应商 V01，客户 C03 -> C；B 的供应商 V01 -> A 的客户 C01。
     /// 路线 R1：17（A 方）-> 88（B 方）-> 0303（A 方）；路线 R2 已停用。每个测试用 NewId 取自己的单据号。
     /// </summary>
@@ -36,7 +36,7 @@ namespace Enterprise.Tests.Part004
         static bool Seed()
         {
             sql = new SqlServerFixture();
-            settings = LoginSettings.Write(sql, "(default)@001/2024", "(default)@002/2024");
+            settings = LoginSettings.Write(sql, "(default)@001/2024", "(default)@002/2024", "(default)@005/2024");
             Exec("UFSystem", "insert into GC_MainAccount (nAppServer,nDataSource,nAccount) values (@s,'(default)','001')", "@s", Server);
             Exec("UFSystem", "insert into UA_AccountDatabase (cAcc_Id,iBeginYear,cDatabase) values ('001',2024,'UFDATA_001_2024'); insert into UA_AccountDatabase (cAcc_Id,iBeginYear,cDatabase) values ('002',2024,'UFDATA_002_2024')");
             Exec("UFSystem", "insert into GC_Route (cCode,cName,bEnable) values ('R1','集团购销',1); insert into GC_Route (cCode,cName,bEnable) values ('R2','停用路线',0)");
@@ -54,11 +54,11 @@ namespace Enterprise.Tests.Part004
             return true;
         }
 
-        /// <summary>在账套 001 写一张销售订单（一行表体）。</summary>
-        public static int SaleOrder(string customer, string route = "R1")
+        /// <summary>在账套 001（或给定的库）写一张销售订单（一行表体）。</summary>
+        public static int SaleOrder(string customer, string route = "R1", string db = "UFDATA_001_2024")
         {
             int id = NewId();
-            Exec("UFDATA_001_2024", "insert into SaleOrder (id,ccode,ddate,ccuscode,cGCRouteCode) values (@id,@code,getdate(),@cus,@route); insert into SaleOrderDetail (autoid,id,cinvcode,iquantity) values (@id,@id,'I01',5)",
+            Exec(db, "insert into SaleOrder (id,ccode,ddate,ccuscode,cGCRouteCode) values (@id,@code,getdate(),@cus,@route); insert into SaleOrderDetail (autoid,id,cinvcode,iquantity) values (@id,@id,'I01',5)",
                 "@id", id, "@code", "SO" + id, "@cus", customer, "@route", route);
             return id;
         }

@@ -113,6 +113,8 @@ namespace peldavik.U8.GC.Service.Trans
                     return task.Fail($"协同单据数据映射失败：{mapMessage}");
                 domHead = doms[0];
                 domBody = doms[1];
+                task.SaveTaskDom("head", domHead);
+                task.SaveTaskDom("body", domBody);
             }
 
             // The save service reads these process-wide variables; they are overwritten per task,
@@ -276,7 +278,7 @@ namespace peldavik.U8.GC.Service.Trans
                 else
                 {
                     log.Info("单据已终审。");
-                    // Once approved, the task goes back to WaitingForProcess so the next
+                    // Once approved, the task goes back to Ready so the next
                     // conversion run picks it up.
                     UpdateStatus(task, TaskStatus.Ready);
                     return true;
@@ -309,7 +311,7 @@ namespace peldavik.U8.GC.Service.Trans
         }
 
         /// <summary>
-        /// Interrupted does not raise the error count, unlike Fail.
+        /// Abort does not raise the error count, unlike Fail.
         /// </summary>
         private static bool Abort(this GCTask task, string message)
         {
