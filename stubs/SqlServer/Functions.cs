@@ -33,40 +33,12 @@ namespace SqlServerStandIn
         public static void Register(SqliteConnection c)
         {
             c.CreateFunction("getdate", () => FormatDate(DateTime.Now), false);
-            c.CreateFunction("getutcdate", () => FormatDate(DateTime.UtcNow), false);
             c.CreateFunction("newid", () => Guid.NewGuid().ToString("D").ToUpperInvariant(), false);
             c.CreateFunction("year", (object d) => (object)ParseDate(d)?.Year, true);
             c.CreateFunction("month", (object d) => (object)ParseDate(d)?.Month, true);
-            c.CreateFunction("day", (object d) => (object)ParseDate(d)?.Day, true);
-            c.CreateFunction("len", (object s) => IsNull(s) ? null : (object)Convert.ToString(s, Inv).TrimEnd(' ').Length, true);
-            c.CreateFunction("tsql_left", (object s, object n) => IsNull(s) || IsNull(n) ? null : Left(Convert.ToString(s, Inv), Convert.ToInt32(n)), true);
-            c.CreateFunction("tsql_right", (object s, object n) => IsNull(s) || IsNull(n) ? null : Right(Convert.ToString(s, Inv), Convert.ToInt32(n)), true);
-            c.CreateFunction("charindex", (object[] a) =>
-            {
-                if (a.Length < 2 || IsNull(a[0]) || IsNull(a[1])) return null;
-                string find = Convert.ToString(a[0], Inv), s = Convert.ToString(a[1], Inv);
-                int start = a.Length > 2 && !IsNull(a[2]) ? Math.Max(1, Convert.ToInt32(a[2])) : 1;
-                if (start > s.Length) return (object)0L;
-                return (object)(long)(s.IndexOf(find, start - 1, StringComparison.OrdinalIgnoreCase) + 1);
-            }, true);
             c.CreateFunction("tsql_datepart", (string part, object d) => { var v = ParseDate(d); return v == null ? null : (object)DatePart(part, v.Value); }, true);
-            c.CreateFunction("tsql_dateadd", (string part, object n, object d) =>
-            {
-                var v = ParseDate(d);
-                if (v == null || IsNull(n)) return null;
-                return FormatDate(DateAdd(part, Convert.ToDouble(n, Inv), v.Value));
-            }, true);
-            c.CreateFunction("tsql_datediff", (string part, object a, object b) =>
-            {
-                var x = ParseDate(a); var y = ParseDate(b);
-                if (x == null || y == null) return null;
-                return (object)DateDiff(part, x.Value, y.Value);
-            }, true);
             c.CreateFunction("tsql_convert", (object[] a) => ConvertTo(Convert.ToString(a[0], Inv), IsNull(a[1]) ? null : a[1], a.Length > 2 && !IsNull(a[2]) ? Convert.ToInt32(a[2]) : (int?)null), true);
         }
-
-        static string Left(string s, int n) => n <= 0 ? "" : s.Length <= n ? s : s.Substring(0, n);
-        static string Right(string s, int n) => n <= 0 ? "" : s.Length <= n ? s : s.Substring(s.Length - n);
 
         static string Part(string p)
         {
@@ -104,41 +76,6 @@ namespace SqlServerStandIn
                 default: return d.Millisecond;
             }
         }
-
-        static DateTime DateAdd(string part, double n, DateTime d)
-        {
-            int i = (int)n;
-            switch (Part(part))
-            {
-                case "year": return d.AddYears(i);
-                case "quarter": return d.AddMonths(3 * i);
-                case "month": return d.AddMonths(i);
-                case "week": return d.AddDays(7 * i);
-                case "hour": return d.AddHours(i);
-                case "minute": return d.AddMinutes(i);
-                case "second": return d.AddSeconds(i);
-                case "millisecond": return d.AddMilliseconds(i);
-                default: return d.AddDays(i);
-            }
-        }
-
-        static long DateDiff(string part, DateTime a, DateTime b)
-        {
-            switch (Part(part))
-            {
-                case "year": return b.Year - a.Year;
-                case "quarter": return (b.Year - a.Year) * 4 + (b.Month - 1) / 3 - (a.Month - 1) / 3;
-                case "month": return (b.Year - a.Year) * 12 + b.Month - a.Month;
-                case "week": return ((b.Date - a.Date).Days + (int)a.DayOfWeek) / 7 - ((int)a.DayOfWeek > (int)b.DayOfWeek && b < a ? 0 : 0);
-                case "hour": return (long)Math.Floor((Trunc(b, TimeSpan.TicksPerHour) - Trunc(a, TimeSpan.TicksPerHour)).TotalHours);
-                case "minute": return (long)Math.Floor((Trunc(b, TimeSpan.TicksPerMinute) - Trunc(a, TimeSpan.TicksPerMinute)).TotalMinutes);
-                case "second": return (long)Math.Floor((Trunc(b, TimeSpan.TicksPerSecond) - Trunc(a, TimeSpan.TicksPerSecond)).TotalSeconds);
-                case "millisecond": return (long)(b - a).TotalMilliseconds;
-                default: return (b.Date - a.Date).Days;
-            }
-        }
-
-        static DateTime Trunc(DateTime d, long ticks) => new DateTime(d.Ticks - d.Ticks % ticks);
 
         /// <summary>CONVERT/CAST 与带类型变量的取值：type 如 VARCHAR(7)、INT、DECIMAL(18,2)、DATETIME。</summary>
         public static object ConvertTo(string type, object v, int? style)
@@ -242,8 +179,8 @@ namespace SqlServerStandIn
                     string orig = IdentityType(conn, origin[i]);
                     if (orig != null) { d = orig; identity = true; }
                 }
-                var c = new Column { Name = names[i], Identity = identity, BaseDb = origin[i].db, BaseTable = origin[i].table, BaseColumn = origin[i].col };
-                if (c.BaseTable != null && BaseColumns(conn, origin[i].db, origin[i].table).TryGetValue(origin[i].col, out var info)) { c.Key = info.key; c.NotNull = info.notNull; }
+                var c = new Column { Name = names[i], Identity = identity, BaseTable = origin[i].table };
+                if (c.BaseTable != null && BaseColumns(conn, origin[i].db, origin[i].table).TryGetValue(origin[i].col, out var info)) c.NotNull = info.notNull;
                 // 不带别名的表达式列在 SQL Server 中没有名字
                 if (origin[i].col == null && !Regex.IsMatch(c.Name, @"^[\p{L}_][\p{L}\p{N}_]*$")) c.Name = "";
                 if (!(d != null && FromDecl(c, d, rows, i))) FromValues(c, rows, i, d);

@@ -66,8 +66,6 @@ namespace SqlServerStandIn
         SqliteConnection conn;
         public string Database { get; private set; }
         public bool InTransaction { get; private set; }
-        /// <summary>SET NO_BROWSETABLE ON：结果集带基表与主键信息；SET FMTONLY ON：只返回列信息。</summary>
-        public bool Browse, FmtOnly;
         readonly Dictionary<string, string> attached = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         Dictionary<string, object> vars = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
         readonly Dictionary<string, string> varTypes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -93,7 +91,6 @@ namespace SqlServerStandIn
             Database = name;
             attached.Clear();
             InTransaction = false;
-            Browse = FmtOnly = false;
         }
 
         public void Dispose() { conn?.Dispose(); conn = null; }
@@ -181,8 +178,6 @@ namespace SqlServerStandIn
                     return;
                 case "SET":
                     if (t.Count > 2 && t[1].Kind == TokenKind.Var && t[2].Text == "=") Assign(t[1].Text, Scalar(t.GetRange(3, t.Count - 3)));
-                    else if (second == "NO_BROWSETABLE") Browse = t.Count > 2 && t[2].Upper == "ON";
-                    else if (second == "FMTONLY") FmtOnly = t.Count > 2 && t[2].Upper == "ON";
                     return; // SET NOCOUNT ON 等其他选项：忽略
                 case "PRINT":
                     return;
@@ -251,7 +246,6 @@ namespace SqlServerStandIn
         StatementResult Query(List<Token> t)
         {
             var tr = TSql.Translate(t, this);
-            if (FmtOnly && !tr.Sql.StartsWith("SELECT", StringComparison.OrdinalIgnoreCase)) return new StatementResult();
             if (tr.Pre != null) foreach (var s in tr.Pre) Run(s, null);
             using var cmd = conn.CreateCommand();
             cmd.CommandText = tr.Sql;
@@ -274,7 +268,6 @@ namespace SqlServerStandIn
                     }
                     var names = Enumerable.Range(0, r.FieldCount).Select(r.GetName).ToList();
                     result.Columns = ColumnTypes.Describe(conn, tr.Sql, names, rows, tr.ReturningTable);
-                    if (FmtOnly) rows.Clear();
                     result.Rows = rows;
                     result.Count = rows.Count;
                 }

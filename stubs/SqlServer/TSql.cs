@@ -46,7 +46,7 @@ namespace SqlServerStandIn
         { "NOLOCK", "ROWLOCK", "UPDLOCK", "READPAST", "HOLDLOCK", "TABLOCK", "TABLOCKX", "XLOCK", "PAGLOCK", "READUNCOMMITTED", "READCOMMITTED", "REPEATABLEREAD", "SERIALIZABLE", "NOWAIT", "INDEX", "FORCESEEK", "NOEXPAND" };
 
         static readonly HashSet<string> TextFunctions = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
-        { "LTRIM", "RTRIM", "UPPER", "LOWER", "SUBSTRING", "REPLACE", "TSQL_LEFT", "TSQL_RIGHT", "RTRIM", "TRIM", "STR", "SPACE", "REPLICATE", "NEWID", "GETDATE" };
+        { "LTRIM", "RTRIM", "UPPER", "LOWER", "SUBSTRING", "REPLACE", "RTRIM", "TRIM", "STR", "SPACE", "REPLICATE", "NEWID", "GETDATE" };
 
         // ---------- 词法 ----------
         public static List<Token> Lex(string s)
@@ -215,7 +215,6 @@ namespace SqlServerStandIn
             string kind = x[0].Upper;
             if (kind == "TRUNCATE" && Is(x, 1, "TABLE")) { x.RemoveRange(0, 2); x.InsertRange(0, new[] { W("DELETE"), W("FROM") }); }
             if (kind == "CREATE" && Is(x, 1, "TABLE")) CreateTable(x, tr);
-            else if (kind == "CREATE" || kind == "DROP") x.RemoveAll(k => k.Upper == "CLUSTERED" || k.Upper == "NONCLUSTERED");
             FunctionCalls(x);
             Concat(x);
             Output(x, tr);
@@ -277,12 +276,8 @@ namespace SqlServerStandIn
                 switch (k.Upper)
                 {
                     case "ISNULL": x[i] = W("IFNULL"); break;
-                    case "LEFT": x[i] = W("tsql_left"); break;
-                    case "RIGHT": x[i] = W("tsql_right"); break;
                     case "SCOPE_IDENTITY": x[i] = W("last_insert_rowid"); break;
                     case "DATEPART":
-                    case "DATEADD":
-                    case "DATEDIFF":
                         x[i] = W("tsql_" + k.Upper.ToLowerInvariant());
                         if (x[i + 2].Kind == TokenKind.Word) x[i + 2] = Str(x[i + 2].Text);
                         break;
@@ -438,7 +433,7 @@ namespace SqlServerStandIn
             x.InsertRange(0, head);
         }
 
-        /// <summary>T-SQL 的 CREATE TABLE 子集：IDENTITY、(MAX)、DECIMAL、DEFAULT GETDATE()、CLUSTERED、ON [PRIMARY]、COLLATE。</summary>
+        /// <summary>T-SQL 的 CREATE TABLE 子集：IDENTITY、(MAX)、DECIMAL、DEFAULT GETDATE()、COLLATE。</summary>
         static void CreateTable(List<Token> x, Translation tr)
         {
             int open = x.FindIndex(k => k.Text == "(");
@@ -453,17 +448,9 @@ namespace SqlServerStandIn
             long seed = 1;
             var outDefs = new List<List<Token>>();
             var idRecords = new List<(string col, string type)>();
-            foreach (var d0 in defs)
+            foreach (var d in defs)
             {
-                var d = d0.Where(k => k.Upper != "CLUSTERED" && k.Upper != "NONCLUSTERED" && k.Upper != "ROWGUIDCOL" && k.Upper != "SPARSE").ToList();
                 if (d.Count == 0) continue;
-                // NOT FOR REPLICATION、WITH (...)、ON [PRIMARY]
-                for (int i = 0; i < d.Count; i++)
-                {
-                    if (d[i].Upper == "NOT" && Is(d, i + 1, "FOR") && Is(d, i + 2, "REPLICATION")) { d.RemoveRange(i, 3); i--; }
-                    else if (d[i].Upper == "WITH" && Is(d, i + 1, "(")) { d.RemoveRange(i, Close(d, i + 1) - i + 1); i--; }
-                    else if (d[i].Upper == "ON" && i + 1 < d.Count && d[i + 1].IsName && !Is(d, i + 2, "(") && (i == 0 || d[i - 1].Text == ")")) { d.RemoveRange(i, 2); i--; }
-                }
                 string first = d[0].Upper;
                 if (first == "CONSTRAINT" || first == "PRIMARY" || first == "UNIQUE" || first == "FOREIGN" || first == "CHECK" || first == "INDEX")
                 {
@@ -515,13 +502,13 @@ namespace SqlServerStandIn
                     if (rest[i].Upper == "DEFAULT")
                     {
                         var fn = rest.Skip(i + 1).FirstOrDefault(k => k.Kind == TokenKind.Word);
-                        if (fn != null && (fn.Upper == "GETDATE" || fn.Upper == "CURRENT_TIMESTAMP" || fn.Upper == "GETUTCDATE" || fn.Upper == "NEWID"))
+                        if (fn != null && (fn.Upper == "GETDATE" || fn.Upper == "CURRENT_TIMESTAMP" || fn.Upper == "NEWID"))
                         {
                             int endDef = i + 1;
                             if (Is(rest, endDef, "(")) endDef = Close(rest, endDef) + 1;
                             else { endDef++; if (Is(rest, endDef, "(")) endDef = Close(rest, endDef) + 1; }
                             string expr = fn.Upper == "NEWID" ? "(upper(substr(hex(randomblob(16)),1,8)||'-'||substr(hex(randomblob(16)),1,4)||'-'||substr(hex(randomblob(16)),1,4)||'-'||substr(hex(randomblob(16)),1,4)||'-'||substr(hex(randomblob(16)),1,12)))"
-                                : fn.Upper == "GETUTCDATE" ? "(strftime('%Y-%m-%d %H:%M:%f','now'))" : "(strftime('%Y-%m-%d %H:%M:%f','now','localtime'))";
+                                : "(strftime('%Y-%m-%d %H:%M:%f','now','localtime'))";
                             rest.RemoveRange(i + 1, endDef - i - 1);
                             rest.Insert(i + 1, W(expr));
                         }

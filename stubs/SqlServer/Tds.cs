@@ -1,8 +1,7 @@
-// 替身：SQL Server 的 TDS 7.4 服务端（PRELOGIN、LOGIN7、SQL 批、RPC sp_executesql/sp_prepexec/sp_execute、事务请求、Attention）。
+// 替身：SQL Server 的 TDS 7.4 服务端（PRELOGIN、LOGIN7、SQL 批、RPC sp_executesql、事务请求、Attention）。
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Net.Sockets;
 using System.Text;
 
@@ -18,7 +17,6 @@ namespace SqlServerStandIn
         Session session;
         string loginDatabase;
         long tranId;
-        readonly Dictionary<int, (string stmt, string decl)> prepared = new Dictionary<int, (string, string)>();
 
         public TdsConnection(TcpClient c) { client = c; client.NoDelay = true; stream = c.GetStream(); }
 
@@ -189,38 +187,16 @@ namespace SqlServerStandIn
                 switch (procName.ToLowerInvariant().Replace("[", "").Replace("]", "").Replace("dbo.", "").Replace("sys.", ""))
                 {
                     case "sp_executesql": procId = 10; break;
-                    case "sp_prepexec": procId = 13; break;
-                    case "sp_execute": procId = 12; break;
-                    case "sp_unprepare": procId = 15; break;
-                    case "sp_prepare": procId = 11; break;
                 }
             }
             var w = new TdsWriter();
             var pars = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             void Named(int from) { for (int i = from; i < args.Count; i++) if (!string.IsNullOrEmpty(args[i].name)) pars[args[i].name.StartsWith("@") ? args[i].name : "@" + args[i].name] = args[i].value; }
-            int handle = -1;
             switch (procId)
             {
                 case 10:
                     Named(2);
                     Execute(w, Convert.ToString(args[0].value), pars, true);
-                    break;
-                case 13:
-                case 11:
-                    handle = prepared.Count + 1;
-                    prepared[handle] = (Convert.ToString(args[2].value), Convert.ToString(args[1].value));
-                    Named(3);
-                    if (procId == 13) Execute(w, prepared[handle].stmt, pars, true, handle);
-                    else FinishProc(w, handle);
-                    break;
-                case 12:
-                    Named(1);
-                    if (prepared.TryGetValue(Convert.ToInt32(args[0].value), out var p)) Execute(w, p.stmt, pars, true);
-                    else { w.Error(8179, 1, 16, "Could not find prepared statement with handle " + args[0].value + "."); w.Done(0xFE, 0x02, 0, 0); }
-                    break;
-                case 15:
-                    prepared.Remove(Convert.ToInt32(args[0].value));
-                    FinishProc(w, -1);
                     break;
                 default:
                     w.Error(2812, 1, 16, "Could not find stored procedure '" + (procName ?? procId.ToString()) + "'.");
@@ -230,15 +206,14 @@ namespace SqlServerStandIn
             Send(w);
         }
 
-        static void FinishProc(TdsWriter w, int handle)
+        static void FinishProc(TdsWriter w)
         {
             w.Byte(0x79); w.Int(0);
-            if (handle >= 0) w.ReturnValueInt("@handle", handle);
             w.Done(0xFE, 0, 0, 0);
         }
 
         /// <summary>执行一批语句并写出结果；inProc 时按存储过程的格式（DONEINPROC…DONEPROC）。</summary>
-        void Execute(TdsWriter w, string sql, Dictionary<string, object> pars, bool inProc, int handle = -1)
+        void Execute(TdsWriter w, string sql, Dictionary<string, object> pars, bool inProc)
         {
             string before = session.Database;
             byte doneTok = inProc ? (byte)0xFF : (byte)0xFD;
@@ -248,13 +223,13 @@ namespace SqlServerStandIn
                 session.ExecuteBatch(sql, pars, item =>
                 {
                     if (session.Database != before) { w.EnvChange(1, session.Database, before); before = session.Database; }
-                    if (item.Columns != null) w.ResultSet(item.Columns, item.Rows, Collation, session.Browse);
+                    if (item.Columns != null) w.ResultSet(item.Columns, item.Rows, Collation);
                     ushort st = (ushort)(0x01 | (item.Counted ? 0x10 : 0));
                     w.Done(doneTok, st, item.Command, item.Count);
                     any = true;
                 });
                 if (session.Database != before) w.EnvChange(1, session.Database, before);
-                if (inProc) FinishProc(w, handle);
+                if (inProc) FinishProc(w);
                 else if (any) w.ClearLastMore();
                 else w.Done(0xFD, 0, 0, 0);
             }
@@ -263,7 +238,7 @@ namespace SqlServerStandIn
                 if (session.Database != before) w.EnvChange(1, session.Database, before);
                 var se = e as SqlError;
                 w.Error(se?.Number ?? 50000, 1, 16, se?.Message ?? e.Message);
-                if (inProc) { w.Byte(0x79); w.Int(se == null ? -6 : -4); if (handle >= 0) w.ReturnValueInt("@handle", handle); w.Done(0xFE, 0x02, 0, 0); }
+                if (inProc) { w.Byte(0x79); w.Int(se == null ? -6 : -4); w.Done(0xFE, 0x02, 0, 0); }
                 else w.Done(0xFD, 0x02, 0, 0);
             }
         }
@@ -471,13 +446,7 @@ namespace SqlServerStandIn
             var d = t.ToArray(); Byte(0xAA); UShort(d.Length); Bytes(d);
         }
 
-        public void ReturnValueInt(string name, int value)
-        {
-            Byte(0xAC); UShort(0); BVarChar(name); Byte(1); Int(0); UShort(0);
-            Byte(0x26); Byte(4); Byte(4); Int(value);
-        }
-
-        public void ResultSet(IList<Column> cols, IList<object[]> rows, byte[] collation, bool browse)
+        public void ResultSet(IList<Column> cols, IList<object[]> rows, byte[] collation)
         {
             Byte(0x81); UShort(cols.Count);
             foreach (var c in cols)
@@ -500,7 +469,6 @@ namespace SqlServerStandIn
                 }
                 BVarChar(c.Name);
             }
-            if (browse) BrowseInfo(cols);
             foreach (var row in rows)
             {
                 Byte(0xD1);
@@ -517,30 +485,6 @@ namespace SqlServerStandIn
                     }
                 }
             }
-        }
-
-        /// <summary>NO_BROWSETABLE（CommandBehavior.KeyInfo）时：TABNAME 与 COLINFO（基表、基列、主键）。</summary>
-        void BrowseInfo(IList<Column> cols)
-        {
-            var tables = cols.Where(c => c.BaseTable != null).Select(c => (c.BaseDb, c.BaseTable)).Distinct().ToList();
-            var t = new TdsWriter();
-            foreach (var (db, table) in tables)
-            {
-                var parts = db == "main" || db == "temp" ? new[] { table } : new[] { db, "dbo", table };
-                t.Byte(parts.Length);
-                foreach (var p in parts) t.UsVarChar(p);
-            }
-            var d = t.ToArray(); Byte(0xA4); UShort(d.Length); Bytes(d);
-            t = new TdsWriter();
-            for (int i = 0; i < cols.Count; i++)
-            {
-                var c = cols[i];
-                int tn = c.BaseTable == null ? 0 : tables.IndexOf((c.BaseDb, c.BaseTable)) + 1;
-                bool diff = tn > 0 && c.BaseColumn != c.Name;
-                t.Byte(i + 1); t.Byte(tn); t.Byte((tn == 0 ? 0x04 : 0) | (c.Key ? 0x08 : 0) | (diff ? 0x20 : 0));
-                if (diff) t.BVarChar(c.BaseColumn);
-            }
-            d = t.ToArray(); Byte(0xA5); UShort(d.Length); Bytes(d);
         }
 
         void Value(Column c, object v)
@@ -593,8 +537,8 @@ namespace SqlServerStandIn
         public byte Scale;
         public bool Max;
         public bool Identity;
-        public string BaseDb, BaseTable, BaseColumn;
-        public bool Key, NotNull;
+        public string BaseTable;
+        public bool NotNull;
     }
 
     /// <summary>以 SQL Server 错误号报告给客户端的错误。</summary>
