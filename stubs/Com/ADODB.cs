@@ -62,8 +62,6 @@ namespace ADODB
         private List<object[]> rows;
         private int position;
 
-        public int State { get; private set; }
-
         public bool EOF
         {
             get { return position >= rows.Count; }
@@ -100,7 +98,6 @@ namespace ADODB
                 if (conn == null) sql.Dispose();
             }
             position = 0;
-            State = (int)ObjectStateEnum.adStateOpen;
         }
 
         /// <summary>当前行向后移动 NumRecords 行（参照 UFReferC 用它定位到选中的行）。</summary>
@@ -113,7 +110,6 @@ namespace ADODB
         {
             schema = null;
             rows = null;
-            State = (int)ObjectStateEnum.adStateClosed;
         }
 
         /// <summary>保存到 MSXML2.DOMDocument，格式为 adPersistXML。</summary>
@@ -143,18 +139,14 @@ namespace ADODB
             XNamespace dt = "uuid:C2F41010-65B3-11d1-A29F-00AA00C14882";
             XNamespace rs = "urn:schemas-microsoft-com:rowset";
             XNamespace z = "#RowsetSchema";
-            XElement elementType = new XElement(s + "ElementType", new XAttribute("name", "row"), new XAttribute("content", "eltOnly"), new XAttribute(rs + "updatable", "true"));
+            XElement elementType = new XElement(s + "ElementType", new XAttribute("name", "row"), new XAttribute("content", "eltOnly"));
             for (int i = 0; i < FieldCount; i++)
             {
                 DataRow col = schema.Rows[i];
                 Type type = (Type)col["DataType"];
                 string dtType = DtType(type);
-                int size = col["ColumnSize"] is int ? (int)col["ColumnSize"] : 0;
-                XElement datatype = new XElement(s + "datatype", new XAttribute(dt + "type", dtType), new XAttribute(dt + "maxLength", dtType == "string" ? size : DtLength(type)));
-                if (dtType != "string") datatype.Add(new XAttribute(rs + "fixedlength", "true"));
-                if (col["AllowDBNull"] is bool && !(bool)col["AllowDBNull"]) datatype.Add(new XAttribute(rs + "maybenull", "false"));
-                elementType.Add(new XElement(s + "AttributeType", new XAttribute("name", FieldName(i)), new XAttribute(rs + "number", i + 1),
-                    new XAttribute(rs + "nullable", "true"), new XAttribute(rs + "writeunknown", "true"), datatype));
+                XElement datatype = new XElement(s + "datatype", new XAttribute(dt + "type", dtType));
+                elementType.Add(new XElement(s + "AttributeType", new XAttribute("name", FieldName(i)), new XAttribute(rs + "number", i + 1), datatype));
             }
             elementType.Add(new XElement(s + "extends", new XAttribute("type", "rs:rowbase")));
             XElement data = new XElement(rs + "data");
@@ -186,16 +178,6 @@ namespace ADODB
             if (t == typeof(Guid)) return "uuid";
             if (t == typeof(byte[])) return "bin.hex";
             return "string";
-        }
-
-        private static int DtLength(Type t)
-        {
-            if (t == typeof(long) || t == typeof(double)) return 8;
-            if (t == typeof(int) || t == typeof(float)) return 4;
-            if (t == typeof(short) || t == typeof(bool)) return 2;
-            if (t == typeof(byte)) return 1;
-            if (t == typeof(decimal)) return 19;
-            return 16;
         }
 
         private static string XmlValue(object v)

@@ -27,12 +27,11 @@ namespace UFReferC
         string sql;
 
         public bool m_bColSet { get; set; }
-        public DisplayMode ReferDisplayMode { get; private set; }
         public ADODB.Recordset recmx { get; private set; }
 
         public void SetLogin(ref object login) { this.login = (U8Login._clsLogin)login; }
 
-        public void SetReferDisplayMode(DisplayMode mode, bool multiSelect) { ReferDisplayMode = mode; }
+        public void SetReferDisplayMode(DisplayMode mode, bool multiSelect) { }
 
         public void SetReferSQLString(string sql) { this.sql = sql; }
 

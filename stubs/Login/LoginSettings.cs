@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Xml.Linq;
 
 namespace UFSoft.U8.Framework.Login.UI
@@ -70,8 +69,6 @@ namespace UFSoft.U8.Framework.Login.UI
                 || string.Equals(name, Environment.MachineName, StringComparison.OrdinalIgnoreCase)
                 || string.Equals(name, "localhost", StringComparison.OrdinalIgnoreCase) || name == "127.0.0.1";
         }
-
-        public string DefaultDataSource => Accounts.Select(a => a.DataSource).FirstOrDefault() ?? "(default)";
 
         /// <summary>
         /// 数据源下的 SqlClient 连接串。

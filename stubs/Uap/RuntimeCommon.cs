@@ -10,8 +10,7 @@ namespace UFIDA.U8.UAP.UI.Runtime.Common
     [AttributeUsage(AttributeTargets.Method)]
     public class IsImplementAttribute : Attribute
     {
-        public IsImplementAttribute(bool isImplement) { IsImplement = isImplement; }
-        public bool IsImplement { get; private set; }
+        public IsImplementAttribute(bool isImplement) { }
     }
 
     /// <summary>单据插件基类：运行时在按钮、编辑、参照、增行、加载时回调</summary>

@@ -7,7 +7,6 @@ namespace peldavik.U8.GC.ArchivesEntity
     /// </summary>
     public class Archivesinfo
     {
-        public string TableName { get; set; }
         /// <summary>
         /// 档案中文名
         /// </summary>

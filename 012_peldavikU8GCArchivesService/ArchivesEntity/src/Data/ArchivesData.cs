@@ -34,7 +34,7 @@ namespace peldavik.U8.GC.ArchivesEntity
         {
             DataTable t = Rows(connStr, "GC_ArchivesCooperate", "cTableName", table);
             if (t.Rows.Count == 0) return null;
-            return new Archivesinfo { TableName = table, CNTableName = t.Rows[0]["cCNTableName"] as string };
+            return new Archivesinfo { CNTableName = t.Rows[0]["cCNTableName"] as string };
         }
 
         /// <summary>
