@@ -10,13 +10,11 @@ namespace Enterprise.Tests
     /// <summary>
     /// 启动客户端服务替身（stubs/SmartClientService，与测试同目录）：根目录下 files（应用服务器文件目录）、
     /// tmp（子进程的 TMPDIR：管道套接字与补丁临时目录在此）、work（子进程的当前目录）、service.log。
-    /// sharedTemp=true 时服务用测试进程自己的临时目录，供本进程内的 ServiceCallSrv 连接；serviceRegistry 另给服务一个
-    /// 注册表目录（MONO_REGISTRY_PATH）。Dispose 时停止并删除目录。
+    /// serviceRegistry 另给服务一个注册表目录（MONO_REGISTRY_PATH）。Dispose 时停止并删除目录。
     /// </summary>
     public sealed class SmartClientServiceFixture : IDisposable
     {
         readonly Process service;
-        readonly bool sharedTemp;
         public string Root { get; }
         public string Files => Path.Combine(Root, "files");
         public string Tmp => Path.Combine(Root, "tmp");
@@ -24,10 +22,9 @@ namespace Enterprise.Tests
         public string LogFile => Path.Combine(Root, "service.log");
         public string Log => File.Exists(LogFile) ? File.ReadAllText(LogFile) : string.Empty;
 
-        public SmartClientServiceFixture(bool sharedTemp = false, string serviceRegistry = null)
+        public SmartClientServiceFixture(string serviceRegistry = null)
         {
             TestEnv.Init();
-            this.sharedTemp = sharedTemp;
             Root = TestEnv.NewTempDir("smartclient");
             Directory.CreateDirectory(Files); Directory.CreateDirectory(Tmp); Directory.CreateDirectory(Work);
             service = Start("SmartClientService.exe", "folder=\"" + Files + "\" log=\"" + LogFile + "\"", true, serviceRegistry);
@@ -43,7 +40,7 @@ namespace Enterprise.Tests
                 WorkingDirectory = Work,
             };
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
-            if (!sharedTemp) psi.EnvironmentVariables["TMPDIR"] = Tmp;
+            psi.EnvironmentVariables["TMPDIR"] = Tmp;
             if (registry != null) psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = registry;
             return Process.Start(psi);
         }

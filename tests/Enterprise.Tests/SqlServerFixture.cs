@@ -38,8 +38,6 @@ namespace Enterprise.Tests
         public string ConnectionString(string database) =>
             "Data Source=127.0.0.1," + Port + ";Initial Catalog=" + database + ";User ID=sa;Password=sa;";
 
-        public string OleDbConnectionString(string database) => "PROVIDER=SQLOLEDB;" + ConnectionString(database);
-
         /// <summary>执行一批 SQL（准备测试数据），返回受影响的行数。</summary>
         public int Execute(string database, string sql)
         {

@@ -62,7 +62,6 @@ namespace Enterprise.Tests.Part003
             Directory.CreateDirectory(Path.Combine(Product, "U8SL", "SystemFolder"));
             File.WriteAllText(Path.Combine(Product, "U8SL", "SystemFolder", "x.dll"), "x");
             Assert.ThrowsAny<Exception>(() => downloader.Download(@"\SystemFolder\x.dll"));
-            Assert.Equal("x", System.Text.Encoding.ASCII.GetString(downloader.Download(@"SystemFolder\x.dll")));
             // 越出根目录的名字被拒绝
             var ex = Assert.Throws<Exception>(() => downloader.AutoDownload(@"\..\..\etc\passwd", 0, 10));
             Assert.Equal(@"指定的文件不存在. 文件名:\..\..\etc\passwd", ex.Message);

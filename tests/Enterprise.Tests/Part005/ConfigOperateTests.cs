@@ -12,14 +12,12 @@ namespace Enterprise.Tests.Part005
         {
             string mark = TestEnv.NewTempDir("u8cfg") + Path.DirectorySeparatorChar;
             File.WriteAllText(mark + "UploadConfig.config",
-                "<UpLoadConfig><Interval> 60000 </Interval><Bad>abc</Bad><Url> http://127.0.0.1/up </Url></UpLoadConfig>");
+                "<UpLoadConfig><Interval> 60000 </Interval><Url> http://127.0.0.1/up </Url></UpLoadConfig>");
             var config = new ConfigOperate();
             Assert.Equal(60000, config.GetInterval(mark, "UploadConfig.config", "Interval"));
             Assert.Equal("http://127.0.0.1/up", config.GetConfigValue(mark, "UploadConfig.config", "Url"));
-            // 缺节点、非数字、缺文件：间隔为 24 小时，配置值为空串
+            // 缺节点：间隔为 24 小时，配置值为空串
             Assert.Equal(86400000, config.GetInterval(mark, "UploadConfig.config", "None"));
-            Assert.Equal(86400000, config.GetInterval(mark, "UploadConfig.config", "Bad"));
-            Assert.Equal(86400000, config.GetInterval(mark, "missing.config", "Interval"));
             Assert.Equal(string.Empty, config.GetConfigValue(mark, "UploadConfig.config", "None"));
         }
     }

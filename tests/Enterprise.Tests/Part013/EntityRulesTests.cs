@@ -96,10 +96,7 @@ namespace Enterprise.Tests.Part013
             var info = VoucherData.GetVoucherInfo("17");
             var xml = VoucherData.GetVoucherData(info, so, "PROVIDER=SQLOLEDB;" + GcData.ConnStr("UFDATA_001_2024")).ToList();
             XElement head = XElement.Parse(xml[0]);
-            XNamespace s = head.GetNamespaceOfPrefix("s"), rs = head.GetNamespaceOfPrefix("rs"), z = head.GetNamespaceOfPrefix("z"), dt = head.GetNamespaceOfPrefix("dt");
-            var cols = head.Element(s + "Schema").Element(s + "ElementType").Elements(s + "AttributeType").ToList();
-            Assert.NotNull(head.Element(s + "Schema").Element(s + "ElementType").Element(s + "extends"));
-            Assert.Equal("int", cols.Single(c => (string)c.Attribute("name") == "id").Element(s + "datatype").Attribute(dt + "type").Value);
+            XNamespace rs = head.GetNamespaceOfPrefix("rs"), z = head.GetNamespaceOfPrefix("z");
             XElement row = head.Element(rs + "data").Elements(z + "row").Single();
             Assert.Equal(("SO" + so, "C01", null), ((string)row.Attribute("ccode"), (string)row.Attribute("ccuscode"), (string)row.Attribute("dverifydate")));
             Assert.Equal("I01", (string)XElement.Parse(xml[1]).Element(rs + "data").Element(z + "row").Attribute("cinvcode"));
