@@ -116,12 +116,13 @@ namespace peldavik.U8.IntelInstall.Patchsync.Common
         }
 
         /// <summary>
-        /// 临时目录里是否有文件
+        /// 临时目录里是否有补丁文件（补丁文件清单PatchFilesInfo.xml不算）
         /// </summary>
         public static bool IsTempDirExistFiles()
         {
             string strTempDir = TempDir;
-            return Directory.Exists(strTempDir) && Directory.GetFiles(strTempDir, "*", SearchOption.AllDirectories).Length > 0;
+            return Directory.Exists(strTempDir) && Array.Exists(Directory.GetFiles(strTempDir, "*", SearchOption.AllDirectories),
+                f => !string.Equals(f, Path.Combine(strTempDir, "PatchFilesInfo.xml"), StringComparison.OrdinalIgnoreCase));
         }
 
         /// <summary>
@@ -206,11 +207,11 @@ namespace peldavik.U8.IntelInstall.Patchsync.Common
         }
 
         /// <summary>
-        /// 把行的两列转成字典（键重复时后面的行为准）
+        /// 把行的两列转成字典（键不区分大小写，重复时后面的行为准）
         /// </summary>
         public static Dictionary<string, string> ConvertDataRowsToDic(DataRow[] rows, string keyColumn, string valueColumn)
         {
-            Dictionary<string, string> dic = new Dictionary<string, string>();
+            Dictionary<string, string> dic = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             foreach (DataRow dr in rows)
             {
                 dic[dr[keyColumn].ToString()] = dr[valueColumn].ToString();

@@ -122,7 +122,7 @@ namespace SmartClientService
         {
             string target = Path.GetFullPath(LocalPath(file));
             int count = 0;
-            foreach (string fdDir in Directory.GetDirectories("/proc", "[0-9]*"))
+            foreach (string fdDir in Array.FindAll(Directory.GetDirectories("/proc"), d => int.TryParse(Path.GetFileName(d), out int pid)))
             {
                 try
                 {

@@ -187,8 +187,8 @@ namespace Enterprise.Tests.Part015
                 string[] lines =
                 {
                     "cFileName\tcPath\tcType\tcDeployType\tcPatchVersion\tcIsNotIntercept\tcIsNewAdd\tcIsInerfaceChange",
-                    "new.dll\ttarget\\smartclient\\sub\\new.dll\tNET\tClient\t2\ttrue\ttrue\tfalse",
-                    "new.dll\ttarget\\smartclient\\sub\\new.dll\tNET\tClient\t2\ttrue\ttrue\tfalse",
+                    "new.dll\ttarget\\SmartClient\\sub\\new.dll\tNET\tClient\t2\ttrue\ttrue\tfalse",
+                    "new.dll\ttarget\\SmartClient\\sub\\new.dll\tNET\tClient\t2\ttrue\ttrue\tfalse",
                     "InstalledState.db\ttarget\\smartclient\\installedstate.db\t\tClient\t2\ttrue\tfalse\tfalse",
                     "UnableInterceptFilesSync.exe\ttarget\\smartclient\\unableinterceptfilessync.exe\t\tClient\t2\ttrue\tfalse\tfalse",
                     "b.txt\ttarget\\b.txt\t\tClient\t3\tfalse\ttrue\tfalse",
@@ -211,7 +211,7 @@ namespace Enterprise.Tests.Part015
 
                 DataSet list = new DataSet();
                 list.ReadXml(Path.Combine(env.TempDir, "PatchFilesInfo.xml"));
-                Assert.Equal(new[] { @"target\smartclient\hand.dll", @"target\smartclient\sub\new.dll" },
+                Assert.Equal(new[] { @"target\smartclient\hand.dll", @"target\SmartClient\sub\new.dll" },
                     list.Tables[0].Rows.Cast<DataRow>().Select(r => r["cPath"].ToString()).OrderBy(s => s).ToArray());
                 Assert.Equal("new", File.ReadAllText(Path.Combine(env.Inst, "SmartClient", "sub", "new.dll")));
                 Assert.Equal("hand", File.ReadAllText(Path.Combine(env.Inst, "SmartClient", "hand.dll")));
@@ -225,14 +225,24 @@ namespace Enterprise.Tests.Part015
                     Rows(env.Db("PatchInstalledInfos.db"), "SELECT cPath,cType FROM NewOrInterfaceChangeRegistryFiles"));
                 Assert.Equal(new[] { @"target\keep.dll" }, Rows(env.Db("InstalledState.db"), "SELECT cPath FROM InstalledFiles"));
 
-                // 服务端又换了 guid，客户端已是同版本、也没有手动放的文件：已装补丁的记录保留
-                AppServer.AppServerSettings.PatchGuid = "g3";
-                using (RegistryKey key = Registry.LocalMachine.CreateSubKey(SmartGuidKey))
-                    key.DeleteValue("patchFileCopySuccess", false);
+                // 同一 guid 再同步（临时目录里只剩补丁文件清单）：什么也不做
+                string log = env.Svc.Log;
                 Assert.Equal("SyncPatchFiles: True errmsg:", env.Sync());
-                env.WaitCopied();
+                Assert.Equal(log, env.Svc.Log);
+
+                // 服务端又换了 guid，客户端已是同版本、也没有手动放的文件：已装补丁的记录保留（含大小写混合的路径），
+                // 不再注册，001 没有要复制的文件，直接重启门户
+                string portal = Path.Combine(env.Inst, "EnterprisePortal.exe");
+                File.WriteAllText(portal, "#!/bin/sh\ntouch \"$0.started\"\n");
+                Process.Start("chmod", "+x \"" + portal + "\"").WaitForExit();
+                AppServer.AppServerSettings.PatchGuid = "g3";
+                Assert.Equal("SyncPatchFiles: True errmsg:", env.Sync());
+                for (int i = 0; i < 60 && !File.Exists(portal + ".started"); i++)
+                    System.Threading.Thread.Sleep(1000);
+                Assert.True(File.Exists(portal + ".started"), env.Svc.Log);
                 Assert.Equal("g3", env.ClientGuid);
                 Assert.Equal(3, Rows(env.Db("PatchInstalledInfos.db"), "SELECT cPath FROM PatchInstalledFiles").Length);
+                Assert.DoesNotContain("register", env.Svc.Log.Substring(log.Length));
             }
         }
     }
