@@ -120,7 +120,10 @@ namespace SmartClientService
         // 文件句柄数：/proc 下各进程打开的描述符中指向该文件的个数
         static int CountHandles(string file)
         {
-            string target = Path.GetFullPath(LocalPath(file));
+            // 按真实路径比较（/proc 里的是真实路径，001 给的路径可能经过 smartclient 链接）
+            IntPtr real = realpath(LocalPath(file), IntPtr.Zero);
+            if (real == IntPtr.Zero) return 0;
+            string target = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(real);
             int count = 0;
             foreach (string fdDir in Array.FindAll(Directory.GetDirectories("/proc"), d => int.TryParse(Path.GetFileName(d), out int pid)))
             {
@@ -136,6 +139,9 @@ namespace SmartClientService
 
         [System.Runtime.InteropServices.DllImport("libc", SetLastError = true)]
         static extern int readlink(string path, byte[] buf, int len);
+
+        [System.Runtime.InteropServices.DllImport("libc")]
+        static extern IntPtr realpath(string path, IntPtr resolved);
 
         static string ReadLink(string path)
         {

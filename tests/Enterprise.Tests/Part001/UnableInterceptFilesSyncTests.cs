@@ -42,6 +42,13 @@ namespace Enterprise.Tests.Part001
             Process.Start("chmod", "+x \"" + path + "\"").WaitForExit();
         }
 
+        // 001 启动程序后不等它：等脚本写出的内容（最多 10 秒）
+        static string Output(string path)
+        {
+            for (int i = 0; i < 100 && !(File.Exists(path) && File.ReadAllText(path).Length > 0); i++) System.Threading.Thread.Sleep(100);
+            return File.Exists(path) ? File.ReadAllText(path).Trim() : null;
+        }
+
         static void Write(string path, string text)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
@@ -86,7 +93,7 @@ namespace Enterprise.Tests.Part001
                 s.Run001(Return, "modifyclientenvironment", Cmd, "127.0.0.1", "demo", "pwd", "2026-12-13", "127.0.0.1", "zh-CN");
 
                 Assert.Equal("new", File.ReadAllText(dll));
-                Assert.Equal("-accid 001", File.ReadAllText(Path.Combine(inst, "portal.txt")).Trim());
+                Assert.Equal("-accid 001", Output(Path.Combine(inst, "portal.txt")));
                 Assert.Equal("PDM接口插件", Reg(@"SOFTWARE\Selsaro\WF\V8.700\Install\Installed\ER", ""));
                 Assert.Equal("发票管理", Reg(@"SOFTWARE\Selsaro\WF\V8.700\Install\Installed\TI", ""));
                 Assert.Equal("agree", File.ReadAllText(Path.Combine(inst, "UFCOMSQL", "U8AgreeSrv.dll")));
@@ -134,7 +141,7 @@ namespace Enterprise.Tests.Part001
                     Assert.Equal(Path.GetFileName(f)[0].ToString(), File.ReadAllText(Path.Combine(inst, f)));
                 Assert.False(File.Exists(Path.Combine(temp, "smartclient", "a.dll")));
                 Assert.Equal("w", File.ReadAllText(Path.Combine(s.Work, "WINDOWS", "w.txt")));
-                Assert.True(File.Exists(Path.Combine(inst, "smartclient", "run.txt")));
+                Assert.NotNull(Output(Path.Combine(inst, "smartclient", "run.txt")));
                 Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(s.Root), "..", escape)));
                 Assert.True(File.Exists(Path.Combine(s.Root, escape)));
                 string log = s.Log;
@@ -200,7 +207,7 @@ namespace Enterprise.Tests.Part001
             {
                 string inst = Install(s);
                 s.Run001(Return, Cmd, "0");
-                Assert.Equal("-accid 001", File.ReadAllText(Path.Combine(inst, "portal.txt")).Trim());
+                Assert.Equal("-accid 001", Output(Path.Combine(inst, "portal.txt")));
             }
         }
     }
