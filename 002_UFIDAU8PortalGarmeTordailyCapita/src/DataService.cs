@@ -184,6 +184,7 @@ namespace UFIDA.U8.Portal.GarmeTor.dailyCapital
                 dc.SortMode = DataGridViewColumnSortMode.NotSortable;
             }
             Dg.ReadOnly = true;
+            Dg.ClearSelection();
 
         }
         /// <summary>

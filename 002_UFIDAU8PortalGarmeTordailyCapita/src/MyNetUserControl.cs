@@ -68,15 +68,18 @@ namespace UFIDA.U8.Portal.GarmeTor.dailyCapital
         }
 
         /// <summary>
-        /// 门户要显示页面时调用：建资金日报控件，交给它登录的账套并加载数据。
+        /// 门户要显示页面时调用：建资金日报控件，交给它登录的账套；控件加载（显示）时才取数据建图表和表格，表格的格式设置才不会在门户放置页面时丢掉。
         /// </summary>
         public Control CreateControl()
         {
             usercontrol1 = new UserControl_daily();
             DataService dataService = new DataService();
             dataService.u8login = MyLoginable.GlobalParameters.gLoginable.Login;
-            dataService.Init(usercontrol1);
-            usercontrol1.SetTitle(dataService.sOrgName, dataService.f1001, dataService.f1002);
+            usercontrol1.Load += (s, e) =>
+            {
+                dataService.Init(usercontrol1);
+                usercontrol1.SetTitle(dataService.sOrgName, dataService.f1001, dataService.f1002);
+            };
             return usercontrol1;
         }
 

@@ -75,6 +75,8 @@ INSERT INTO Org_DailyCapital (cOrgCode, iYear, fdtmDate, ccode, ccode_name, mb_f
             Assert.Equal(new[] { "华东公司(001)", "华南公司(002)", "合计" }, Column(grids[1], 0));
             Assert.Equal(new[] { "930", "600", "1530" }, Column(grids[1], 4));
             Assert.Equal(new[] { "50", "100", "150" }, Column(grids[1], 2));
+            Assert.All(grids, g => Assert.Equal(new object[] { "C", DataGridViewContentAlignment.MiddleRight }, new object[] { g.Columns[4].DefaultCellStyle.Format, g.Columns[4].DefaultCellStyle.Alignment }));
+            Assert.All(grids, g => Assert.Empty(g.SelectedCells));
 
             string heading = Find<Label>(page).Single().Text;
             Assert.Contains("华东公司(G01)", heading);
