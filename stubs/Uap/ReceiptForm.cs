@@ -51,7 +51,10 @@ namespace UFIDA.U8.UAP.UI.Runtime
             grid.CellDoubleClick += (s, e) =>
             {
                 if (e.RowIndex >= 0 && e.ColumnIndex >= 0 && grid.Columns[e.ColumnIndex].Name != CheckColumn)
+                {
+                    grid.CancelEdit();   // 双击的第二下已开始编辑：不取消，重画时编辑框里的旧值会盖掉参照选回的值
                     voucher.OpenRefer(Key(e.RowIndex), grid.Columns[e.ColumnIndex].Name);
+                }
             };
             grid.CurrentCellChanged += (s, e) => { if (!filling && grid.CurrentRow != null) voucher.Businesses.RootEntity.CurrentPKValue = Key(grid.CurrentRow.Index); };
             Load += (s, e) => voucher.Load();

@@ -4,6 +4,7 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Windows.Forms;
 using UFIDA.U8.UAP.GcRegister;
 using UFIDA.U8.UAP.UI.Runtime.Model;
@@ -79,11 +80,13 @@ namespace Enterprise.Tests.Part011
             f.DialogResult = f.Controls.OfType<Button>().Any(b => b.Text.Replace("&", "") == "Yes") ? DialogResult.Yes : DialogResult.OK;
         }
 
-        /// <summary>打开参照，记下列表中第一列的值，选中第一列等于 choose 的行</summary>
-        static List<string> Pick(VoucherProxy v, string key, string column, string choose)
+        /// <summary>在单据窗口里双击单元格打开参照（第二下点击已开始编辑该单元格），记下列表中第一列的值，选中第一列等于 choose 的行，再让窗口重画</summary>
+        static List<string> Pick(DataGridView grid, string key, string column, string choose)
         {
+            grid.CurrentCell = grid.Rows.Cast<DataGridViewRow>().First(r => (string)r.Tag == key).Cells[column];
+            Assert.True(grid.BeginEdit(false));
             var offered = new List<string>();
-            Answer(() => { v.OpenRefer(key, column); return 0; }, f =>
+            Answer(() => { typeof(DataGridView).GetMethod("OnCellDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(grid, new object[] { new DataGridViewCellEventArgs(grid.CurrentCell.ColumnIndex, grid.CurrentCell.RowIndex) }); Application.DoEvents(); return 0; }, f =>
             {
                 var list = ((UFReferC.ReferForm)f).List;
                 offered = list.Rows.Cast<DataGridViewRow>().Select(r => Convert.ToString(r.Cells[0].Value)).ToList();
@@ -142,18 +145,22 @@ namespace Enterprise.Tests.Part011
         {
             Register("r1", "G01", "001", true);
             VoucherProxy v = Open();
+            using var form = new UFIDA.U8.UAP.UI.Runtime.ReceiptForm(v, Entity);
+            form.Show();
+            DataGridView grid = form.Controls.OfType<DataGridView>().Single();
             Assert.True(v.ExcuteVoucherPortalButton("btnAddVoucher"));
+            Application.DoEvents();
             string key = v.Businesses[0].CurrentPKValue;
 
-            Assert.Equal(new[] { "002" }, Pick(v, key, "account", "002"));
+            Assert.Equal(new[] { "002" }, Pick(grid, key, "account", "002"));
             Assert.Equal(new[] { "002", "账套002", "(default)" }, new[] { "account", "accountName", "nDatasource" }.Select(c => Cell(v, key, c)));
-            Assert.Equal(new[] { "u1" }, Pick(v, key, "defaultOperator", "u1"));
+            Assert.Equal(new[] { "u1" }, Pick(grid, key, "defaultOperator", "u1"));
             Assert.Equal("张三", Cell(v, key, "defaultOperatorName"));
 
             // CellChanged：清空账套号也清空名称与数据源
             Assert.True(v.EditCell(key, "account", ""));
             Assert.Equal("", Cell(v, key, "accountName") + Cell(v, key, "nDatasource"));
-            v.OpenRefer(key, "defaultOperator");
+            Answer(() => { v.OpenRefer(key, "defaultOperator"); return 0; }, Yes);
             Assert.Equal("请先选择账套", v.LastMessage);
         }
 
