@@ -140,14 +140,14 @@ namespace U8UploadUpdaterSelf
         {
             try
             {
-                //为将要拷贝的地方附加everyone完全控制的权限
+                //为将要拷贝的地方附加everyone读取和执行的权限（不给写入：别的用户不能在启动前替换它）
                 FileInfo fileInfo = new FileInfo(u8FilePath);
                 //获取访问控制实例
                 FileSecurity fSecurity = fileInfo.GetAccessControl();
-                //添加 Users 完全控制权限
-                fSecurity.AddAccessRule(new FileSystemAccessRule("Users", FileSystemRights.FullControl, AccessControlType.Allow));
-                //添加 "Everyone" 账号的完全控制权限
-                fSecurity.AddAccessRule(new FileSystemAccessRule("Everyone", FileSystemRights.FullControl, AccessControlType.Allow));
+                //添加 Users 读取和执行权限
+                fSecurity.AddAccessRule(new FileSystemAccessRule("Users", FileSystemRights.ReadAndExecute, AccessControlType.Allow));
+                //添加 "Everyone" 账号的读取和执行权限
+                fSecurity.AddAccessRule(new FileSystemAccessRule("Everyone", FileSystemRights.ReadAndExecute, AccessControlType.Allow));
                 fileInfo.SetAccessControl(fSecurity);
             }
             catch (Exception)

@@ -104,8 +104,14 @@ namespace peldavik.U8.GC.ArchivesService
                                 // The last argument is -1 (adOptionUnspecified), so the open is
                                 // synchronous.
                                 dstConn1.Open(destconnstr, "", "", -1);
-                                flag = archiveObject.TransHrPerson(context.VBLogin, dstConn1, xmldoc, task.cTableName, err, "Hr");
-                                dstConn1.Close();
+                                try
+                                {
+                                    flag = archiveObject.TransHrPerson(context.VBLogin, dstConn1, xmldoc, task.cTableName, ref err, "Hr");
+                                }
+                                finally
+                                {
+                                    dstConn1.Close();
+                                }
                                 break;
                             default:
                                 flag = archiveObject.Delete(task.cCodeID, task.cIDFieldName, task.cTableName, ref err, "gcsysnarchive");

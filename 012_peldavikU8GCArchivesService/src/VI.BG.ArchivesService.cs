@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Data.SqlClient;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -31,6 +32,8 @@ namespace peldavik.U8.GC.ArchivesService
 		/// </summary>
 		public static TaskContext Init()
 		{
+			clsLogin netLogin = null;
+			U8Login.clsLogin vbLogin = null;
 			try
 			{
 				string conn = peldavik.U8.GC.Entity.Context.GetSqlConnStr(null, null, "ufsystem");
@@ -46,16 +49,16 @@ namespace peldavik.U8.GC.ArchivesService
 				{
 					throw new Exception("档案无法获取集团管控主账套。");
 				}
-				clsLogin netLogin = new clsLogin();
+				netLogin = new clsLogin();
 				// Built-in service account signed in against the local server on the group's main
-				// ledger.
-				bool ok = netLogin.login("DP", "asuser", "asuser", "127.0.0.1", "1899-01-01", mainAccount, null, false);
+				// ledger; its password comes from this assembly's settings file.
+				bool ok = netLogin.login("DP", "asuser", ServiceUserPassword, "127.0.0.1", "1899-01-01", mainAccount, null, false);
 				bool flag3 = !ok;
 				if (flag3)
 				{
 					throw new Exception(netLogin.ErrDescript);
 				}
-				U8Login.clsLogin vbLogin = new U8Login.clsLogin();
+				vbLogin = new U8Login.clsLogin();
 				bool flag4 = !vbLogin.ConstructLoginEx(netLogin.userToken, netLogin.GetLoginInfo());
 				if (flag4)
 				{
@@ -76,6 +79,12 @@ namespace peldavik.U8.GC.ArchivesService
 			catch (Exception ex)
 			{
 				log.Error(string.Format("档案初始化服务环境错误：{0}", ex));
+				// What was already logged in is logged out and released as Reset does.
+				new TaskContext
+				{
+					NetLogin = netLogin,
+					VBLogin = vbLogin
+				}.Reset();
 			}
 			return null;
 		}
@@ -84,25 +93,32 @@ namespace peldavik.U8.GC.ArchivesService
 		{
 			try
 			{
-				bool flag = this.NetLogin != null;
-				if (flag)
+				try
 				{
-					// SubLogout runs only when a DP sub-login exists, because Init never makes one
-					// and Rebuild always does.
-					bool flag2 = !string.IsNullOrEmpty(this.NetLogin.GetTaskID("DP"));
-					if (flag2)
+					bool flag = this.NetLogin != null;
+					if (flag)
 					{
-						this.NetLogin.SubLogout("DP");
+						// SubLogout runs only when a DP sub-login exists, because Init never makes
+						// one and Rebuild always does.
+						bool flag2 = !string.IsNullOrEmpty(this.NetLogin.GetTaskID("DP"));
+						if (flag2)
+						{
+							this.NetLogin.SubLogout("DP");
+						}
+						this.NetLogin.ShutDown();
 					}
-					this.NetLogin.ShutDown();
 				}
-				bool flag3 = this.VBLogin != null;
-				if (flag3)
+				finally
 				{
-					// Release the COM object at once so the login is not held until the finalizer
-					// runs; the managed login object has nothing to release.
-					if (Marshal.IsComObject(this.VBLogin)) Marshal.ReleaseComObject(this.VBLogin);
-					this.VBLogin = null;
+					// The COM login is released even when the .NET logout threw.
+					bool flag3 = this.VBLogin != null;
+					if (flag3)
+					{
+						// Release the COM object at once so the login is not held until the
+						// finalizer runs; the managed login object has nothing to release.
+						if (Marshal.IsComObject(this.VBLogin)) Marshal.ReleaseComObject(this.VBLogin);
+						this.VBLogin = null;
+					}
 				}
 			}
 			catch (Exception ex)
@@ -119,7 +135,7 @@ namespace peldavik.U8.GC.ArchivesService
 			if (flag)
 			{
 				user = "asuser";
-				pwd = "asuser";
+				pwd = ServiceUserPassword;
 			}
 			this.NetLogin = new clsLogin();
 			bool ok = this.NetLogin.login("DP", user, pwd, appserver, date, account, null, false);
@@ -141,6 +157,18 @@ namespace peldavik.U8.GC.ArchivesService
 			string text = this.NetLogin.GetTaskID("DP");
 			vbLogin.set_TaskId(ref text);
 			log.Info(string.Format("服务登录上下文重新构造成功：AppServer={0},Account={1}", appserver, account));
+		}
+
+		/// <summary>
+		/// Password of the built-in service account asuser: appSettings key asuserPassword of
+		/// peldavik.U8.GC.ArchivesService.dll.config beside this assembly.
+		/// </summary>
+		private static string ServiceUserPassword
+		{
+			get
+			{
+				return ConfigurationManager.OpenExeConfiguration(typeof(TaskContext).Assembly.Location).AppSettings.Settings["asuserPassword"]?.Value;
+			}
 		}
 
 		internal static bool DevelopMode

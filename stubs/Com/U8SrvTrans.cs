@@ -41,7 +41,7 @@ namespace U8SrvTrans
         /// <summary>
         /// 人员档案：按 XML 的 opt 在给定连接的账套库新增、修改或删除。
         /// </summary>
-        public bool TransHrPerson(object login, ADODB.Connection conn, string xml, string table, string err, string subSystem)
+        public bool TransHrPerson(object login, ADODB.Connection conn, string xml, string table, ref string err, string subSystem)
         {
             XElement row = XElement.Parse(xml);
             return Apply(ADODB.Connection.ToSqlConnStr(conn.ConnectionString), row, table, (string)row.Attribute("opt"), ref err);

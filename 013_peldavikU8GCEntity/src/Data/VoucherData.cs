@@ -90,11 +90,11 @@ namespace peldavik.U8.GC.Entity.Data
                 }
 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Any error, including a bad table name, is reported as null, the same as no
-                // match.
-                return null;
+                // An error is logged and thrown on, so that it is not taken for "no match".
+                Logger.Write("获取协同单据编号失败。", voucher, ex);
+                throw;
             }
         }
 
@@ -143,12 +143,13 @@ namespace peldavik.U8.GC.Entity.Data
         public static IEnumerable<string> GetVoucherData(VoucherInfo voucher, long voucherId, string dbConnStr)
         {
             Connection conn = null;
+            ADODB.Recordset rs = null;
             try
             {
                 System.Collections.Generic.List<string> data = new List<string>();
                 conn = new Connection();
                 conn.Open(dbConnStr);
-                ADODB.Recordset rs = new ADODB.Recordset();
+                rs = new ADODB.Recordset();
                 // voucherId is a long formatted straight into the SQL text.
                 rs.Open($"select * from {voucher.MainTable} where {voucher.MainKey} = {voucherId}", conn, CursorTypeEnum.adOpenKeyset, LockTypeEnum.adLockOptimistic, -1);
                 string xml = null;
@@ -188,8 +189,10 @@ namespace peldavik.U8.GC.Entity.Data
                 // path before the COM object is released.
                 if (conn != null && conn.State == 1)
                     conn.Close();
+                // Releasing the recordset also closes it when an Open or Save threw.
+                if (rs != null && Marshal.IsComObject(rs)) Marshal.ReleaseComObject(rs);
                 // If the Connection constructor threw, conn is still null at this point.
-                if (Marshal.IsComObject(conn)) Marshal.ReleaseComObject(conn);
+                if (conn != null && Marshal.IsComObject(conn)) Marshal.ReleaseComObject(conn);
             }
         }
 

@@ -66,8 +66,10 @@ namespace peldavik.U8.GC.Service.Biz
                 object voucherId = 0;
 
                 MSXML2.DOMDocument dom = new MSXML2.DOMDocument();
+                list.Add(dom);
                 dom.loadXML(domHead);
                 MSXML2.DOMDocument domBd = new MSXML2.DOMDocument();
+                list.Add(domBd);
                 domBd.loadXML(domBody);
 
                 message = currentVoucher.SaveForGC(sys, dom, domBd, 0, ref voucherId);

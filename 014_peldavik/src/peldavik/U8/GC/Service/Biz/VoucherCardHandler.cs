@@ -54,13 +54,16 @@ namespace peldavik.U8.GC.Service.Biz {
 
                 // 构造表头数据
                 tempSXMLDoc = new MSXML2.DOMDocument();
+                comObjects.Add(tempSXMLDoc);
                 tempSXMLDoc.loadXML(domHead);
 
                 // 构造表体数据
                 tempSXMLDocBody = new MSXML2.DOMDocument();
+                comObjects.Add(tempSXMLDocBody);
                 tempSXMLDocBody.loadXML(domBody);
 
                 tempSXMLDocReturn = new MSXML2.DOMDocument();
+                comObjects.Add(tempSXMLDocReturn);
 
                 bool saveSuccess = false, checkSuccess = false;
 

@@ -45,6 +45,9 @@ namespace peldavik.U8.GC.Service.Core
         /// </summary>
         public static TaskContext Init()
         {
+            UFSoft.U8.Framework.Login.UI.clsLogin netLogin = null;
+            U8Login.clsLogin vbLogin = null;
+            bool gcLogin = false;
             try
             {
                 string sysConnStr = Context.GetSqlConnStr(null, null, "ufsystem");
@@ -53,13 +56,12 @@ namespace peldavik.U8.GC.Service.Core
                 string mainAccId = GroupData.GetMainAccount(sysConnStr);
                 if (string.IsNullOrEmpty(mainAccId)) throw new Exception("无法获取集团管控主账套。");
 
-                var netLogin = new UFSoft.U8.Framework.Login.UI.clsLogin();
+                netLogin = new UFSoft.U8.Framework.Login.UI.clsLogin();
 
                 // The login date passed is a fixed early date, not today.
                 if (!netLogin.login("DP", "asuser", "<ASUSER_PASSWORD>", "127.0.0.1", "1899-01-01", mainAccId, null, false))
                     throw new Exception(netLogin.ErrDescript);
 
-                bool gcLogin = false;
                 // Only every 60 minutes does the GC sub-login run; gcLogin records it so Reset
                 // logs out of only what was logged in.
                 if ((DateTime.Now - lastLicenseCheck).TotalMinutes > 60)
@@ -75,7 +77,7 @@ namespace peldavik.U8.GC.Service.Core
                 var loginInfo = netLogin.GetLoginInfo();
 
                 // 经 CoClass 创建登录组件（CLSID 72A6FADA-FE26-46BD-A921-BFD1179C1E1E），与按 CLSID 激活相同
-                var vbLogin = new U8Login.clsLogin();
+                vbLogin = new U8Login.clsLogin();
                 if (!vbLogin.ConstructLoginEx(netLogin.userToken, loginInfo)) throw new Exception("构造VBLogin对象失败。");
 
                 // Points the same server and credentials at the ufsystem catalog to form the
@@ -100,34 +102,42 @@ namespace peldavik.U8.GC.Service.Core
             catch (Exception ex)
             {
                 log.Error($"初始化服务环境错误：{ex}");
+                // What was already logged in is logged out and released as Reset does.
+                new TaskContext() { NetLogin = netLogin, VBLogin = vbLogin, gcLogin = gcLogin }.Reset();
                 return null;
             }
         }
 
         /// <summary>
         /// Logs out sub-sessions, shuts down both logins and releases the COM object; errors are
-        /// only warned so cleanup never throws.
+        /// only warned so cleanup never throws, and the COM login is shut down even when the .NET
+        /// logout throws.
         /// </summary>
         public void Reset()
         {
             try
             {
-                if (NetLogin != null)
+                try
                 {
-                    if (gcLogin) NetLogin.SubLogout("GC");
-                    // DP is logged out only when a DP task id exists.
-                    if (!string.IsNullOrEmpty(NetLogin.GetTaskID("DP"))) NetLogin.SubLogout("DP");
+                    if (NetLogin != null)
+                    {
+                        if (gcLogin) NetLogin.SubLogout("GC");
+                        // DP is logged out only when a DP task id exists.
+                        if (!string.IsNullOrEmpty(NetLogin.GetTaskID("DP"))) NetLogin.SubLogout("DP");
 
-                    NetLogin.ShutDown();
+                        NetLogin.ShutDown();
+                    }
                 }
-
-                if (VBLogin != null)
+                finally
                 {
-                    VBLogin.ShutDown();
-                    // Releases the COM reference now instead of waiting for finalisation; VBLogin
-                    // is nulled so a second Reset skips it.
-                    if (Marshal.IsComObject(VBLogin)) Marshal.ReleaseComObject(VBLogin);
-                    VBLogin = null;
+                    if (VBLogin != null)
+                    {
+                        VBLogin.ShutDown();
+                        // Releases the COM reference now instead of waiting for finalisation;
+                        // VBLogin is nulled so a second Reset skips it.
+                        if (Marshal.IsComObject(VBLogin)) Marshal.ReleaseComObject(VBLogin);
+                        VBLogin = null;
+                    }
                 }
             }
             catch (Exception ex)

@@ -71,11 +71,11 @@ namespace peldavik.U8.GC.Service.Trans
             if (newVC == null) return task.Fail("无法获取单据保存服务。");
 
             DateTime date = DateTime.Now;
-            // On parse failure TryParse sets date to DateTime.MinValue, not Now, so the login date
-            // becomes "0001-01-01".
+            // On parse failure TryParse sets date to DateTime.MinValue, so Now is set again.
             if (!DateTime.TryParse(voucher.GetValue<string>(thisNode.Voucher.DateField), out date))
             {
                 log.Warn("未能解析协同源单据的业务日期，将尝试使用当前日期登录目标账套。");
+                date = DateTime.Now;
             }
 
             // 映射所需的目标客商在切换登录前取得
