@@ -217,14 +217,18 @@ namespace UFIDA.U8.Framework.MultiDownloadService
                 {
                     throw new Exception("读取u8路径失败.");
                 }
-                else
+                try
+                {
                     if (key2.GetValueKind(string.Empty) != RegistryValueKind.String)
                     {
-                        key2.Close();
                         throw new Exception("读取u8路径失败.");
                     }
-                productPath = (string)key2.GetValue(string.Empty);
-                key2.Close();
+                    productPath = (string)key2.GetValue(string.Empty);
+                }
+                finally
+                {
+                    key2.Close();
+                }
                 return productPath;
             }
         }

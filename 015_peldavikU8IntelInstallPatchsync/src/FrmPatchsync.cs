@@ -618,6 +618,13 @@ namespace peldavik.U8.IntelInstall.Patchsync
                         }
                     }
 
+                    //服务端的文件下载失败：同步失败，不记入补丁文件清单，也不写新的补丁guid（客户端手动放的文件已在临时目录）
+                    if (!bResult && dr["bFromClient"].ToString() != "true")
+                    {
+                        ServiceCallSrv.End();
+                        return false;
+                    }
+
                     if (bResult)
                     {
                         sbPatchSyncLastExecuteSql.Add(string.Format("Delete from PatchInstalledFiles where cPath='{0}'  COLLATE NOCASE;", SqlEscape(strServerFilePath)));

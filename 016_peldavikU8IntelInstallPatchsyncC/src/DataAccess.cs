@@ -215,8 +215,8 @@ namespace peldavik.U8.IntelInstall.Patchsync.Common
 
         /// <summary>
         /// Runs every statement in one transaction, retrying while SQLite reports "database is
-        /// locked". Returns true for an empty list, after a successful commit, and also once the
-        /// retry limit is hit without running anything. Returns false for any other error.
+        /// locked". Returns true for an empty list and after a successful commit. Returns false
+        /// once the retry limit is hit without running anything, and for any other error.
         /// </summary>
         static public bool Excute(String strConn, List<string> strSqlList)
         {
@@ -243,8 +243,8 @@ namespace peldavik.U8.IntelInstall.Patchsync.Common
                             {
                                 conn.Open();
                                 // 6000 retries at 100 ms each is roughly ten minutes of waiting.
-                                // Past that, the loop logs the lock, skips execution and still
-                                // leaves through the break, so the result is true.
+                                // Past that, the loop logs the lock, skips execution and the
+                                // result is false.
                                 if (count < 6000)
                                 {
                                     Trace.WriteLine("补丁同步写本地数据库---开启事物");
@@ -261,6 +261,7 @@ namespace peldavik.U8.IntelInstall.Patchsync.Common
                                 else
                                 {
                                     Trace.WriteLine("DataAccess----Excute因为database is locked执行不成功，strConn=" + strConn);
+                                    return false;
                                 }
 
                                 break;

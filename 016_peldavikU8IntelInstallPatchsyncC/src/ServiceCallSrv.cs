@@ -53,9 +53,9 @@ namespace peldavik.U8.IntelInstall.Patchsync.Common
                 Begin();
             strError = string.Empty;
             string u8Install = Functions.GetU8InstallPath();
-            // Port 4522 is always appended to the server name. The client path is quoted so it can
-            // contain spaces, but the server path is not.
-            string strMsg = string.Format("download {0}:4522 {1} \"{2}\"", strAppServer, strServerFilePath, strClientFilePath);
+            // Port 4522 is always appended to the server name. Both paths are quoted so they can
+            // contain spaces.
+            string strMsg = string.Format("download {0}:4522 \"{1}\" \"{2}\"", strAppServer, strServerFilePath, strClientFilePath);
             bool result = SendMessage(strMsg, out strError);
             if (!result)
             {
@@ -133,9 +133,9 @@ namespace peldavik.U8.IntelInstall.Patchsync.Common
             {
                 Begin();
             }
-            // regType is sent as the command word, and the path goes unquoted, so a path with
-            // spaces arrives as several tokens.
-            string strMsg = string.Format("{0} {1}", regType, strFilePath);
+            // regType is sent as the command word, and the path is quoted so that it may contain
+            // spaces.
+            string strMsg = string.Format("{0} \"{1}\"", regType, strFilePath);
             bool result = SendMessage(strMsg, out strError);
             if (isInnerBeginAndEnd)
                 End();

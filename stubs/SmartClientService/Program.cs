@@ -85,8 +85,8 @@ namespace SmartClientService
                 case "createprocessasuser":
                     return StartProgram(msg, t[3]);
                 default:
-                    // 注册命令：<注册方式> <文件路径>（路径不带引号，可含空格）
-                    string path = LocalPath(msg.Substring(t[0].Length).Trim());
+                    // 注册命令：<注册方式> "<文件路径>"
+                    string path = LocalPath(t[1]);
                     if (!File.Exists(path)) return "注册失败，文件不存在：" + path;
                     Log("register " + t[0] + " " + path);
                     return "0";

@@ -244,9 +244,9 @@ namespace UnableInterceptFilesSync
                         }
                         catch (Exception exp)  //复制文件错误.
                         {
-                           // Failed targets are joined with "|" for the retry dialog. The run
-                           // still counts as successful, so registration and the success flag
-                           // still follow.
+                           // Failed targets are joined with "|" for the retry dialog. Files that
+                           // still fail after the last pass make the copy fail, so neither
+                           // registration nor the success flag follows.
                            if (string.IsNullOrEmpty(strExistsFilesMessage))
                                strExistsFilesMessage = strTargetFilePath;
                            else
@@ -286,6 +286,8 @@ namespace UnableInterceptFilesSync
                 }
                 Trace.WriteLine("启动可执行文件结束");
 
+                if (!string.IsNullOrEmpty(strExistsFilesMessage))
+                    return false;
                 Trace.WriteLine("复制无法拦截的文件完成");
                 return true;
             }

@@ -20,7 +20,7 @@ namespace UnableInterceptFilesSync
         //无法拦截的文件拷贝
         private bool CopyUnableInterceptFiles(string[] args)
         {
-            lblSyncInfo.Text = "开始同步无法拦截的文件......";
+            ShowSyncInfo("开始同步无法拦截的文件......");
             System.Diagnostics.Trace.WriteLine("开始同步无法拦截的文件......");
             try
             {
@@ -29,18 +29,18 @@ namespace UnableInterceptFilesSync
                 // and the outer catch returns false.
                 if (!System.IO.Directory.Exists(strTempDir))
                 {
-                    lblSyncInfo.Text = String.Format("发生错误，没有找到存放补丁文件的临时目录：{0}。", strTempDir);
+                    ShowSyncInfo(String.Format("发生错误，没有找到存放补丁文件的临时目录：{0}。", strTempDir));
                     System.Diagnostics.Trace.WriteLine(String.Format("发生错误，没有找到存放补丁文件的临时目录：{0}。", strTempDir));
                 }
 
                 backgroundWorker1.ReportProgress(5);
 
                 //结束所有U8相关进程
-                lblSyncInfo.Text = "正在结束所有U8相关进程......";
+                ShowSyncInfo("正在结束所有U8相关进程......");
                 // Client processes are ended before anything is copied so that files in use can be
                 // overwritten.
                 peldavik.U8.IntelInstall.Patchsync.Common.Functions.KillU8RelationProcesses();
-                lblSyncInfo.Text = "U8相关进程结束完毕";
+                ShowSyncInfo("U8相关进程结束完毕");
 
                 backgroundWorker1.ReportProgress(10);
 
@@ -85,11 +85,17 @@ namespace UnableInterceptFilesSync
             }
         }
 
+        //在界面线程上显示同步信息
+        private void ShowSyncInfo(string strInfo)
+        {
+            this.Invoke(new Action(() => lblSyncInfo.Text = strInfo));
+        }
+
         //后台线程处理函数
         private void backgroundWorker1_DoWork(object sender, DoWorkEventArgs e)
         {
-            // Runs off the UI thread, yet the label is set directly from here and from the methods
-            // it calls.
+            // Runs off the UI thread: the label and the retry dialog reach the UI thread through
+            // Invoke.
             e.Result = CopyUnableInterceptFiles((string[])e.Argument);
         }
 
@@ -127,7 +133,7 @@ namespace UnableInterceptFilesSync
             string strTargetFilePath = string.Empty;
             try
             {
-                lblSyncInfo.Text = "开始注册无法拦截的文件";
+                ShowSyncInfo("开始注册无法拦截的文件");
                 System.Diagnostics.Trace.WriteLine("开始注册无法拦截的文件");
                 string strType = String.Empty;
                 string strResult = String.Empty;
@@ -153,7 +159,7 @@ namespace UnableInterceptFilesSync
                     strTargetFilePath = strTargetFilePath.Replace(@"systemfolder\", strSystemDir + @"\");
                     strTargetFilePath = strTargetFilePath.Replace("windowsfolder\\", strWindowsDir + "\\");
 
-                    lblSyncInfo.Text = "开始处理：" + dr["cFileName"].ToString() + " strTargetFilePath:" + strTargetFilePath;
+                    ShowSyncInfo("开始处理：" + dr["cFileName"].ToString() + " strTargetFilePath:" + strTargetFilePath);
                     System.Diagnostics.Trace.WriteLine("开始处理：" + dr["cFileName"].ToString() + " strTargetFilePath:" + strTargetFilePath);
 
                     //取得文件的类型：32、64
@@ -165,21 +171,21 @@ namespace UnableInterceptFilesSync
                         //注册文件
                         if (!peldavik.U8.IntelInstall.Patchsync.Common.ServiceCallSrv.RegisterFile(strTargetFilePath, strType, false, out strResult))
                         {
-                            lblSyncInfo.Text = "SyncUnableInterceptFiles---RegisterFile:" + strResult;
+                            ShowSyncInfo("SyncUnableInterceptFiles---RegisterFile:" + strResult);
                             System.Diagnostics.Trace.WriteLine("SyncUnableInterceptFiles---RegisterFile:" + strResult);
                         }
                     }
 
-                    lblSyncInfo.Text = dr["cFileName"].ToString() + "处理结束";
+                    ShowSyncInfo(dr["cFileName"].ToString() + "处理结束");
                     System.Diagnostics.Trace.WriteLine(dr["cFileName"].ToString() + "处理结束");
                 }
                 peldavik.U8.IntelInstall.Patchsync.Common.ServiceCallSrv.End();
-                lblSyncInfo.Text = "注册无法拦截的文件完成";
+                ShowSyncInfo("注册无法拦截的文件完成");
                 System.Diagnostics.Trace.WriteLine("注册无法拦截的文件完成");
             }
             catch (Exception efinal)
             {
-                lblSyncInfo.Text = "发生错误：" + efinal.Message;
+                ShowSyncInfo("发生错误：" + efinal.Message);
                 System.Diagnostics.Trace.WriteLine("RegisterUnableInterceptFiles发生错误：" + efinal.Message);
             }
         }
@@ -190,7 +196,7 @@ namespace UnableInterceptFilesSync
             string strTargetFilePath = string.Empty;
             try
             {
-                lblSyncInfo.Text = "开始复制无法拦截的文件";
+                ShowSyncInfo("开始复制无法拦截的文件");
                 System.Diagnostics.Trace.WriteLine("开始复制无法拦截的文件");
                 string strType = String.Empty;
                 string strResult = String.Empty;
@@ -238,7 +244,7 @@ namespace UnableInterceptFilesSync
                         strTargetFilePath = strTargetFilePath.Replace(@"systemfolder\", strSystemDir + @"\");
                         strTargetFilePath = strTargetFilePath.Replace("windowsfolder\\", strWindowsDir + "\\");
 
-                        lblSyncInfo.Text = "开始处理：" + dr["cFileName"].ToString() + " strTargetFilePath:" + strTargetFilePath;
+                        ShowSyncInfo("开始处理：" + dr["cFileName"].ToString() + " strTargetFilePath:" + strTargetFilePath);
                         System.Diagnostics.Trace.WriteLine("开始处理：" + dr["cFileName"].ToString() + " strTargetFilePath:" + strTargetFilePath);
 
                         try
@@ -270,7 +276,7 @@ namespace UnableInterceptFilesSync
                             System.Diagnostics.Trace.WriteLine("复制文件发生错误（可能不影响结果，方便查错）：" + ex.Message);
                         }
 
-                        lblSyncInfo.Text = dr["cFileName"].ToString() + "处理结束";
+                        ShowSyncInfo(dr["cFileName"].ToString() + "处理结束");
                         System.Diagnostics.Trace.WriteLine(dr["cFileName"].ToString() + "处理结束");
                     }
 
@@ -278,19 +284,19 @@ namespace UnableInterceptFilesSync
                     {
                         // OK runs the whole pass again. Any other answer ends the sync with false,
                         // so the portal is not started.
-                        if (DialogResult.OK == peldavik.U8.SmartClient.Handle.Handle.ShowHandle(strFileFailed, this.Handle))
+                        if (DialogResult.OK == (DialogResult)this.Invoke(new Func<DialogResult>(() => peldavik.U8.SmartClient.Handle.Handle.ShowHandle(strFileFailed, this.Handle))))
                             bContinue = true;
                         else
                             return false;
                     }
                 } while (bContinue);
-                lblSyncInfo.Text = "复制无法拦截的文件完成";
+                ShowSyncInfo("复制无法拦截的文件完成");
                 System.Diagnostics.Trace.WriteLine("复制无法拦截的文件完成");
                 return true;
             }
             catch (Exception efinal)
             {
-                lblSyncInfo.Text = "SyncUnableInterceptFiles发生错误：" + efinal.Message;
+                ShowSyncInfo("SyncUnableInterceptFiles发生错误：" + efinal.Message);
                 System.Diagnostics.Trace.WriteLine("SyncUnableInterceptFiles发生错误：" + efinal.Message);
                 return false;
             }

@@ -124,20 +124,20 @@ namespace Enterprise.Tests.Part001
                 Write(Path.Combine(temp, "smartclient", "a.dll"), "a");
                 Write(Path.Combine(temp, "smartclient", "b.dll"), "b");
                 Write(Path.Combine(temp, "c.txt"), "c");
-                Write(Path.Combine(temp, "u8m", "d.dll"), "d");
+                Write(Path.Combine(temp, "u8 m", "d.dll"), "d");
                 Write(Path.Combine(temp, "windowsfolder", "w.txt"), "w");
                 Write(Path.Combine(s.Root, escape), "x");
                 Script(Path.Combine(temp, "smartclient", "startupaftercopytorightlocation______run.exe"), "run.txt");
                 Directory.CreateDirectory(Path.Combine(s.Work, "WINDOWS"));
                 File.WriteAllText(Path.Combine(temp, "PatchFilesInfo.xml"), "<NewDataSet>" +
                     Row("Target\\SmartClient\\a.dll", "COM", true, false) + Row("Target\\SmartClient\\b.dll", "COM", false, false) +
-                    Row("Target\\c.txt", "others", true, true) + Row("Target\\U8M\\d.dll", "NET", false, true) +
+                    Row("Target\\c.txt", "others", true, true) + Row("Target\\U8 M\\d.dll", "NET", false, true) +
                     Row("WindowsFolder\\w.txt", "", true, false) + Row("Target\\SmartClient\\startupaftercopytorightlocation______run.exe", "", false, false) +
                     Row("Target\\..\\..\\" + escape, "COM", true, true) + "</NewDataSet>");
 
                 s.Run001(Return, Cmd, "0");
 
-                foreach (string f in new[] { "smartclient/a.dll", "smartclient/b.dll", "c.txt", "u8m/d.dll" })
+                foreach (string f in new[] { "smartclient/a.dll", "smartclient/b.dll", "c.txt", "u8 m/d.dll" })
                     Assert.Equal(Path.GetFileName(f)[0].ToString(), File.ReadAllText(Path.Combine(inst, f)));
                 Assert.False(File.Exists(Path.Combine(temp, "smartclient", "a.dll")));
                 Assert.Equal("w", File.ReadAllText(Path.Combine(s.Work, "WINDOWS", "w.txt")));
@@ -146,7 +146,7 @@ namespace Enterprise.Tests.Part001
                 Assert.True(File.Exists(Path.Combine(s.Root, escape)));
                 string log = s.Log;
                 Assert.Contains("\"patchFileCopySuccess\" \"0\" => 0", log);
-                Assert.Equal(new[] { "COM " + inst + "/smartclient/a.dll", "NET " + inst + "/u8m/d.dll" },
+                Assert.Equal(new[] { "COM " + inst + "/smartclient/a.dll", "NET " + inst + "/u8 m/d.dll" },
                     Regex.Matches(log, "register (.*)").Cast<Match>().Select(m => m.Groups[1].Value.Trim()).ToArray());
                 Assert.Equal("1", Reg(Guid, "patchFileCopySuccess"));
             }
@@ -171,7 +171,9 @@ namespace Enterprise.Tests.Part001
                 s.Run001(answer, Cmd, "0");
 
                 Assert.Equal(dialogs, Regex.Matches(s.Log, "gethandle \"WINDOWS\\\\blocker\\\\locked.dll\" => 0 0").Count);
-                Assert.Equal("1", Reg(Guid, "patchFileCopySuccess"));
+                // 文件仍未复制：复制失败，不注册，成功标志保持 0
+                Assert.DoesNotContain("register", s.Log);
+                Assert.Equal("0", Reg(Guid, "patchFileCopySuccess"));
             }
         }
 

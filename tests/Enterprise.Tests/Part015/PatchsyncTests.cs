@@ -243,6 +243,12 @@ namespace Enterprise.Tests.Part015
                 Assert.Equal("g3", env.ClientGuid);
                 Assert.Equal(3, Rows(env.Db("PatchInstalledInfos.db"), "SELECT cPath FROM PatchInstalledFiles").Length);
                 Assert.DoesNotContain("register", env.Svc.Log.Substring(log.Length));
+
+                // 服务端清单里的无法拦截文件下载不到：同步失败，不写新的 guid
+                File.WriteAllLines(Path.Combine(env.Svc.Files, "PatchFiles.txt"), new[] { lines[0], "gone.dll\ttarget\\smartclient\\gone.dll\tNET\tClient\t4\ttrue\ttrue\tfalse" });
+                AppServer.AppServerSettings.PatchGuid = "g4";
+                Assert.StartsWith("SyncPatchFiles: False errmsg: strMsg:download", env.Sync());
+                Assert.Equal("g3", env.ClientGuid);
             }
         }
     }

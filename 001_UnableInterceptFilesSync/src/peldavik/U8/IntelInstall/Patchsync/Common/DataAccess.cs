@@ -201,6 +201,7 @@ namespace peldavik.U8.IntelInstall.Patchsync.Common
                                 else
                                 {
                                     System.Diagnostics.Trace.WriteLine("DataAccess----Excute因为database is locked执行不成功，strConn=" + strConn);
+                                    return false;
                                 }
                             }
                             catch (Exception e)

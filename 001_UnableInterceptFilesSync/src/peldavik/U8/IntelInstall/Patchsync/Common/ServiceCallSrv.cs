@@ -74,7 +74,7 @@ namespace peldavik.U8.IntelInstall.Patchsync.Common
             string strInstallPath = Functions.GetU8InstallPath();
 
             //下载文件
-            string strMsg = string.Format("download {0}:4522 {1} \"{2}\"",
+            string strMsg = string.Format("download {0}:4522 \"{1}\" \"{2}\"",
                 strAppServer, strServerFilePath, strClientFilePath);
             bool b = SendMessage(strMsg, out strError);
 
@@ -220,7 +220,7 @@ namespace peldavik.U8.IntelInstall.Patchsync.Common
             {
                 Begin();
             }
-            string strMsg = string.Format("{0} {1}", regType, strFilePath);
+            string strMsg = string.Format("{0} \"{1}\"", regType, strFilePath);
             bool b = SendMessage(strMsg, out strError);
 
             if (isInnerBeginAndEnd)
