@@ -259,9 +259,9 @@ namespace UFIDA.U8.Portal.GarmeTor.dailyCapital
                 string cOrgCode = dt.Rows[i]["cOrgCode"].ToString();
                 // Rows are grouped by code, but duplicates are found by the "name(code)" label, so
                 // a code that appears under two names gives two rows with the same sum.
-                DataRow[] tempRows = dt.Select("cOrgCode='" + cOrgCode + "'");
-                // A quote inside a name or code would break this filter expression.
-                DataRow[] selectRows = result.Select("cOrgName='" + tempName + "(" + cOrgCode + ")'");//获取已经记录过的组织用以后续步骤判断是否计算过
+                DataRow[] tempRows = dt.Select("cOrgCode='" + cOrgCode.Replace("'", "''") + "'");
+                // A quote inside a name or code is doubled so that the filter expression parses.
+                DataRow[] selectRows = result.Select("cOrgName='" + (tempName + "(" + cOrgCode + ")").Replace("'", "''") + "'");//获取已经记录过的组织用以后续步骤判断是否计算过
                 System.Data.DataTable dtRows = dt.Clone();
                 foreach (DataRow dr in tempRows)
                 {
@@ -300,9 +300,9 @@ namespace UFIDA.U8.Portal.GarmeTor.dailyCapital
             result.Columns.AddRange(new DataColumn[] { new DataColumn("ccode_name", typeof(string)), new DataColumn("mb_f", typeof(double)), new DataColumn("md", typeof(double)), new DataColumn("mc", typeof(double)), new DataColumn("me_f", typeof(double)) });
             for (int i = 0; i < dt.Rows.Count; i++)
             {
-                // A quote in ccode_name would break this filter expression.
-                DataRow[] tempRows = dt.Select("ccode_name='" + dt.Rows[i]["ccode_name"] + "'");
-                DataRow[] selectRows = result.Select("ccode_name='" + dt.Rows[i]["ccode_name"] + "'");//获取已经记录过的科目用以后续步骤判断是否计算过
+                // A quote in ccode_name is doubled so that the filter expression parses.
+                DataRow[] tempRows = dt.Select("ccode_name='" + dt.Rows[i]["ccode_name"].ToString().Replace("'", "''") + "'");
+                DataRow[] selectRows = result.Select("ccode_name='" + dt.Rows[i]["ccode_name"].ToString().Replace("'", "''") + "'");//获取已经记录过的科目用以后续步骤判断是否计算过
                 System.Data.DataTable dtRows = dt.Clone();
                 foreach (DataRow dr in tempRows)
                 {
@@ -360,8 +360,8 @@ namespace UFIDA.U8.Portal.GarmeTor.dailyCapital
             {
                 string tempName = dt.Rows[i]["cOrgName"].ToString() ;
                 string cOrgCode = dt.Rows[i]["cOrgCode"].ToString();
-                DataRow[] tempRows = dt.Select("cOrgCode='" + cOrgCode + "'");
-                DataRow[] selectRows = result.Select("cOrgName='"+ tempName + "(" + cOrgCode + ")'");//获取已经记录过的组织用以后续步骤判断是否计算过
+                DataRow[] tempRows = dt.Select("cOrgCode='" + cOrgCode.Replace("'", "''") + "'");
+                DataRow[] selectRows = result.Select("cOrgName='" + (tempName + "(" + cOrgCode + ")").Replace("'", "''") + "'");//获取已经记录过的组织用以后续步骤判断是否计算过
                 System.Data.DataTable dtRows = dt.Clone();
                 foreach (DataRow dr in tempRows)
                 {

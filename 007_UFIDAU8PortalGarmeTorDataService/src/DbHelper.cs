@@ -7,6 +7,7 @@ using System.Text;
 using System.Collections;
 using System.Data.Common;
 using System.Reflection;
+using System.Text.RegularExpressions;
 
 namespace UFIDA.U8.Portal.GarmeTor.DataService
 {
@@ -18,7 +19,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
     {
         /// <summary>
         /// Builds parameters from param through GetSqlCommand, so any collection-valued property
-        /// also rewrites the SQL text before it runs.
+        /// other than a byte array also rewrites the SQL text before it runs.
         /// </summary>
         internal static DataTable FillDataTable(string strCon, string strSQL, Object param)
         {
@@ -122,7 +123,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
                         string key = "@" + info.Name;
                         if (objValue == null || objValue == DBNull.Value)
                             sqlCommand.Parameters.AddWithValue(key, DBNull.Value);
-                        else if (objValue is ICollection)
+                        else if (objValue is ICollection && !(objValue is byte[]))
                         {
                             // 是一个集合类型
                             // 支持在SQL IN语句所使用的集合
@@ -158,10 +159,8 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
                                 builder.Append("NULL");
                             builder.Append(")");
                             string newVal = builder.ToString();
-                            // This is a plain text replace, so a property whose name is a prefix
-                            // of another parameter name, such as @Id and @IdList, would also
-                            // rewrite the longer name.
-                            strSQL = strSQL.Replace(key, newVal);
+                            // Only the whole name is replaced, so @Id leaves @IdList alone.
+                            strSQL = Regex.Replace(strSQL, Regex.Escape(key) + @"\b", newVal);
                         }
                         else
                         {

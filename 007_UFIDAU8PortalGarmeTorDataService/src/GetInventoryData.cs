@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.Linq;
 using U8Login;
+using UFIDA.U8.UAP.Services.ReportResource;
 
 namespace UFIDA.U8.Portal.GarmeTor.DataService
 {
@@ -59,8 +60,8 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
 
         public double GetFundCash(clsLogin clsLogin, DateDimension dd)
         {
-            // Any failure, such as a connection or parse error, is swallowed and reported as 0,
-            // and in that case the cached field is left unchanged.
+            // Any failure, such as a connection or parse error, is logged and reported as 0, and
+            // the cached field is set to 0 as well.
             try
             {
                 GetdailyCapitalData TSController = new GetdailyCapitalData(clsLogin);
@@ -69,8 +70,10 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
                 this.fundCash = fundCash;
                 return fundCash;
             }
-            catch
+            catch (Exception ex)
             {
+                Logger.GetLogger("UFIDA.U8.Portal.GarmeTor.MainFormDesign").Error(ex);
+                this.fundCash = 0;
                 return 0;
             }
         }
@@ -94,8 +97,10 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
                 this.fundDeposit = fundDeposit;
                 return fundDeposit;
             }
-            catch
+            catch (Exception ex)
             {
+                Logger.GetLogger("UFIDA.U8.Portal.GarmeTor.MainFormDesign").Error(ex);
+                this.fundDeposit = 0;
                 return 0;
             }
         }
@@ -127,7 +132,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
                 case DateDimension.Quarter:
                     // CurDate is formatted with the current culture and put inside quotes, so SQL
                     // Server has to be able to parse that text as a date.
-                    result = string.Format(@"WHERE DATEPART(qq,fdtmDate) = DATEPART(qq, '{0}') ", ((_clsLogin)clsLogin).CurDate) + string.Format(@" AND YEAR(fdtmDate) = {0}", year);
+                    result = string.Format(@"WHERE DATEPART(qq,fdtmDate) = DATEPART(qq, '{0:yyyyMMdd}') ", ((_clsLogin)clsLogin).CurDate) + string.Format(@" AND YEAR(fdtmDate) = {0}", year);
                     break;
                 case DateDimension.Year:
                     result = string.Format(@"WHERE YEAR(fdtmDate) = {0}", year);

@@ -85,7 +85,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
                     result = string.Format(@"WHERE MONTH(fdtmDate) = {0} ", month) + string.Format(@" AND YEAR(fdtmDate) = {0}", year);
                     break;
                 case DateDimension.Quarter:
-                    result = string.Format(@"WHERE DATEPART(qq,fdtmDate) = DATEPART(qq, '{0}') ", ((_clsLogin)clsLogin).CurDate) + string.Format(@" AND YEAR(fdtmDate) = {0}", year);
+                    result = string.Format(@"WHERE DATEPART(qq,fdtmDate) = DATEPART(qq, '{0:yyyyMMdd}') ", ((_clsLogin)clsLogin).CurDate) + string.Format(@" AND YEAR(fdtmDate) = {0}", year);
                     break;
                 case DateDimension.Year:
                     result = string.Format(@"WHERE YEAR(fdtmDate) = {0}", year);

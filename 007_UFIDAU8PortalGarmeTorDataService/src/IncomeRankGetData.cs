@@ -39,9 +39,9 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
                     GROUP BY cOrgCode
                     
                     SELECT ISNULL(t1.cOrgCode,t2.cOrgCode) AS cOrgCode,t1.发货收入,t2.开票收入 INTO #temp3 FROM            #temp1  AS    t1 FULL JOIN #temp2 t2 ON t1.cOrgCode = t2.cOrgCode
-                    SELECT IDENTITY( INT,1,1 ) AS 排名,t3.cOrgCode AS 组织编码 ,t.gcName AS 组织名称,t3.发货收入,t3.开票收入 INTO #result FROM #temp3 t3 LEFT JOIN [GC_AccountRegister] t WITH (NOLOCK) ON t3.cOrgCode = t.account
+                    SELECT CAST(ROW_NUMBER() OVER (order by t3.发货收入 desc ,t3.开票收入 desc) AS INT) AS 排名,t3.cOrgCode AS 组织编码 ,t.gcName AS 组织名称,t3.发货收入,t3.开票收入 INTO #result FROM #temp3 t3 LEFT JOIN [GC_AccountRegister] t WITH (NOLOCK) ON t3.cOrgCode = t.account
                     order by t3.发货收入 desc ,t3.开票收入 desc
-                    SELECT * FROM #result"
+                    SELECT * FROM #result ORDER BY 排名"
                 , sqlwhere);
 
             DataTable dt = DbHelper.FillDataTable(((_clsLogin)clsLogin).UFDataConnstringForNet, sql);
@@ -97,26 +97,26 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
             {
                 case DateDimension.Month:
                     // The result is (current − last) / last × 100. For example, 120 against 100
-                    // gives 20. If last year is NULL or 0, the division yields NULL and the method
-                    // returns 100.
+                    // gives 20. If last year is NULL or 0 (NULLIF), the division yields NULL and
+                    // the method returns 100.
                     sql = @"DECLARE @sum1 FLOAT,@sum2 FLOAT
                            SELECT @sum1 = SUM(isum) FROM {3} WHERE MONTH(fdtmDate) = {0} AND YEAR(fdtmDate) = {1} AND cOrgCode = '{2}';
                            SELECT @sum2 = SUM(isum) FROM {3} WHERE MONTH(fdtmDate) = {0} AND YEAR(fdtmDate) = {4} AND cOrgCode = '{2}';
-                           SELECT (@sum1-@sum2)/@sum2*100";
+                           SELECT (@sum1-@sum2)/NULLIF(@sum2,0)*100";
                    sql = string.Format(sql, currentmonth,  currentyear, gccode,tableName,lastyear);
                               break;
                 case DateDimension.Quarter:
                     sql = @"DECLARE @sum1 FLOAT,@sum2 FLOAT
-                           SELECT @sum1 = SUM(isum) FROM {2} WHERE DATEPART(qq,fdtmDate) = DATEPART(qq,'{0}') AND YEAR(fdtmDate) = {3} AND cOrgCode = '{1}';
-                           SELECT @sum2 = SUM(isum) FROM {2} WHERE DATEPART(qq,fdtmDate) = DATEPART(qq,'{0}') AND YEAR(fdtmDate) = {4} AND cOrgCode = '{1}';
-                           SELECT (@sum1-@sum2)/@sum2*100";
+                           SELECT @sum1 = SUM(isum) FROM {2} WHERE DATEPART(qq,fdtmDate) = DATEPART(qq,'{0:yyyyMMdd}') AND YEAR(fdtmDate) = {3} AND cOrgCode = '{1}';
+                           SELECT @sum2 = SUM(isum) FROM {2} WHERE DATEPART(qq,fdtmDate) = DATEPART(qq,'{0:yyyyMMdd}') AND YEAR(fdtmDate) = {4} AND cOrgCode = '{1}';
+                           SELECT (@sum1-@sum2)/NULLIF(@sum2,0)*100";
                     sql = string.Format(sql,((_clsLogin)clsLogin).CurDate, gccode,tableName, currentyear, lastyear);
                     break;
                 case DateDimension.Year:
                     sql = @"DECLARE @sum1 FLOAT,@sum2 FLOAT
                            SELECT @sum1 = SUM(isum) FROM {2} WHERE YEAR(fdtmDate) = {0} AND cOrgCode = '{1}';
                            SELECT @sum2 = SUM(isum) FROM {2} WHERE YEAR(fdtmDate) = {3} AND cOrgCode = '{1}';
-                           SELECT (@sum1-@sum2)/@sum2*100";
+                           SELECT (@sum1-@sum2)/NULLIF(@sum2,0)*100";
                     sql = string.Format(sql,currentyear, gccode,tableName, lastyear);
                     break;
                 default:
@@ -145,7 +145,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
                     result = string.Format(@"WHERE MONTH(fdtmDate) = {0} ", month) + string.Format(@" AND YEAR(fdtmDate) = {0}", year);
                     break;
                 case DateDimension.Quarter:
-                    result = string.Format(@"WHERE DATEPART(qq,fdtmDate) = DATEPART(qq, '{0}') ", ((_clsLogin)clsLogin).CurDate) + string.Format(@" AND YEAR(fdtmDate) = {0}", year);
+                    result = string.Format(@"WHERE DATEPART(qq,fdtmDate) = DATEPART(qq, '{0:yyyyMMdd}') ", ((_clsLogin)clsLogin).CurDate) + string.Format(@" AND YEAR(fdtmDate) = {0}", year);
                     break;
                 case DateDimension.Year:
                     result = string.Format(@"WHERE YEAR(fdtmDate) = {0}", year);

@@ -28,7 +28,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
                 int count = GetTotalDataCount(datedimension);
                 string sql = string.Format(
                                      @"SELECT TOP {0}
-                                               IDENTITY( INT,1,1 ) AS 排名 ,
+                                               ROW_NUMBER() OVER (ORDER BY SUM(iSum) DESC) AS 排名 ,
                                                cInvCode AS 商品编码 ,
                                                cInvName AS 商品名称 ,
                                                SUM(iSum) AS 订单金额
@@ -42,7 +42,8 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
                                                 商品编码 ,
                                                 商品名称 ,
                                                 CAST(订单金额 AS FLOAT) AS 订单金额
-                                        FROM    #temp", count < 10 ? count : 10, GetSqlWhere(datedimension));
+                                        FROM    #temp
+                                        ORDER BY CAST(排名 AS INT)", count < 10 ? count : 10, GetSqlWhere(datedimension));
 
                 dt = DbHelper.FillDataTable(((_clsLogin)clsLogin).UFDataConnstringForNet, sql);
                 dt.Columns.Add("占比", typeof(string));
@@ -61,7 +62,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
                         double d1 = double.Parse(_row["订单金额"].ToString());
                         _row["占比"] = (d1/monthsum*100).ToString("0.00") + "%";
 
-                        if (i == 0)
+                        if (tempDt.Rows.Count == 0)
                             i = 1 - d1 / monthsum;
                         else
                             i = i - d1 / monthsum;
@@ -138,7 +139,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
                     result = string.Format(@"WHERE MONTH(fdtmDate) = {0} ", month) + string.Format(@" AND YEAR(fdtmDate) = {0}", year);
                     break;
                 case DateDimension.Quarter:
-                    result = string.Format(@"WHERE DATEPART(qq,fdtmDate) = DATEPART(qq, '{0}') ", ((_clsLogin)clsLogin).CurDate) + string.Format(@" AND YEAR(fdtmDate) = {0}", year);
+                    result = string.Format(@"WHERE DATEPART(qq,fdtmDate) = DATEPART(qq, '{0:yyyyMMdd}') ", ((_clsLogin)clsLogin).CurDate) + string.Format(@" AND YEAR(fdtmDate) = {0}", year);
                     break;
                 case DateDimension.Year:
                     result = string.Format(@"WHERE YEAR(fdtmDate) = {0}", year);

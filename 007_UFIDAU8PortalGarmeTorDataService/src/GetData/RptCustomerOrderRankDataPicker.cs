@@ -33,11 +33,11 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService.GetData
                 // TOP is capped at 10. With 0 customers this becomes TOP 0, which gives an empty
                 // table but the summary rows are still added.
                 int count = GetTotalDataCount(datedimension);
-                // IDENTITY in SELECT INTO gives the rank in the same order as the ORDER BY. The
-                // temp table is then selected so that the rank can be cast to text.
+                // ROW_NUMBER gives the rank in the order of the amounts. The temp table is then
+                // selected in rank order so that the rank can be cast to text.
                 string sql = string.Format(
                                      @"SELECT TOP {0}
-                                                IDENTITY( INT,1,1 ) AS 排名 ,
+                                                ROW_NUMBER() OVER (ORDER BY SUM(iSum) DESC) AS 排名 ,
                                                 cCusName AS 客户,
                                                 SUM(iSum) AS 订单金额
                                         INTO #temp
@@ -48,7 +48,8 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService.GetData
                                         SELECT  CAST(排名 AS VARCHAR(5)) AS 排名 ,
                                                 客户 ,
                                                 CAST(订单金额 AS FLOAT) AS 订单金额
-                                        FROM    #temp", count < 10 ? count : 10, GetSqlWhere(datedimension));
+                                        FROM    #temp
+                                        ORDER BY CAST(排名 AS INT)", count < 10 ? count : 10, GetSqlWhere(datedimension));
 
                 dt = DbHelper.FillDataTable(((_clsLogin)clsLogin).UFDataConnstringForNet, sql);
                 dt.Columns.Add("占比", typeof(string));
@@ -71,7 +72,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService.GetData
 
                         // i is what is left of 100% after the listed shares. For example, with a
                         // total of 1000 and rows of 400 and 100, i = 0.5 and "other" shows 50.00%.
-                        if (i == 0)
+                        if (tempDt.Rows.Count == 0)
                             i = 1 - d1 / monthsum;
                         else
                             i = i - d1 / monthsum;
@@ -148,7 +149,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService.GetData
                     result = string.Format(@"WHERE MONTH(fdtmDate) = {0} ", month) + string.Format(@" AND YEAR(fdtmDate) = {0}", year);
                     break;
                 case DateDimension.Quarter:
-                    result = string.Format(@"WHERE DATEPART(qq,fdtmDate) = DATEPART(qq, '{0}') ", ((_clsLogin)clsLogin).CurDate) + string.Format(@" AND YEAR(fdtmDate) = {0}", year);
+                    result = string.Format(@"WHERE DATEPART(qq,fdtmDate) = DATEPART(qq, '{0:yyyyMMdd}') ", ((_clsLogin)clsLogin).CurDate) + string.Format(@" AND YEAR(fdtmDate) = {0}", year);
                     break;
                 case DateDimension.Year:
                     result = string.Format(@"WHERE YEAR(fdtmDate) = {0}", year);

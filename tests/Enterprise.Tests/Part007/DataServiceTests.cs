@@ -173,6 +173,13 @@ INSERT INTO AccInformation VALUES ('U8_Org_UploadDate', '2024-05-14 18:00:00');"
         }
 
         [Fact]
+        public void GetSqlCommand_ByteArrayIsOneBinaryParameter()
+        {
+            var cmd = DbHelper.GetSqlCommand("select @Data", new { Data = new byte[] { 1, 2 } });
+            Assert.Equal(("select @Data", 1, System.Data.SqlDbType.VarBinary), (cmd.CommandText, cmd.Parameters.Count, cmd.Parameters[0].SqlDbType));
+        }
+
+        [Fact]
         public void J07h_SetIniUploadTime_ResetsTheUploadDateThatGetDataTimeReads()
         {
             var g = new IncomeRankGetData(d.May);
