@@ -185,12 +185,18 @@ namespace peldavik.U8.IntelInstall.Patchsync.Common
                     pipeClient.Write(Encoding.UTF8.GetBytes(msg), 0, Encoding.UTF8.GetBytes(msg).Length);
                     pipeClient.Flush();
 
-                    // One read of at most 4096 bytes. A longer reply is cut off here, and the rest
-                    // stays in the pipe.
-                    pipeClient.Read(bRequest, 0, bRequest.Length);
-                    // The whole buffer is decoded, so unused bytes become NUL characters. The next
-                    // line removes them.
-                    result = Encoding.UTF8.GetString(bRequest);
+                    // Reads until the reply ends with its newline or NUL terminator, so a reply
+                    // longer than the buffer or arriving in parts is read whole and nothing of it
+                    // is left for the next command.
+                    var reply = new System.IO.MemoryStream();
+                    int n;
+                    do
+                    {
+                        n = pipeClient.Read(bRequest, 0, bRequest.Length);
+                        reply.Write(bRequest, 0, n);
+                    } while (n > 0 && bRequest[n - 1] != '\n' && bRequest[n - 1] != 0);
+                    // Newlines and NULs of the reply are removed by the next line.
+                    result = Encoding.UTF8.GetString(reply.ToArray());
 
                     System.Diagnostics.Trace.WriteLine("SendMessage---result:" + result);
                     result = result.Replace("\n", "").Replace("\0", "").Trim();

@@ -1,7 +1,7 @@
 // 替身：客户端机器上的本地服务 U8SmartClient（命名管道 U8SmartClient，Mono 下是临时目录里的 unix 套接字
 // CoreFxPipe_U8SmartClient）。按 ServiceCallSrv 发来的命令干实事：从应用服务器替身的文件目录下载文件、
 // 写注册表、结束进程、查文件句柄数、启动程序；注册命令（COM、NET 等）只检查文件并记入日志。
-// 成功的回答以 0 开头，否则是错误文本。参数 key=value：folder=应用服务器文件目录 log=日志文件。
+// 成功的回答以 0 开头，否则是错误文本；回答以回车符结束。参数 key=value：folder=应用服务器文件目录 log=日志文件。
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -41,7 +41,7 @@ namespace SmartClientService
             }
         }
 
-        // 一个连接上一问一答：客户端写一条命令，读一次回答（不分帧）
+        // 一个连接上一问一答：客户端写一条命令，读到回答末尾的回车符为止
         static void Serve(NamedPipeServerStream pipe)
         {
             byte[] buffer = new byte[8192];
@@ -56,7 +56,7 @@ namespace SmartClientService
                     try { reply = Execute(msg); }
                     catch (Exception e) { reply = "错误：" + e.Message; }
                     Log(msg + " => " + reply);
-                    byte[] answer = Encoding.UTF8.GetBytes(reply);
+                    byte[] answer = Encoding.UTF8.GetBytes(reply + "\n");
                     pipe.Write(answer, 0, answer.Length);
                     pipe.Flush();
                 }

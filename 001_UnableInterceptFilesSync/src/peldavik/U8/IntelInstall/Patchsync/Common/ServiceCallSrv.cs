@@ -280,9 +280,16 @@ namespace peldavik.U8.IntelInstall.Patchsync.Common
                     pipeClient.Write(Encoding.UTF8.GetBytes(msg), 0, Encoding.UTF8.GetBytes(msg).Length);
                     pipeClient.Flush();
 
-                    pipeClient.Read(buffer, 0, buffer.Length);
+                    //读到回答的回车符或空结束符为止：长的或分几次到达的回答不会留给下一条命令
+                    var reply = new System.IO.MemoryStream();
+                    int n;
+                    do
+                    {
+                        n = pipeClient.Read(buffer, 0, buffer.Length);
+                        reply.Write(buffer, 0, n);
+                    } while (n > 0 && buffer[n - 1] != '\n' && buffer[n - 1] != 0);
 
-                    result = Encoding.UTF8.GetString(buffer);
+                    result = Encoding.UTF8.GetString(reply.ToArray());
 
                     Trace.WriteLine("SendMessage---result:" + result);
 
