@@ -496,9 +496,9 @@ namespace peldavik.U8.IntelInstall.Patchsync
         /// <param name="sbInstalledStateLastExecuteSql">已安装状态数据</param>
         private void SyncUnloadPatch(DataTable fileInfoData, Dictionary<string, string> clientPatchFileInfos, List<string> sbPatchSyncLastExecuteSql, List<string> sbInstalledStateLastExecuteSql)
         {
-            DataRow[] rows_FromClient = fileInfoData.Select("bFromClient='false'");
+            DataRow[] rows_FromServer = fileInfoData.Select("bFromClient='false'");
 
-            Dictionary<string, string> serverPatchFileInfos = Functions.ConvertDataRowsToDic(rows_FromClient, "cPath", "cPatchVersion");
+            Dictionary<string, string> serverPatchFileInfos = Functions.ConvertDataRowsToDic(rows_FromServer, "cPath", "cPatchVersion");
 
             foreach (string path in clientPatchFileInfos.Keys)
             {
