@@ -24,18 +24,17 @@ namespace peldavik.U8.IntelInstall.Patchsync.Service
             binMsgEncodingBindEle1.ReaderQuotas.MaxArrayLength = int.MaxValue;
             compactMsgEncodingBindEle1.InnerBindingElement = binMsgEncodingBindEle1;
             result.Elements.Add(compactMsgEncodingBindEle1);
-            System.ServiceModel.Channels.TcpTransportBindingElement httpBindingElement1 = new System.ServiceModel.Channels.TcpTransportBindingElement();
-            httpBindingElement1.TransferMode = System.ServiceModel.TransferMode.Buffered;
-            httpBindingElement1.MaxReceivedMessageSize = int.MaxValue;
-            httpBindingElement1.MaxBufferSize = int.MaxValue;
-            result.Elements.Add(httpBindingElement1);
+            System.ServiceModel.Channels.TcpTransportBindingElement tcpBindingElement1 = new System.ServiceModel.Channels.TcpTransportBindingElement();
+            tcpBindingElement1.TransferMode = System.ServiceModel.TransferMode.Buffered;
+            tcpBindingElement1.MaxReceivedMessageSize = int.MaxValue;
+            tcpBindingElement1.MaxBufferSize = int.MaxValue;
+            result.Elements.Add(tcpBindingElement1);
             return result;
         }
         private static System.ServiceModel.EndpointAddress GetEndpointAddress(string appServer)
         {
             string endpointAddressStr = "net.tcp://" + appServer + ":4522/Design_Time_Addresses/Router.Contracts/RouterService/";
-            System.ServiceModel.EndpointAddress endpointAddress = new System.ServiceModel.EndpointAddress(endpointAddressStr);
-            return endpointAddress;
+            return new System.ServiceModel.EndpointAddress(endpointAddressStr);
         }
 
         public GetAppServerPatchFileInfoSrvClient(string appServer)
