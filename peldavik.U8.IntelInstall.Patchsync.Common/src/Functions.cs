@@ -362,12 +362,12 @@ namespace peldavik.U8.IntelInstall.Patchsync.Common
         /// 旧版本把NewOrInterfaceChangeRegistryFiles表建成了带主键的表（同一路径只能有一行注册信息），有主键时删掉，
         /// 按现在的结构（无主键）重建
         /// </summary>
-        /// <param name="flag">是否删了表（删了要重启U8重新同步）</param>
+        /// <param name="bDropped">是否删了表（删了要重启U8重新同步）</param>
         /// <param name="msg">出错消息</param>
         /// <returns>成功true失败false</returns>
-        public static bool DropNewOrInterfaceChangeRegistryFilesTable(out bool flag, out string msg)
+        public static bool DropNewOrInterfaceChangeRegistryFilesTable(out bool bDropped, out string msg)
         {
-            flag = false;
+            bDropped = false;
             msg = string.Empty;
             try
             {
@@ -376,7 +376,7 @@ namespace peldavik.U8.IntelInstall.Patchsync.Common
                 {
                     DataAccess.DropTable("NewOrInterfaceChangeRegistryFiles", DataAccess.PatchSyncDataSource);
                     DataAccess.CreateNewOrInterfaceChangeRegistryFilesTable();
-                    flag = true;
+                    bDropped = true;
                 }
                 return true;
             }
