@@ -181,7 +181,7 @@ namespace peldavik.U8.IntelInstall.Patchsync.Common
                 while (true)
                 {
                     strError = string.Empty;
-                    byte[] bRequest = new byte[4096];
+                    byte[] buffer = new byte[4096];
                     pipeClient.Write(Encoding.UTF8.GetBytes(msg), 0, Encoding.UTF8.GetBytes(msg).Length);
                     pipeClient.Flush();
 
@@ -192,9 +192,9 @@ namespace peldavik.U8.IntelInstall.Patchsync.Common
                     int n;
                     do
                     {
-                        n = pipeClient.Read(bRequest, 0, bRequest.Length);
-                        reply.Write(bRequest, 0, n);
-                    } while (n > 0 && bRequest[n - 1] != '\n' && bRequest[n - 1] != 0);
+                        n = pipeClient.Read(buffer, 0, buffer.Length);
+                        reply.Write(buffer, 0, n);
+                    } while (n > 0 && buffer[n - 1] != '\n' && buffer[n - 1] != 0);
                     // Newlines and NULs of the reply are removed by the next line.
                     result = Encoding.UTF8.GetString(reply.ToArray());
 
@@ -230,10 +230,10 @@ namespace peldavik.U8.IntelInstall.Patchsync.Common
         /// <summary>
         /// A failure here is only traced and is not reported to the caller.
         /// </summary>
-        public static void KillProcess(int p)
+        public static void KillProcess(int processId)
         {
             string strError = string.Empty;
-            if (!KillProcess(p, out strError))
+            if (!KillProcess(processId, out strError))
                 System.Diagnostics.Trace.WriteLine("KillProcess--err:" + strError);
         }
     }
