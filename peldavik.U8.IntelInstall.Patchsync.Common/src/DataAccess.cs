@@ -300,7 +300,7 @@ namespace peldavik.U8.IntelInstall.Patchsync.Common
             }
             catch (Exception e)
             {
-                Trace.WriteLine("DataAccess--Excute--err" + e.Message.ToString());
+                Trace.WriteLine("DataAccess--Excute--err" + e.Message);
                 return false;
             }
 
