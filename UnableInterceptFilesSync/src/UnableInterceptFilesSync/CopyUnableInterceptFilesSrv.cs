@@ -38,8 +38,8 @@ namespace UnableInterceptFilesSync
                 string errMsg;
                 // The flag is set to "0" before anything is touched and only set to "1" after copy
                 // and registration finish, so an interrupted run leaves "0" behind.
-                bool bl = ServiceCallSrv.WriteRegistry(@"SOFTWARE\Selsaro\WF\V8.700\Install\SmartGuid", "patchFileCopySuccess", "0", out errMsg);
-                if (!bl)
+                bool success = ServiceCallSrv.WriteRegistry(@"SOFTWARE\Selsaro\WF\V8.700\Install\SmartGuid", "patchFileCopySuccess", "0", out errMsg);
+                if (!success)
                 {
                     Trace.WriteLine("patchFileCopySuccess写入异常：" + errMsg);
                     return;
@@ -61,8 +61,8 @@ namespace UnableInterceptFilesSync
                 // args[1] is the parent window handle passed as text; an empty value shows the
                 // retry dialog unowned. The monitoring service is restarted on both outcomes so a
                 // failed copy never leaves it stopped.
-                bl = SyncUnableInterceptFiles(ds.Tables[0], strTempDir, strU8InstallPath, args[1]);
-                if (!bl)
+                success = SyncUnableInterceptFiles(ds.Tables[0], strTempDir, strU8InstallPath, args[1]);
+                if (!success)
                 {
                     Functions.StartService("u8smartclientmonitor");
                     return;

@@ -164,15 +164,15 @@ namespace UnableInterceptFilesSync
         {
             try
             {
-                bool flag = false;
+                bool tableRecreated = false;
                 string msg = string.Empty;
-                bool b = Functions.DropNewOrInterfaceChangeRegistryFilesTable(out flag, out msg);
-                if (!b)
+                bool success = Functions.DropNewOrInterfaceChangeRegistryFilesTable(out tableRecreated, out msg);
+                if (!success)
                 {
                     MessageBox.Show(msg,"peldavik U8");
                     return;
                 }
-                if(flag)
+                if(tableRecreated)
                 {
                     System.Diagnostics.Trace.WriteLine("kill U8");
                     Functions.KillU8RelationProcesses();
