@@ -174,7 +174,7 @@ namespace peldavik.U8.IntelInstall.Patchsync.Common
                     {
                         sqlcmd.Connection = sqlconn;
                         SQLiteHelper sqliteHelper = new SQLiteHelper(sqlcmd);
-                        int num = 0;
+                        int lockedCount = 0;
 
                         while (true)
                         {
@@ -183,7 +183,7 @@ namespace peldavik.U8.IntelInstall.Patchsync.Common
                             {
                                 sqlconn.Open();
 
-                                if (num < 6000)
+                                if (lockedCount < 6000)
                                 {
                                     System.Diagnostics.Trace.WriteLine("补丁同步写本地数据库---开启事物");
                                     sqliteHelper.BeginTransaction();
@@ -209,7 +209,7 @@ namespace peldavik.U8.IntelInstall.Patchsync.Common
                                 sqliteHelper.Rollback();
                                 if(e.Message.ToLower().Contains("database is locked"))
                                 {
-                                    num++;
+                                    lockedCount++;
                                     System.Threading.Thread.Sleep(100);
 
                                     System.Diagnostics.Trace.WriteLine("DataAccess----Excute因为database is locked执行不成功，strConn=" + strConn);
@@ -230,7 +230,7 @@ namespace peldavik.U8.IntelInstall.Patchsync.Common
             }
             catch(Exception e)
             {
-                System.Diagnostics.Trace.WriteLine("DataAccess--Excute--err" + e.Message.ToString());
+                System.Diagnostics.Trace.WriteLine("DataAccess--Excute--err" + e.Message);
                 return false;
             }
         }
