@@ -76,9 +76,9 @@ namespace peldavik.U8.IntelInstall.Patchsync.Common
             //下载文件
             string strMsg = string.Format("download {0}:4522 \"{1}\" \"{2}\"",
                 strAppServer, strServerFilePath, strClientFilePath);
-            bool b = SendMessage(strMsg, out strError);
+            bool success = SendMessage(strMsg, out strError);
 
-            if (!b)
+            if (!success)
             {
                 strError = string.Format("strMsg:{0} error:{1}", strMsg, strError);
                 Functions.sbImportantError.AppendLine(strError);
@@ -86,7 +86,7 @@ namespace peldavik.U8.IntelInstall.Patchsync.Common
 
             if (isInnerBeginAndEnd)
                 End();
-            return b;
+            return success;
         }
 
         /// <summary>
@@ -118,12 +118,12 @@ namespace peldavik.U8.IntelInstall.Patchsync.Common
                 Begin();
             }
             string strMsg = string.Format("SetRegKeyValue \"{0}\" \"{1}\" \"{2}\"", key, item, value);
-            bool b = SendMessage(strMsg, out strError);
+            bool success = SendMessage(strMsg, out strError);
 
             if (isInnerBeginAndEnd)
                 End();
 
-            return b;
+            return success;
         }
 
         /// <summary>
@@ -151,12 +151,12 @@ namespace peldavik.U8.IntelInstall.Patchsync.Common
                 Begin();
             }
             string strMsg = string.Format("taskkill /PID {0} /F", processId);
-            bool b = SendMessage(strMsg, out strError);
+            bool success = SendMessage(strMsg, out strError);
 
             if (isInnerBeginAndEnd)
                 End();
 
-            return b;
+            return success;
         }
 
         /// <summary>
@@ -186,12 +186,12 @@ namespace peldavik.U8.IntelInstall.Patchsync.Common
                 Begin();
             }
             string strMsg = string.Format("gethandle \"{0}\"", strFileNames);
-            bool b = SendMessage(strMsg, out result, out strError);
+            bool success = SendMessage(strMsg, out result, out strError);
 
             if (isInnerBeginAndEnd)
                 End();
 
-            return b;
+            return success;
         }
 
         /// <summary>
@@ -221,12 +221,12 @@ namespace peldavik.U8.IntelInstall.Patchsync.Common
                 Begin();
             }
             string strMsg = string.Format("{0} \"{1}\"", regType, strFilePath);
-            bool b = SendMessage(strMsg, out strError);
+            bool success = SendMessage(strMsg, out strError);
 
             if (isInnerBeginAndEnd)
                 End();
 
-            return b;
+            return success;
         }
 
         /// <param name="strProgramPath">程序路径</param>
@@ -258,13 +258,13 @@ namespace peldavik.U8.IntelInstall.Patchsync.Common
             {
                 strMsg += string.Format(" {0}", str);
             }
-            bool b = SendMessage(strMsg, out strError);
+            bool success = SendMessage(strMsg, out strError);
 
             if (isInnerBeginAndEnd)
             {
                 End();
             }
-            return b;
+            return success;
         }
         #endregion
 
@@ -324,10 +324,10 @@ namespace peldavik.U8.IntelInstall.Patchsync.Common
         }
         #endregion
 
-        public static void KillProcess(int p)
+        public static void KillProcess(int processId)
         {
             string strError = string.Empty;
-            if (!KillProcess(p, out strError))
+            if (!KillProcess(processId, out strError))
                 Trace.WriteLine("KillProcess--err:" + strError);
         }
     }
