@@ -105,17 +105,17 @@ namespace peldavik.U8.GC.Entity {
         public static string GetOleDbConnStr(string appServer, string dataSource, string dbName) {
             // An empty app server means this machine.
             if (string.IsNullOrEmpty(appServer)) appServer = Environment.MachineName;
-            var l = new clsLogin();
+            var login = new clsLogin();
             // The request to the login component is the server name and a process-derived key,
             // separated by tabs.
-            string m = $"{appServer}\t{GenerateKeyEx()}";
+            string request = $"{appServer}\t{GenerateKeyEx()}";
             string cs = null;
             // With no data source the default connection is used; otherwise a culture suffix is
             // appended before asking for that data source.
-            if (string.IsNullOrEmpty(dataSource)) cs = l.GetDefaultConnstring(m);
+            if (string.IsNullOrEmpty(dataSource)) cs = login.GetDefaultConnstring(request);
             else {
-                m += "\tzh-CN";
-                cs = l.GetDataSourceConnstring(m, dataSource);
+                request += "\tzh-CN";
+                cs = login.GetDataSourceConnstring(request, dataSource);
             }
             var csb = new DbConnectionStringBuilder { ConnectionString = cs };
             // Only the catalog is replaced; server and credentials come from the login component.
@@ -124,8 +124,8 @@ namespace peldavik.U8.GC.Entity {
         }
 
         public static UserData GetNetLogin(string token) {
-            var l = new clsLogin();
-            return l.GetLoginInfo(token);
+            var login = new clsLogin();
+            return login.GetLoginInfo(token);
         }
 
         public static void Init(string currentDataConnStr, string currentSysConnStr, string mainAccOledbConnStr) {
@@ -152,10 +152,10 @@ namespace peldavik.U8.GC.Entity {
             int proc = GetCurrentProcessId();
             // Mixes process id, heap handle and thread id; the int shifts happen before widening
             // to long, so high bits of heap << 16 can be lost.
-            long l = proc << 2 | heap << 16;
-            l += thread;
-            l += proc >> 2;
-            return l;
+            long key = proc << 2 | heap << 16;
+            key += thread;
+            key += proc >> 2;
+            return key;
         }
     }
 }

@@ -152,29 +152,29 @@ namespace peldavik.U8.GC.Entity.Data
                 rs = new ADODB.Recordset();
                 // voucherId is a long formatted straight into the SQL text.
                 rs.Open($"select * from {voucher.MainTable} where {voucher.MainKey} = {voucherId}", conn, CursorTypeEnum.adOpenKeyset, LockTypeEnum.adLockOptimistic, -1);
-                string xml = null;
+                string headXml = null;
                 // An empty recordset leaves its XML as null, so the returned list always has two
                 // entries: header XML first, then body XML, either of which may be null.
                 if (!rs.EOF)
                 {
                     var d = new DOMDocument();
                     rs.Save(d, PersistFormatEnum.adPersistXML);
-                    xml = d.xml;
+                    headXml = d.xml;
                     if (Marshal.IsComObject(d)) Marshal.ReleaseComObject(d);
                 }
                 rs.Close();
                 rs.Open($"select * from {voucher.SubTable} where {voucher.MainKey} = {voucherId}", conn, CursorTypeEnum.adOpenKeyset, LockTypeEnum.adLockOptimistic, -1);
-                string xml1 = null;
+                string bodyXml = null;
                 if (!rs.EOF)
                 {
                     var d = new DOMDocument();
                     rs.Save(d, PersistFormatEnum.adPersistXML);
-                    xml1 = d.xml;
+                    bodyXml = d.xml;
                     if (Marshal.IsComObject(d)) Marshal.ReleaseComObject(d);
                 }
                 rs.Close();
-                data.Add(xml);
-                data.Add(xml1);
+                data.Add(headXml);
+                data.Add(bodyXml);
                 conn.Close();
                 return data;
             }
