@@ -56,7 +56,7 @@ namespace peldavik.U8.GC.Entity.Data
             // Returns null unless exactly one row comes back.
             if (g?.Tables?.Count > 0 && g.Tables[0].Rows.Count == 1) {
                 var r = g.Tables[0].Rows[0];
-                var m = new Group {
+                return new Group {
                     AccId = Utils.Get<string>(r, "account"),
                     AccName = Utils.Get<string>(r, "accountName"),
                     AppServer = Utils.Get<string>(r, "appServer"),
@@ -71,7 +71,6 @@ namespace peldavik.U8.GC.Entity.Data
                     DbName = null,
                     SaPwd = null
                 };
-                return m;
             }
             return null;
         }

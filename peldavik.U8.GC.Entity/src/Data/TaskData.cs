@@ -268,9 +268,8 @@ namespace peldavik.U8.GC.Entity.Data
                 // Only direct children in status Ready ('0') or Successed ('1') are returned.
                 // Dapper buffers results by default, so the list is still readable after the
                 // connection is disposed.
-                var result = conn.Query<GCTask>("select t1.* from GC_SynergismTaskLog t1 with(nolock) where (t1.fatherId = @mainId) and t1.cVoucherType = @cardNumber and t1.cStatus in ('0', '1')"
+                return conn.Query<GCTask>("select t1.* from GC_SynergismTaskLog t1 with(nolock) where (t1.fatherId = @mainId) and t1.cVoucherType = @cardNumber and t1.cStatus in ('0', '1')"
                     , new { mainId, cardNumber });
-                return result;
             }
         }
 
@@ -302,9 +301,8 @@ namespace peldavik.U8.GC.Entity.Data
             {
                 conn.Open();
                 // Only tasks on group-collaboration nodes (bGCTask = 1) are listed.
-                var result = conn.Query<GCTask>("select t1.* from GC_SynergismTaskLog t1 with(nolock) where t1.cStatus = @cStatus and t1.bGCTask = 1"
+                return conn.Query<GCTask>("select t1.* from GC_SynergismTaskLog t1 with(nolock) where t1.cStatus = @cStatus and t1.bGCTask = 1"
                     , new { cStatus = Utils.Value(status) });
-                return result;
             }
         }
 
