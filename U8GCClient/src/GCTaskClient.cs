@@ -47,9 +47,9 @@ namespace U8GCClient
                 }
                 GCRoute route = RouteData.GetRoute(routeId);
                 VerifyRoute(routeId, route);
-                VoucherInfo iif = VoucherData.GetVoucherInfo(infoEle.Element("cardnumber").Value);
+                VoucherInfo info = VoucherData.GetVoucherInfo(infoEle.Element("cardnumber").Value);
                 string voucherId = infoEle.Element("voucherid").Value;
-                Voucher v = VoucherData.GetVoucherData(iif, long.Parse(voucherId), true);
+                Voucher v = VoucherData.GetVoucherData(info, long.Parse(voucherId), true);
                 if (v == null)
                 {
                     throw new Exception(string.Format("未找到ID为{0}的单据数据。", voucherId));
@@ -60,7 +60,7 @@ namespace U8GCClient
                 // The route looks up the node by the card number taken from the voucher metadata,
                 // not by the raw input string. A voucher type that is not on the route is accepted
                 // without creating a task.
-                RouteNode startNode = route.FindNode(iif.CardNumber);
+                RouteNode startNode = route.FindNode(info.CardNumber);
                 if (startNode == null)
                 {
                     message = "单据未在协同线路流程中。";
@@ -83,8 +83,8 @@ namespace U8GCClient
                     message = "当前集团管控组织未启用，无法设置协同路线。";
                     return false;
                 }
-                v.TraderType = iif.TraderType;
-                v.TraderCode = v.GetValue<string>(iif.TraderField);
+                v.TraderType = info.TraderType;
+                v.TraderCode = v.GetValue<string>(info.TraderField);
                 TraderMapping mapping = null;
                 if (!string.IsNullOrEmpty(v.TraderCode))
                 {
@@ -331,8 +331,8 @@ namespace U8GCClient
                     // Without force, a collaboration task that has completed is protected from
                     // rollback.
                     if (task.bGCTask && task.cStatus == Utils.Value(TaskStatus.Successed) && !force) throw new Exception("单据已完成协同任务，无法回退。");
-                    VoucherInfo iif = VoucherData.GetVoucherInfo(infoEle.Element("cardnumber").Value);
-                    Voucher v = VoucherData.GetVoucherData(iif, long.Parse(voucherId), false);
+                    VoucherInfo info = VoucherData.GetVoucherInfo(infoEle.Element("cardnumber").Value);
+                    Voucher v = VoucherData.GetVoucherData(info, long.Parse(voucherId), false);
                     // The voucher is reloaded to see whether it still exists. A voucher that has
                     // gone closes the task instead of reopening it.
                     if (v == null)
@@ -342,7 +342,7 @@ namespace U8GCClient
                     }
                     else
                     {
-                        object audit = v.GetValue<object>(iif.AuditField);
+                        object audit = v.GetValue<object>(info.AuditField);
                         task.cStatus = task.bGCTask ? Utils.Value(TaskStatus.Prepare) : Utils.Value(TaskStatus.Successed);
                         task.cErrorDesc = task.bGCTask ? "单据已保存，等待终审" : "单据已保存";
                     }
@@ -376,8 +376,8 @@ namespace U8GCClient
                 GCTask task = TaskData.GetTask(login.DataSource, routeId, cardnumber, voucherId);
                 if (task != null)
                 {
-                    VoucherInfo iif = VoucherData.GetVoucherInfo(infoEle.Element("cardnumber").Value);
-                    Voucher v = VoucherData.GetVoucherData(iif, long.Parse(voucherId), false);
+                    VoucherInfo info = VoucherData.GetVoucherInfo(infoEle.Element("cardnumber").Value);
+                    Voucher v = VoucherData.GetVoucherData(info, long.Parse(voucherId), false);
                     if (v == null)
                     {
                         task.cErrorDesc = "单据已删除";
@@ -385,7 +385,7 @@ namespace U8GCClient
                     }
                     else
                     {
-                        object audit = v.GetValue<object>(iif.AuditField);
+                        object audit = v.GetValue<object>(info.AuditField);
                         // A non-empty audit field means the voucher has final approval. The status
                         // is then rebuilt exactly as Submit sets it. Otherwise it is rebuilt as
                         // after a plain save.
@@ -441,11 +441,11 @@ namespace U8GCClient
                 }
                 // cVoucherType holds the card number, the same key Register passes to
                 // GetVoucherInfo.
-                VoucherInfo iif = VoucherData.GetVoucherInfo(task.cVoucherType);
+                VoucherInfo info = VoucherData.GetVoucherInfo(task.cVoucherType);
                 // The voucher is read from the task's own account and database on the group's
                 // application server, not from the current login. A task raised in another account
                 // can therefore be reset from here.
-                Voucher v = VoucherData.GetVoucherData(iif, task.cVoucherId.Value, false, Context.GetSqlConnStr(group.AppServer, task.cAccId, task.cDatabaseName));
+                Voucher v = VoucherData.GetVoucherData(info, task.cVoucherId.Value, false, Context.GetSqlConnStr(group.AppServer, task.cAccId, task.cDatabaseName));
                 if (v == null)
                 {
                     task.cErrorDesc = "单据已删除";
@@ -453,7 +453,7 @@ namespace U8GCClient
                 }
                 else
                 {
-                    object audit = v.GetValue<object>(iif.AuditField);
+                    object audit = v.GetValue<object>(info.AuditField);
                     if (audit + "" != "")
                     {
                         task.cStatus = task.bGCTask ? Utils.Value(TaskStatus.Ready) : Utils.Value(TaskStatus.Successed);
@@ -502,9 +502,9 @@ namespace U8GCClient
                     message = "协同线路已停用。";
                     return false;
                 }
-                VoucherInfo iif = VoucherData.GetVoucherInfo(infoEle.Element("cardnumber").Value);
+                VoucherInfo info = VoucherData.GetVoucherInfo(infoEle.Element("cardnumber").Value);
                 string voucherId = infoEle.Element("voucherid").Value;
-                Voucher v = VoucherData.GetVoucherData(iif, long.Parse(voucherId), false);
+                Voucher v = VoucherData.GetVoucherData(info, long.Parse(voucherId), false);
                 if (v == null)
                 {
                     throw new Exception(string.Format("未找到ID为{0}的单据数据。", voucherId));
@@ -512,7 +512,7 @@ namespace U8GCClient
                 v.GCRouteId = routeId;
                 v.AccId = login.DataSource;
                 v.DbName = Utils.GetDbName(login.UFDataConnstringForNet);
-                RouteNode startNode = route.FindNode(iif.CardNumber);
+                RouteNode startNode = route.FindNode(info.CardNumber);
                 if (startNode == null)
                 {
                     message = "单据未在协同线路流程中。";
@@ -530,8 +530,8 @@ namespace U8GCClient
                 bool gcNodeCanGenerate = true;
                 if (startNode.IsGCNode)
                 {
-                    v.TraderType = iif.TraderType;
-                    v.TraderCode = v.GetValue<string>(iif.TraderField);
+                    v.TraderType = info.TraderType;
+                    v.TraderCode = v.GetValue<string>(info.TraderField);
                     if (string.IsNullOrEmpty(v.TraderCode)) gcNodeCanGenerate = false;
                     else
                     {
