@@ -172,8 +172,8 @@ namespace U8GCClient
                     }
                     if (mainTask == null)
                     {
-                        // With the default of 0, a missing GCSourceId still yields a non-empty
-                        // string, so this check only fails when GetValue itself returns null.
+                        // GCSourceId is read from the first body row (row 0); with no rows, no
+                        // such field or a null value GetValue gives null, and the check fails.
                         object sid = v.GetValue<int?>("GCSourceId", 0);
                         if (string.IsNullOrEmpty(sid + "")) throw new Exception("单据在协同路线中但未携带协同起始单据ID。");
 
