@@ -27,8 +27,8 @@ namespace peldavik.U8.GC.ArchivesService
             try
             {
                 //Key存在值，就是被序列化传参的
-                StringKeyDirtyFlagMap dataMap = (StringKeyDirtyFlagMap)context.JobDetail.JobDataMap;
-                String connStr = (String)dataMap.GetString("ConnectionString");
+                StringKeyDirtyFlagMap dataMap = context.JobDetail.JobDataMap;
+                String connStr = dataMap.GetString("ConnectionString");
                 // A new TaskExec is created for every scheduled run.
                 TaskExec TaskExec = new TaskExec();
                 TaskExec.Run();

@@ -37,15 +37,13 @@ namespace peldavik.U8.GC.ArchivesService
 			try
 			{
 				string conn = peldavik.U8.GC.Entity.Context.GetSqlConnStr(null, null, "ufsystem");
-				bool flag = string.IsNullOrEmpty(conn);
-				if (flag)
+				if (string.IsNullOrEmpty(conn))
 				{
 					throw new Exception("档案无法获取默认数据库连接。");
 				}
 				peldavik.U8.GC.Entity.Context.MainSysConnStr = conn;
 				string mainAccount = peldavik.U8.GC.Entity.Data.GroupData.GetMainAccount(conn);
-				bool flag2 = string.IsNullOrEmpty(mainAccount);
-				if (flag2)
+				if (string.IsNullOrEmpty(mainAccount))
 				{
 					throw new Exception("档案无法获取集团管控主账套。");
 				}
@@ -53,14 +51,12 @@ namespace peldavik.U8.GC.ArchivesService
 				// Built-in service account signed in against the local server on the group's main
 				// ledger; its password comes from this assembly's settings file.
 				bool ok = netLogin.login("DP", "asuser", ServiceUserPassword, "127.0.0.1", "1899-01-01", mainAccount, null, false);
-				bool flag3 = !ok;
-				if (flag3)
+				if (!ok)
 				{
 					throw new Exception(netLogin.ErrDescript);
 				}
 				vbLogin = new U8Login.clsLogin();
-				bool flag4 = !vbLogin.ConstructLoginEx(netLogin.userToken, netLogin.GetLoginInfo());
-				if (flag4)
+				if (!vbLogin.ConstructLoginEx(netLogin.userToken, netLogin.GetLoginInfo()))
 				{
 					throw new Exception("档案构造VBLogin对象失败。");
 				}
@@ -95,13 +91,11 @@ namespace peldavik.U8.GC.ArchivesService
 			{
 				try
 				{
-					bool flag = this.NetLogin != null;
-					if (flag)
+					if (this.NetLogin != null)
 					{
 						// SubLogout runs only when a DP sub-login exists, because Init never makes
 						// one and Rebuild always does.
-						bool flag2 = !string.IsNullOrEmpty(this.NetLogin.GetTaskID("DP"));
-						if (flag2)
+						if (!string.IsNullOrEmpty(this.NetLogin.GetTaskID("DP")))
 						{
 							this.NetLogin.SubLogout("DP");
 						}
@@ -111,8 +105,7 @@ namespace peldavik.U8.GC.ArchivesService
 				finally
 				{
 					// The COM login is released even when the .NET logout threw.
-					bool flag3 = this.VBLogin != null;
-					if (flag3)
+					if (this.VBLogin != null)
 					{
 						// Release the COM object at once so the login is not held until the
 						// finalizer runs; the managed login object has nothing to release.
@@ -131,16 +124,14 @@ namespace peldavik.U8.GC.ArchivesService
 		{
 			// Release the previous session first so two logins never stay open under one context.
 			this.Reset();
-			bool flag = string.IsNullOrEmpty(user);
-			if (flag)
+			if (string.IsNullOrEmpty(user))
 			{
 				user = "asuser";
 				pwd = ServiceUserPassword;
 			}
 			this.NetLogin = new clsLogin();
 			bool ok = this.NetLogin.login("DP", user, pwd, appserver, date, account, null, false);
-			bool flag2 = !ok;
-			if (flag2)
+			if (!ok)
 			{
 				throw new Exception(this.NetLogin.ErrDescript);
 			}
@@ -148,14 +139,12 @@ namespace peldavik.U8.GC.ArchivesService
 			// VBLogin below.
 			this.NetLogin.SubLogin("DP");
 			this.VBLogin = new U8Login.clsLogin();
-			bool flag3 = !this.VBLogin.ConstructLoginEx(this.NetLogin.userToken, this.NetLogin.GetLoginInfo());
-			if (flag3)
+			if (!this.VBLogin.ConstructLoginEx(this.NetLogin.userToken, this.NetLogin.GetLoginInfo()))
 			{
 				throw new Exception("构造VBLogin对象失败。");
 			}
-			U8Login.clsLogin vbLogin = this.VBLogin;
-			string text = this.NetLogin.GetTaskID("DP");
-			vbLogin.set_TaskId(ref text);
+			string taskId = this.NetLogin.GetTaskID("DP");
+			this.VBLogin.set_TaskId(ref taskId);
 			log.Info(string.Format("服务登录上下文重新构造成功：AppServer={0},Account={1}", appserver, account));
 		}
 
@@ -194,22 +183,20 @@ namespace peldavik.U8.GC.ArchivesService
 			{
 				ctx = TaskContext.Init();
 				log.Info("档案协同任务开始:取出全部就绪任务");
-				IEnumerable<peldavik.U8.GC.ArchivesEntity.GCTask> gCTasks = peldavik.U8.GC.ArchivesEntity.TaskData.GetTask(peldavik.U8.GC.ArchivesEntity.TaskStatus.TNew);
-				bool flag = gCTasks != null && gCTasks.Count<peldavik.U8.GC.ArchivesEntity.GCTask>() > 0;
-				if (flag)
+				IEnumerable<peldavik.U8.GC.ArchivesEntity.GCTask> tasks = peldavik.U8.GC.ArchivesEntity.TaskData.GetTask(peldavik.U8.GC.ArchivesEntity.TaskStatus.TNew);
+				if (tasks != null && tasks.Count<peldavik.U8.GC.ArchivesEntity.GCTask>() > 0)
 				{
 					// Only used to log the id range; both stay 0 when no tasks are pending.
-					dMinId = gCTasks.Min((peldavik.U8.GC.ArchivesEntity.GCTask GCTask) => GCTask.autoId);
-					dMaxId = gCTasks.Max((peldavik.U8.GC.ArchivesEntity.GCTask GCTask) => GCTask.autoId);
+					dMinId = tasks.Min((peldavik.U8.GC.ArchivesEntity.GCTask task) => task.autoId);
+					dMaxId = tasks.Max((peldavik.U8.GC.ArchivesEntity.GCTask task) => task.autoId);
 				}
-				log.Info(string.Format("待协同档案任务数：{0} ({1}--{2})", gCTasks.Count<peldavik.U8.GC.ArchivesEntity.GCTask>(), dMinId, dMaxId));
+				log.Info(string.Format("待协同档案任务数：{0} ({1}--{2})", tasks.Count<peldavik.U8.GC.ArchivesEntity.GCTask>(), dMinId, dMaxId));
 				int succNum = 0;
-				foreach (peldavik.U8.GC.ArchivesEntity.GCTask task in gCTasks)
+				foreach (peldavik.U8.GC.ArchivesEntity.GCTask task in tasks)
 				{
 					// VBLogin is cleared only by Reset, so a null here means the session was torn
 					// down and a fresh login is needed before the next task.
-					bool flag2 = ctx.VBLogin == null;
-					if (flag2)
+					if (ctx.VBLogin == null)
 					{
 						// Init returns null on failure, so the ctx.VBLogin check on the next task
 						// throws and ends the whole run in the outer catch.
@@ -225,8 +212,7 @@ namespace peldavik.U8.GC.ArchivesService
 			}
 			finally
 			{
-				bool flag4 = ctx != null;
-				if (flag4)
+				if (ctx != null)
 				{
 					ctx.Reset();
 				}
