@@ -24,7 +24,7 @@ namespace peldavik.U8.GC.ArchivesService
             string err = string.Empty;
             try
             {
-                bool flag = false;
+                bool success = false;
                 string Optype = task.cOperativeType;
                 string StateOperative = string.Empty;//产生操作
                 // The table name is lowercased so the switches below match whatever case the task
@@ -94,7 +94,7 @@ namespace peldavik.U8.GC.ArchivesService
                             case "fitem":
                             case "foreigncurrency":
                             case "customerrank":
-                                flag = Utils.Delete(task, destSqlConn, ref err);
+                                success = Utils.Delete(task, destSqlConn, ref err);
                                 break;
                             case "hr_hi_person":
                                 // Persons are deleted through the HR transfer call with an opt='3'
@@ -106,7 +106,7 @@ namespace peldavik.U8.GC.ArchivesService
                                 dstConn1.Open(destconnstr, "", "", -1);
                                 try
                                 {
-                                    flag = archiveObject.TransHrPerson(context.VBLogin, dstConn1, xmldoc, task.cTableName, ref err, "Hr");
+                                    success = archiveObject.TransHrPerson(context.VBLogin, dstConn1, xmldoc, task.cTableName, ref err, "Hr");
                                 }
                                 finally
                                 {
@@ -114,7 +114,7 @@ namespace peldavik.U8.GC.ArchivesService
                                 }
                                 break;
                             default:
-                                flag = archiveObject.Delete(task.cCodeID, task.cIDFieldName, task.cTableName, ref err, "gcsysnarchive");
+                                success = archiveObject.Delete(task.cCodeID, task.cIDFieldName, task.cTableName, ref err, "gcsysnarchive");
                                 break;
                         }
 
@@ -123,7 +123,7 @@ namespace peldavik.U8.GC.ArchivesService
 
                         log.Info("档案协同新增修改archives.RowInfo开始初始化:" + archives.RowXml);
 
-                        // A StateType other than "1" or "2" matches no case. flag then stays false
+                        // A StateType other than "1" or "2" matches no case. success then stays false
                         // and StateOperative stays empty, so the task is marked failed.
                         switch (Utils.Value(archives.StateType))
                         {
@@ -132,13 +132,13 @@ namespace peldavik.U8.GC.ArchivesService
                                 switch (intable)
                                 {
                                     case "hr_ct000":
-                                        flag = HR_CT000Data.Add(archives.HRPTyep, destSqlConn, ref err);
+                                        success = HR_CT000Data.Add(archives.HRPTyep, destSqlConn, ref err);
                                         break;
                                     case "hr_hi_person":
-                                        flag = archiveObject.Add(archives.RowXml, archives.TableName, ref err);
+                                        success = archiveObject.Add(archives.RowXml, archives.TableName, ref err);
                                         // If the main person row was not added, the related
                                         // records are skipped and err keeps the Add message.
-                                        if (!flag) break;
+                                        if (!success) break;
                                         // Each related step below runs even if an earlier one
                                         // failed. After each step its message is moved into emsg
                                         // and err is cleared, so the next step starts empty and no
@@ -183,42 +183,42 @@ namespace peldavik.U8.GC.ArchivesService
                                         // Succeeds only if all six related steps succeed.
                                         // Otherwise the combined messages replace err for the
                                         // failure text.
-                                        if (pic && job && ba && pc && p && u) flag = true;
+                                        if (pic && job && ba && pc && p && u) success = true;
                                         else
                                         {
                                             err = emsg;
-                                            flag = false;
+                                            success = false;
                                         }
                                         break;
                                     case "fitem":
-                                        flag = AFitemData.Add(archives.FItem, destSqlConn, ref err);
+                                        success = AFitemData.Add(archives.FItem, destSqlConn, ref err);
                                         break;
                                     case "tradeclass":
-                                        flag = TradeClassData.Add(archives.TCs, destSqlConn, ref err);
+                                        success = TradeClassData.Add(archives.TCs, destSqlConn, ref err);
                                         break;
                                     case "foreigncurrency":
-                                        flag = ForeigncurrencyData.Add(archives.BZ, destSqlConn, ref err);
+                                        success = ForeigncurrencyData.Add(archives.BZ, destSqlConn, ref err);
                                         break;
                                     case "customerrank":
-                                        flag = CustomerRankData.Add(archives.CRK, destSqlConn, ref err);
+                                        success = CustomerRankData.Add(archives.CRK, destSqlConn, ref err);
                                         break;
                                     case "inventory":
-                                        flag = archiveObject.Add(archives.RowXml, archives.TableName, ref err);
+                                        success = archiveObject.Add(archives.RowXml, archives.TableName, ref err);
                                         // Pictures are written only after the main row exists in
                                         // the target.
-                                        if (!flag) break;
-                                        flag = InventoryPicData.Add(task, archives.Pic, destSqlConn, ref err);
+                                        if (!success) break;
+                                        success = InventoryPicData.Add(task, archives.Pic, destSqlConn, ref err);
                                         break;
                                     case "sa_invuprice":
-                                        flag = InvpriceData.InvpriceAdd(task, archives, destSqlConn, ref err);
+                                        success = InvpriceData.InvpriceAdd(task, archives, destSqlConn, ref err);
                                         break;
                                     case "customer":
-                                        flag = archiveObject.Add(archives.RowXml, archives.TableName, ref err);
-                                        if (!flag) break;
-                                        flag = CustomerPicData.Add(task, archives.CusPic, destSqlConn, ref err);
+                                        success = archiveObject.Add(archives.RowXml, archives.TableName, ref err);
+                                        if (!success) break;
+                                        success = CustomerPicData.Add(task, archives.CusPic, destSqlConn, ref err);
                                         break;
                                     default:
-                                        flag = archiveObject.Add(archives.RowXml, archives.TableName, ref err);
+                                        success = archiveObject.Add(archives.RowXml, archives.TableName, ref err);
                                         break;
                                 }
 
@@ -231,11 +231,11 @@ namespace peldavik.U8.GC.ArchivesService
                                         // For these tables a modify uses the same Add helpers as a
                                         // new record, so those helpers have to handle a row that
                                         // already exists.
-                                        flag = HR_CT000Data.Add(archives.HRPTyep, destSqlConn, ref err);
+                                        success = HR_CT000Data.Add(archives.HRPTyep, destSqlConn, ref err);
                                         break;
                                     case "hr_hi_person":
                                         string emsg = string.Empty;
-                                        // If Modify fails, flag is still false from its
+                                        // If Modify fails, success is still false from its
                                         // initialisation, so the task fails with the Modify
                                         // message in err.
                                         if (!archiveObject.Modify(archives.RowXml, archives.TableName, ref err)) break;
@@ -275,37 +275,37 @@ namespace peldavik.U8.GC.ArchivesService
                                             emsg += err;
                                             err = "";
                                         }
-                                        if (pic && job && ba && pc && p && u) flag = true;
+                                        if (pic && job && ba && pc && p && u) success = true;
                                         else
                                         {
                                             err = emsg;
-                                            flag = false;
+                                            success = false;
                                         }
                                         break;
                                     case "fitem":
-                                        flag = AFitemData.Add(archives.FItem, destSqlConn, ref err);
+                                        success = AFitemData.Add(archives.FItem, destSqlConn, ref err);
                                         break;
                                     case "tradeclass":
-                                        flag = TradeClassData.Add(archives.TCs, destSqlConn, ref err);
+                                        success = TradeClassData.Add(archives.TCs, destSqlConn, ref err);
                                         break;
                                     case "foreigncurrency":
-                                        flag = ForeigncurrencyData.Add(archives.BZ, destSqlConn, ref err);
+                                        success = ForeigncurrencyData.Add(archives.BZ, destSqlConn, ref err);
                                         break;
                                     case "customerrank":
-                                        flag = CustomerRankData.Add(archives.CRK, destSqlConn, ref err);
+                                        success = CustomerRankData.Add(archives.CRK, destSqlConn, ref err);
                                         break;
                                     case "inventory":
-                                        // Same as for persons: a failed Modify leaves flag false
+                                        // Same as for persons: a failed Modify leaves success false
                                         // and skips the picture step.
                                         if (!archiveObject.Modify(archives.RowXml, archives.TableName, ref err)) break;
-                                        flag = InventoryPicData.Add(task, archives.Pic, destSqlConn, ref err);
+                                        success = InventoryPicData.Add(task, archives.Pic, destSqlConn, ref err);
                                         break;
                                     case "customer":
                                         if (!archiveObject.Modify(archives.RowXml, archives.TableName, ref err)) break;
-                                        flag = CustomerPicData.Add(task, archives.CusPic, destSqlConn, ref err);
+                                        success = CustomerPicData.Add(task, archives.CusPic, destSqlConn, ref err);
                                         break;
                                     default:
-                                        flag = archiveObject.Modify(archives.RowXml, archives.TableName, ref err);
+                                        success = archiveObject.Modify(archives.RowXml, archives.TableName, ref err);
                                         break;
                                 }
                                 break;
@@ -314,7 +314,7 @@ namespace peldavik.U8.GC.ArchivesService
                         break;
                 }
 
-                if (flag)
+                if (success)
                 {
                     return task.Complete(string.Format("[{0}]档案[{1}]完成{2}[{3}]协同：目标={4}@{5}",
                         archivesinfo.CNTableName, task.cTableName, StateOperative, task.cCodeID, task.cTargetDatabaseName, task.cTargetAccId));
