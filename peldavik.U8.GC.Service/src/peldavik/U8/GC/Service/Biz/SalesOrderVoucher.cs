@@ -100,7 +100,7 @@ namespace peldavik.U8.GC.Service.Biz
             {
                 // State 1 is ADODB's open state; closing only when open keeps a failed Open from
                 // throwing a second error inside finally.
-                if (conn.State == 1) conn.Close();
+                if (conn.State == (int)ADODB.ObjectStateEnum.adStateOpen) conn.Close();
                 //释放一下中间生成的COM
                 list.ForEach((com) =>
                 {

@@ -37,8 +37,8 @@ namespace peldavik.U8.GC.Service.Biz
         /// Desc:保存(增加/修改)单据，发货单中板房的订单
         /// </summary>
         /// <param name="V24Id">板房的订单id</param>
-        /// <param name="foo">暂不用，传空即可</param>
-        public bool Save(clsLogin login, string V24Id, string foo, out string message)
+        /// <param name="domBody">暂不用，传空即可</param>
+        public bool Save(clsLogin login, string V24Id, string domBody, out string message)
         {
             message = null;
             //全局对象集合
@@ -146,7 +146,7 @@ namespace peldavik.U8.GC.Service.Biz
 
                 // Any non-empty text returned by VerifyVouch counts as failure, and that text is
                 // the message.
-                message = (string)srvSa.VerifyVouch(doc, true);
+                message = srvSa.VerifyVouch(doc, true);
                 if (!string.IsNullOrEmpty(message))
                 {
                     return false;

@@ -36,7 +36,7 @@ namespace peldavik.U8.GC.Service.Biz
 				for (int row = 0; row < rowCount; row++)
 				{
 					// 上游来源ID，如果上游来源ID不存在则使用单据ID替代
-					int sourceId = (int)sourceVoucher.GetValue<int>("GCSourceId", row);
+					int sourceId = sourceVoucher.GetValue<int>("GCSourceId", row);
 					// Card 88 always links rows to its own voucher ID, ignoring any upstream
 					// GCSourceId.
 					if (sourceVoucher.CardNumber == "88")
