@@ -132,13 +132,13 @@ namespace peldavik.U8.GC.Service.Trans
             #region 单据联系人信息更新
             // The save service may return several ids separated by commas; empty pieces are
             // dropped, so no ids means failure.
-            var strArray = (cVouchId ?? "").Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-            if (strArray != null && strArray.Count() > 0)
+            var voucherIds = (cVouchId ?? "").Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+            if (voucherIds != null && voucherIds.Count() > 0)
             {
                 if (!string.IsNullOrEmpty(newVC.BizNotifyEventId))
                 {
                     dynamic notify = Interop.CreateComObject("UFIDA.U8.BizNotify.NotifyService");
-                    foreach (var vouchid in strArray)
+                    foreach (var vouchid in voucherIds)
                         notify.send(nextNode.Voucher.CardNumber, newVC.BizNotifyEventId, vouchid, context.VBLogin);
                 }
 
@@ -147,7 +147,7 @@ namespace peldavik.U8.GC.Service.Trans
                 // and never for the 24To01 run type.
                 if ("1" == nextNode.Entity.cBillStatus && runType != "24To01")
                 {
-                    task.AutoAudit(context, thisNode, nextNode, task.cPk, newVC, strArray);
+                    task.AutoAudit(context, thisNode, nextNode, task.cPk, newVC, voucherIds);
                 }
 
                 return task.Complete($"已生成协同单据：AppServer={group.AppServer},Account={group.DataSource}@{group.AccId},CardNumber={nextNode.Voucher.CardNumber},VoucherId={cVouchId}");
