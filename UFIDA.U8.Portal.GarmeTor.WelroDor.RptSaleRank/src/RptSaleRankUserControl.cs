@@ -87,12 +87,10 @@ namespace UFIDA.U8.Portal.GarmeTor.WelroDor.RptSaleRank
         protected override void SetCellColorAndStyle()
         {
             base.SetCellColorAndStyle();
-            UltraGridRow row;
             float percent;
             string percentString;
-            foreach (UltraGridRow rowTemp in grid1.Rows)
+            foreach (UltraGridRow row in grid1.Rows)
             {
-                row = rowTemp;
                 row.Cells["订单金额(元)"].Appearance.ImageBackgroundStyle = Infragistics.Win.ImageBackgroundStyle.Centered;
 
                 percent = 0;
