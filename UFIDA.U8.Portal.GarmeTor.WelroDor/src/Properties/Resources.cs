@@ -3,7 +3,7 @@ using System.Drawing;
 namespace UFIDA.U8.Portal.GarmeTor.WelroDor.Properties
 {
     /// <summary>
-    /// 按钮用的图片资源（原图缺失，用空白占位图：与按钮同大小的透明位图）
+    /// 按钮用的图片资源（空白占位图：与按钮同大小的透明位图）
     /// </summary>
     internal class Resources
     {
