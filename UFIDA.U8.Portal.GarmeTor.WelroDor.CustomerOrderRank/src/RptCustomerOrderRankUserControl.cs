@@ -36,7 +36,7 @@ namespace UFIDA.U8.Portal.GarmeTor.WelroDor.CustomerOrderRank
             // The first view is the current month, matching btn_month.
             grid1.DataSource = GetObj.GetData(DateDimension.Month);
             grid1.DataBind();
-            // Columns are sized only here; the period buttons rebind without sizing again.
+            // Columns are sized here and on every resize of the grid; the period buttons rebind without sizing.
             SetColumnWidth();
             SetCellColorAndStyle();
             GridAppearancesController.SetDifferentColor(grid1);

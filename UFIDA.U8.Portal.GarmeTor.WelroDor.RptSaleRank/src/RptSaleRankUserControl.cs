@@ -65,8 +65,8 @@ namespace UFIDA.U8.Portal.GarmeTor.WelroDor.RptSaleRank
 
             // The shares are 1/10, 1/5, 3/10, 3/10 and 1/10 of the width, with integer division
             // first. For example, width 1005 gives 100, 201, 300, 300 and 100, which totals 1001.
-            // The bound table needs at least five columns in this order. This runs only from
-            // InitData, so it uses the width at that moment.
+            // The bound table needs at least five columns in this order. This runs from InitData
+            // and on every resize of the grid, with the width at that moment.
             int width = this.grid1.Width;
             grid1.DisplayLayout.Bands[0].Columns[0].Width = width / 10;
             grid1.DisplayLayout.Bands[0].Columns[1].Width = width / 5;
