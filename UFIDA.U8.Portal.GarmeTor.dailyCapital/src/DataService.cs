@@ -212,9 +212,9 @@ namespace UFIDA.U8.Portal.GarmeTor.dailyCapital
         /// <returns></returns>
         public System.Data.DataTable GetData(clsLogin clsLogin)
         {
-            // Data comes from 007 DataService; the columns used later are ccode, ccode_name,
+            // Data comes from GarmeTor.DataService; the columns used later are ccode, ccode_name,
             // cOrgCode, cOrgName, mb_f, md, mc and me_f.
-            return ((GarmeTor.DataService.IGetData)new GarmeTor.DataService.GetdailyCapitalData(clsLogin)).GetData();
+            return new GarmeTor.DataService.GetdailyCapitalData(clsLogin).GetData();
         }
         /// <summary>
         /// 获取组织名称
@@ -224,11 +224,11 @@ namespace UFIDA.U8.Portal.GarmeTor.dailyCapital
         private string GetOrgName(clsLogin clsLogin)
         {
             //根据当前登录账套取组织
-            string accName = Convert.ToString(((_clsLogin)clsLogin).cAccName);
+            string accName = Convert.ToString(clsLogin.cAccName);
             // Single quotes are doubled so an account name that contains a quote stays inside the
             // SQL string literal.
             string tempSql = string.Format("select gcName+'(' + gcCode + ')' as gcName from GC_AccountRegister where accountName = '{0}'", accName.Replace("'", "''"));
-            System.Data.DataTable tempDt = GarmeTor.DataService.DbHelper.FillDataTable(((_clsLogin)clsLogin).UFDataConnstringForNet, tempSql);
+            System.Data.DataTable tempDt = GarmeTor.DataService.DbHelper.FillDataTable(clsLogin.UFDataConnstringForNet, tempSql);
 
             // Returns the first match as "name(code)"; with no match the result is the empty
             // string.
