@@ -86,12 +86,9 @@ namespace UFIDA.U8.Framework.MultiDownloadService
 
         public Byte[] AutoDownload(String targetFile, long offset, long length)
         {
-            string assemblyRefPath = string.Empty;
-            Byte[] bytes = null;
             string filePath = GetFilePath(productPath, targetFile);
 
-            bytes = GetFilePartBytes(filePath, offset, length);
-            return bytes;
+            return GetFilePartBytes(filePath, offset, length);
         }
         /// <summary>
         /// 根据文件路径读取之,一次性整个文件读取
