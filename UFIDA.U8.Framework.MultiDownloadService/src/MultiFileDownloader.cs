@@ -208,23 +208,23 @@ namespace UFIDA.U8.Framework.MultiDownloadService
                     return productPath;
                 }
                 RegistryKey parent = Registry.LocalMachine;
-                RegistryKey key2 = null;
-                key2 = parent.OpenSubKey(@"SOFTWARE\Selsaro\WF\V8.700\Install\CurrentInstPath");
-                if (key2 == null)
+                RegistryKey key = null;
+                key = parent.OpenSubKey(@"SOFTWARE\Selsaro\WF\V8.700\Install\CurrentInstPath");
+                if (key == null)
                 {
                     throw new Exception("读取u8路径失败.");
                 }
                 try
                 {
-                    if (key2.GetValueKind(string.Empty) != RegistryValueKind.String)
+                    if (key.GetValueKind(string.Empty) != RegistryValueKind.String)
                     {
                         throw new Exception("读取u8路径失败.");
                     }
-                    productPath = (string)key2.GetValue(string.Empty);
+                    productPath = (string)key.GetValue(string.Empty);
                 }
                 finally
                 {
-                    key2.Close();
+                    key.Close();
                 }
                 return productPath;
             }
