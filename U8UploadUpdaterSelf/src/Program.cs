@@ -90,12 +90,12 @@ namespace U8UploadUpdaterSelf
         {
             try
             {
-                string tileBName = u8MarkPath + upconfig;
+                string configPath = u8MarkPath + upconfig;
                 XmlDocument xDoc = new XmlDocument();
-                xDoc.Load(tileBName);
+                xDoc.Load(configPath);
                 XmlNode dllsNode = xDoc.SelectSingleNode("UpLoadConfig/DLLs");
                 dllsNode.RemoveAll();
-                xDoc.Save(tileBName);
+                xDoc.Save(configPath);
                 U8UpLoadUtils.Loga.WriteFile("--测试移除DLLs节点的所有节点成功");
             }
             catch (Exception ex)
