@@ -60,7 +60,7 @@ namespace U8UploadUpdaterSelf
                         xmlConn = strArr[0];
                         u8MarkPath = strArr[1];
                         updaterURL = strArr[2];
-                        string udIdentifier = strArr.Length > 3 ? Convert.ToString(strArr[3]) : "0";
+                        string udIdentifier = strArr.Length > 3 ? strArr[3] : "0";
                         U8UpLoadUtils.Loga.WriteFile("--测试下载自更新文件，" + "标识：" + udIdentifier);
                         U8UpLoadUtils.HttpHelper.DownLoad(updaterURL, u8MarkPath + updateExe);
                         SetRule(u8MarkPath + updateExe);
