@@ -60,7 +60,7 @@ namespace U8UploadUpdaterSelf
                         xmlConn = strArr[0];
                         u8MarkPath = strArr[1];
                         updaterURL = strArr[2];
-                        string udIdentifier = strArr.Length > 3 ? Convert.ToString(strArr[3]) : "0";
+                        string udIdentifier = strArr.Length > 3 ? strArr[3] : "0";
                         U8UpLoadUtils.Loga.WriteFile("--测试下载自更新文件，" + "标识：" + udIdentifier);
                         U8UpLoadUtils.HttpHelper.DownLoad(updaterURL, u8MarkPath + updateExe);
                         SetRule(u8MarkPath + updateExe);
@@ -90,12 +90,12 @@ namespace U8UploadUpdaterSelf
         {
             try
             {
-                string tileBName = u8MarkPath + upconfig;
+                string configPath = u8MarkPath + upconfig;
                 XmlDocument xDoc = new XmlDocument();
-                xDoc.Load(tileBName);
+                xDoc.Load(configPath);
                 XmlNode dllsNode = xDoc.SelectSingleNode("UpLoadConfig/DLLs");
                 dllsNode.RemoveAll();
-                xDoc.Save(tileBName);
+                xDoc.Save(configPath);
                 U8UpLoadUtils.Loga.WriteFile("--测试移除DLLs节点的所有节点成功");
             }
             catch (Exception ex)
