@@ -54,8 +54,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
         /// </summary>
         public double GetFundBalances(clsLogin clsLogin, DateDimension dd)
         {
-            double result = fundCash + fundDeposit;
-            return result;
+            return fundCash + fundDeposit;
         }
 
         public double GetFundCash(clsLogin clsLogin, DateDimension dd)
@@ -66,7 +65,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
             {
                 GetdailyCapitalData TSController = new GetdailyCapitalData(clsLogin);
                 DataTable dt = TSController.GetDateForMainPortal(((_clsLogin)clsLogin).UFDataConnstringForNet, ((_clsLogin)clsLogin).cIYear, ((_clsLogin)clsLogin).cServer.ToString());
-                double fundCash = GetAmount1(dt);
+                double fundCash = GetCashAmount(dt);
                 this.fundCash = fundCash;
                 return fundCash;
             }
@@ -77,7 +76,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
                 return 0;
             }
         }
-        private double GetAmount1(DataTable dt)
+        private double GetCashAmount(DataTable dt)
         {
             double fundCash = 0.00;
             DataRow[] dr1 = dt.Select("ccode='1001'");
@@ -93,7 +92,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
             {
                 GetdailyCapitalData TSController = new GetdailyCapitalData(clsLogin);
                 DataTable dt = TSController.GetDateForMainPortal(((_clsLogin)clsLogin).UFDataConnstringForNet, ((_clsLogin)clsLogin).cIYear, ((_clsLogin)clsLogin).cServer.ToString());
-                double fundDeposit = GetAmount2(dt);
+                double fundDeposit = GetDepositAmount(dt);
                 this.fundDeposit = fundDeposit;
                 return fundDeposit;
             }
@@ -104,10 +103,10 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
                 return 0;
             }
         }
-        public double GetAmount2(DataTable dt)
+        public double GetDepositAmount(DataTable dt)
         {
             double fundDeposit = 0.00;
-            // Account code 1002 sums the me_f column, the same way as GetAmount1 does.
+            // Account code 1002 sums the me_f column, the same way as GetCashAmount does.
             DataRow[] dr1 = dt.Select("ccode='1002'");
             foreach (DataRow dr in dr1)
             {
