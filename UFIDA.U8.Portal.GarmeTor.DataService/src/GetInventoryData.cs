@@ -22,7 +22,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
             // The date filter is built but not placed in the query because the format string has
             // no {0}, so the count covers all dates.
             string sql = string.Format(@"SELECT count (1)  FROM (SELECT DISTINCT(cInvCode) FROM Org_StocksAmount)t", wheresql);
-            object obj = DbHelper.ExecuteScalar(((_clsLogin)clsLogin).UFDataConnstringForNet, sql);
+            object obj = DbHelper.ExecuteScalar(clsLogin.UFDataConnstringForNet, sql);
 
             // SUM returns DBNull when there are no rows, and DBNull converts to an empty string,
             // so that case gives 0.
@@ -39,7 +39,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
             string wheresql = GetSqlWhere(dd, false);
             // Like the count above, this total ignores the chosen date range.
             string sql = string.Format(@"SELECT SUM(iAtty) FROM Org_StocksAmount ", wheresql);
-            object obj = DbHelper.ExecuteScalar(((_clsLogin)clsLogin).UFDataConnstringForNet, sql);
+            object obj = DbHelper.ExecuteScalar(clsLogin.UFDataConnstringForNet, sql);
 
             if (obj != null && !string.IsNullOrEmpty(obj.ToString()))
                 result = Double.Parse(obj.ToString());
@@ -64,7 +64,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
             try
             {
                 GetdailyCapitalData TSController = new GetdailyCapitalData(clsLogin);
-                DataTable dt = TSController.GetDateForMainPortal(((_clsLogin)clsLogin).UFDataConnstringForNet, ((_clsLogin)clsLogin).cIYear, ((_clsLogin)clsLogin).cServer.ToString());
+                DataTable dt = TSController.GetDateForMainPortal(clsLogin.UFDataConnstringForNet, clsLogin.cIYear, clsLogin.cServer.ToString());
                 double fundCash = GetCashAmount(dt);
                 this.fundCash = fundCash;
                 return fundCash;
@@ -91,7 +91,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
             try
             {
                 GetdailyCapitalData TSController = new GetdailyCapitalData(clsLogin);
-                DataTable dt = TSController.GetDateForMainPortal(((_clsLogin)clsLogin).UFDataConnstringForNet, ((_clsLogin)clsLogin).cIYear, ((_clsLogin)clsLogin).cServer.ToString());
+                DataTable dt = TSController.GetDateForMainPortal(clsLogin.UFDataConnstringForNet, clsLogin.cIYear, clsLogin.cServer.ToString());
                 double fundDeposit = GetDepositAmount(dt);
                 this.fundDeposit = fundDeposit;
                 return fundDeposit;
@@ -120,8 +120,8 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
         /// </summary>
         private string GetSqlWhere(DateDimension dd, bool and=false)
         {
-            string month = ((_clsLogin)clsLogin).CurDate.Month.ToString();
-            string year = ((_clsLogin)clsLogin).CurDate.Year.ToString();
+            string month = clsLogin.CurDate.Month.ToString();
+            string year = clsLogin.CurDate.Year.ToString();
             string result = "";
             switch (dd)
             {
@@ -131,7 +131,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
                 case DateDimension.Quarter:
                     // CurDate is formatted with the current culture and put inside quotes, so SQL
                     // Server has to be able to parse that text as a date.
-                    result = string.Format(@"WHERE DATEPART(qq,fdtmDate) = DATEPART(qq, '{0:yyyyMMdd}') ", ((_clsLogin)clsLogin).CurDate) + string.Format(@" AND YEAR(fdtmDate) = {0}", year);
+                    result = string.Format(@"WHERE DATEPART(qq,fdtmDate) = DATEPART(qq, '{0:yyyyMMdd}') ", clsLogin.CurDate) + string.Format(@" AND YEAR(fdtmDate) = {0}", year);
                     break;
                 case DateDimension.Year:
                     result = string.Format(@"WHERE YEAR(fdtmDate) = {0}", year);

@@ -17,9 +17,9 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
             // An order is counted once per organisation and order number, because the same number
             // may exist in several organisations.
             string sql = string.Format(@"SELECT COUNT(1) FROM (SELECT DISTINCT cOrgCode,csocode FROM Org_SO_SOdata {0} )t", wheresql);
-            string result2 = DbHelper.ExecuteScalar(((_clsLogin)clsLogin).UFDataConnstringForNet, sql).ToString();
+            string result2 = DbHelper.ExecuteScalar(clsLogin.UFDataConnstringForNet, sql).ToString();
             if (result2 != null&&!string.IsNullOrEmpty(result2.ToString()))
-                result = Double.Parse(DbHelper.ExecuteScalar(((_clsLogin)clsLogin).UFDataConnstringForNet, sql).ToString());
+                result = Double.Parse(DbHelper.ExecuteScalar(clsLogin.UFDataConnstringForNet, sql).ToString());
             else
                 result = 0.00;
             return result;
@@ -30,7 +30,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
             double result = 0.00;
             string wheresql = GetSqlWhere(dd);
             string sql = string.Format(@"SELECT sum(isum) FROM Org_SO_SOdata {0}", wheresql);
-            object obj = DbHelper.ExecuteScalar(((_clsLogin)clsLogin).UFDataConnstringForNet, sql);
+            object obj = DbHelper.ExecuteScalar(clsLogin.UFDataConnstringForNet, sql);
 
             if (obj != null &&!string.IsNullOrEmpty(obj.ToString()))
                 result = Double.Parse(obj.ToString());
@@ -44,7 +44,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
             double result = 0.00;
             string wheresql = GetSqlWhere(dd);
             string sql = string.Format(@"SELECT COUNT(1) FROM (SELECT DISTINCT cOrgCode,cPOID FROM Org_PO_PoData {0})t ", wheresql);
-            object obj = DbHelper.ExecuteScalar(((_clsLogin)clsLogin).UFDataConnstringForNet, sql);
+            object obj = DbHelper.ExecuteScalar(clsLogin.UFDataConnstringForNet, sql);
 
             if (obj != null &&!string.IsNullOrEmpty(obj.ToString()))
                 result = Double.Parse(obj.ToString());
@@ -59,7 +59,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
             string wheresql = GetSqlWhere(dd);
             // ISNULL makes an empty period return 0 instead of NULL.
             string sql = string.Format(@"SELECT ISNULL(sum(isum),0) FROM Org_PO_PoData {0}", wheresql);
-            object obj = DbHelper.ExecuteScalar(((_clsLogin)clsLogin).UFDataConnstringForNet, sql);
+            object obj = DbHelper.ExecuteScalar(clsLogin.UFDataConnstringForNet, sql);
 
             if (obj != null &&!string.IsNullOrEmpty(obj.ToString()))
                 result = Double.Parse(obj.ToString());
@@ -76,8 +76,8 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
 
         private string GetSqlWhere(DateDimension dd)
         {
-            string month = ((_clsLogin)clsLogin).CurDate.Month.ToString();
-            string year = ((_clsLogin)clsLogin).CurDate.Year.ToString();
+            string month = clsLogin.CurDate.Month.ToString();
+            string year = clsLogin.CurDate.Year.ToString();
             string result = "";
             switch (dd)
             {
@@ -85,7 +85,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
                     result = string.Format(@"WHERE MONTH(fdtmDate) = {0} ", month) + string.Format(@" AND YEAR(fdtmDate) = {0}", year);
                     break;
                 case DateDimension.Quarter:
-                    result = string.Format(@"WHERE DATEPART(qq,fdtmDate) = DATEPART(qq, '{0:yyyyMMdd}') ", ((_clsLogin)clsLogin).CurDate) + string.Format(@" AND YEAR(fdtmDate) = {0}", year);
+                    result = string.Format(@"WHERE DATEPART(qq,fdtmDate) = DATEPART(qq, '{0:yyyyMMdd}') ", clsLogin.CurDate) + string.Format(@" AND YEAR(fdtmDate) = {0}", year);
                     break;
                 case DateDimension.Year:
                     result = string.Format(@"WHERE YEAR(fdtmDate) = {0}", year);

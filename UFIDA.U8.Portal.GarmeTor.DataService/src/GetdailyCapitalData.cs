@@ -20,7 +20,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
 
         public DataTable GetData()
         {
-            return GetDateForMainPortal(((_clsLogin)clsLogin).UFDataConnstringForNet, ((_clsLogin)clsLogin).cIYear, ((_clsLogin)clsLogin).cServer);
+            return GetDateForMainPortal(clsLogin.UFDataConnstringForNet, clsLogin.cIYear, clsLogin.cServer);
         }
 
         /// <summary>

@@ -44,7 +44,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
                     SELECT * FROM #result ORDER BY 排名"
                 , sqlwhere);
 
-            DataTable dt = DbHelper.FillDataTable(((_clsLogin)clsLogin).UFDataConnstringForNet, sql);
+            DataTable dt = DbHelper.FillDataTable(clsLogin.UFDataConnstringForNet, sql);
             // After the inserts the columns are rank, code, name, shipping, shipping growth,
             // invoicing, invoicing growth. The loop below relies on these fixed positions.
             dt.Columns.Add("同比增长1", typeof(string)).SetOrdinal(4);
@@ -86,10 +86,10 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
             float result = 0.00f;
             //本期收入 / 上年同期收入
             //currentmonth lastyearmonth  
-            string currentmonth = ((_clsLogin)clsLogin).CurDate.Month.ToString();
-            string currentyear = ((_clsLogin)clsLogin).CurDate.Year.ToString();
+            string currentmonth = clsLogin.CurDate.Month.ToString();
+            string currentyear = clsLogin.CurDate.Year.ToString();
 
-            string lastyear = (((_clsLogin)clsLogin).CurDate.Year - 1).ToString();
+            string lastyear = (clsLogin.CurDate.Year - 1).ToString();
 
             // Quotes are doubled because the code is placed inside a SQL string literal.
             gccode = gccode.Replace("'", "''");
@@ -110,7 +110,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
                            SELECT @sum1 = SUM(isum) FROM {2} WHERE DATEPART(qq,fdtmDate) = DATEPART(qq,'{0:yyyyMMdd}') AND YEAR(fdtmDate) = {3} AND cOrgCode = '{1}';
                            SELECT @sum2 = SUM(isum) FROM {2} WHERE DATEPART(qq,fdtmDate) = DATEPART(qq,'{0:yyyyMMdd}') AND YEAR(fdtmDate) = {4} AND cOrgCode = '{1}';
                            SELECT (@sum1-@sum2)/NULLIF(@sum2,0)*100";
-                    sql = string.Format(sql,((_clsLogin)clsLogin).CurDate, gccode,tableName, currentyear, lastyear);
+                    sql = string.Format(sql,clsLogin.CurDate, gccode,tableName, currentyear, lastyear);
                     break;
                 case DateDimension.Year:
                     sql = @"DECLARE @sum1 FLOAT,@sum2 FLOAT
@@ -123,7 +123,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
                     break;
             }
 
-            object obj = DbHelper.ExecuteScalar(((_clsLogin)clsLogin).UFDataConnstringForNet, sql);
+            object obj = DbHelper.ExecuteScalar(clsLogin.UFDataConnstringForNet, sql);
 
             // A NULL result, for example when there was no income last year, is shown as 100%
             // growth.
@@ -136,8 +136,8 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
 
         private string GetSqlWhere(DateDimension datedimension)
         {
-            string month = ((_clsLogin)clsLogin).CurDate.Month.ToString();
-            string year = ((_clsLogin)clsLogin).CurDate.Year.ToString();
+            string month = clsLogin.CurDate.Month.ToString();
+            string year = clsLogin.CurDate.Year.ToString();
             string result = "";
             switch (datedimension)
             {
@@ -145,7 +145,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
                     result = string.Format(@"WHERE MONTH(fdtmDate) = {0} ", month) + string.Format(@" AND YEAR(fdtmDate) = {0}", year);
                     break;
                 case DateDimension.Quarter:
-                    result = string.Format(@"WHERE DATEPART(qq,fdtmDate) = DATEPART(qq, '{0:yyyyMMdd}') ", ((_clsLogin)clsLogin).CurDate) + string.Format(@" AND YEAR(fdtmDate) = {0}", year);
+                    result = string.Format(@"WHERE DATEPART(qq,fdtmDate) = DATEPART(qq, '{0:yyyyMMdd}') ", clsLogin.CurDate) + string.Format(@" AND YEAR(fdtmDate) = {0}", year);
                     break;
                 case DateDimension.Year:
                     result = string.Format(@"WHERE YEAR(fdtmDate) = {0}", year);
@@ -161,7 +161,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
         public string GetAccInfo()
         {
             string sql = "SELECT top 1 gccode FROM GC_AccountRegister WHERE bMainAccount = 1";
-            object obj = DbHelper.ExecuteScalar(((_clsLogin)clsLogin).UFDataConnstringForNet, sql);
+            object obj = DbHelper.ExecuteScalar(clsLogin.UFDataConnstringForNet, sql);
             // If there is no main account the label has no name. Note that ExecuteScalar returns
             // DBNull, not null, for a NULL value.
             if (obj == null)
@@ -173,7 +173,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
             sql = string.Format("SELECT top 1 gcname FROM GC_AccountRegister where gccode = '{0}'", gccode.Replace("'", "''"));
 
             // ToString throws if no row matches, because ExecuteScalar then returns null.
-            string gcname = DbHelper.ExecuteScalar(((_clsLogin)clsLogin).UFDataConnstringForNet, sql).ToString();
+            string gcname = DbHelper.ExecuteScalar(clsLogin.UFDataConnstringForNet, sql).ToString();
 
             return "组织：(" + gccode.Trim() + ")"+ gcname.Trim();
         }
@@ -181,7 +181,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
         public string GetDataTime()
         {
             string sql = "SELECT cValue FROM AccInformation with(nolock) WHERE cName='U8_Org_UploadDate'";
-            object obj = DbHelper.ExecuteScalar(((_clsLogin)clsLogin).UFDataConnstringForNet, sql);
+            object obj = DbHelper.ExecuteScalar(clsLogin.UFDataConnstringForNet, sql);
             
             if(obj != null)
             {

@@ -45,7 +45,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
                                         FROM    #temp
                                         ORDER BY CAST(排名 AS INT)", count < 10 ? count : 10, GetSqlWhere(datedimension));
 
-                dt = DbHelper.FillDataTable(((_clsLogin)clsLogin).UFDataConnstringForNet, sql);
+                dt = DbHelper.FillDataTable(clsLogin.UFDataConnstringForNet, sql);
                 dt.Columns.Add("占比", typeof(string));
 
                 double i = 0;
@@ -108,7 +108,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
             int result = 0;
             string sql = string.Format(@"SELECT COUNT(*) FROM
                                         (SELECT cInvCode FROM Org_SO_SOdata {0} GROUP BY cInvCode ) t", GetSqlWhere(datedimension));
-            object obj = DbHelper.ExecuteScalar(((_clsLogin)clsLogin).UFDataConnstringForNet, sql);
+            object obj = DbHelper.ExecuteScalar(clsLogin.UFDataConnstringForNet, sql);
 
             if (obj != null)
                 result = int.Parse(obj.ToString());
@@ -119,7 +119,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
         {
             double result = 0.00;
             string sql = string.Format(@"SELECT SUM(isum) FROM    Org_SO_SOdata {0}", GetSqlWhere(datedimension));
-            object obj = DbHelper.ExecuteScalar(((_clsLogin)clsLogin).UFDataConnstringForNet, sql);
+            object obj = DbHelper.ExecuteScalar(clsLogin.UFDataConnstringForNet, sql);
 
             if (obj != null &&!string.IsNullOrEmpty(obj.ToString()))
                 result = Double.Parse(obj.ToString());
@@ -130,8 +130,8 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
 
         private string GetSqlWhere(DateDimension datedimension)
         {
-            string month = ((_clsLogin)clsLogin).CurDate.Month.ToString();
-            string year = ((_clsLogin)clsLogin).CurDate.Year.ToString();
+            string month = clsLogin.CurDate.Month.ToString();
+            string year = clsLogin.CurDate.Year.ToString();
             string result = "";
             switch (datedimension)
             {
@@ -139,7 +139,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
                     result = string.Format(@"WHERE MONTH(fdtmDate) = {0} ", month) + string.Format(@" AND YEAR(fdtmDate) = {0}", year);
                     break;
                 case DateDimension.Quarter:
-                    result = string.Format(@"WHERE DATEPART(qq,fdtmDate) = DATEPART(qq, '{0:yyyyMMdd}') ", ((_clsLogin)clsLogin).CurDate) + string.Format(@" AND YEAR(fdtmDate) = {0}", year);
+                    result = string.Format(@"WHERE DATEPART(qq,fdtmDate) = DATEPART(qq, '{0:yyyyMMdd}') ", clsLogin.CurDate) + string.Format(@" AND YEAR(fdtmDate) = {0}", year);
                     break;
                 case DateDimension.Year:
                     result = string.Format(@"WHERE YEAR(fdtmDate) = {0}", year);

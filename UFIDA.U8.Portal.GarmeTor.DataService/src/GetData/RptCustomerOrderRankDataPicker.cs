@@ -51,7 +51,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService.GetData
                                         FROM    #temp
                                         ORDER BY CAST(排名 AS INT)", count < 10 ? count : 10, GetSqlWhere(datedimension));
 
-                dt = DbHelper.FillDataTable(((_clsLogin)clsLogin).UFDataConnstringForNet, sql);
+                dt = DbHelper.FillDataTable(clsLogin.UFDataConnstringForNet, sql);
                 dt.Columns.Add("占比", typeof(string));
 
                 double i = 0;
@@ -117,7 +117,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService.GetData
             int result = 0;
             string sql = string.Format(@"SELECT COUNT(*) FROM
                                         (SELECT cCusName FROM Org_SO_SOdata {0} GROUP BY cCusName ) t", GetSqlWhere(datedimension));
-            object obj = DbHelper.ExecuteScalar(((_clsLogin)clsLogin).UFDataConnstringForNet, sql);
+            object obj = DbHelper.ExecuteScalar(clsLogin.UFDataConnstringForNet, sql);
 
             if (obj != null)
                 result = int.Parse(obj.ToString());
@@ -129,7 +129,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService.GetData
         {
             double result = 0.00;
             string sql = string.Format(@"SELECT SUM(isum) FROM    Org_SO_SOdata {0}", GetSqlWhere(datedimension));
-            object obj = DbHelper.ExecuteScalar(((_clsLogin)clsLogin).UFDataConnstringForNet, sql);
+            object obj = DbHelper.ExecuteScalar(clsLogin.UFDataConnstringForNet, sql);
 
             if (obj != null &&!string.IsNullOrEmpty(obj.ToString()))
                 result = Double.Parse(obj.ToString());
@@ -140,8 +140,8 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService.GetData
 
         private string GetSqlWhere(DateDimension datedimension)
         {
-            string month = ((_clsLogin)clsLogin).CurDate.Month.ToString();
-            string year = ((_clsLogin)clsLogin).CurDate.Year.ToString();
+            string month = clsLogin.CurDate.Month.ToString();
+            string year = clsLogin.CurDate.Year.ToString();
             string result = "";
             switch (datedimension)
             {
@@ -149,7 +149,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService.GetData
                     result = string.Format(@"WHERE MONTH(fdtmDate) = {0} ", month) + string.Format(@" AND YEAR(fdtmDate) = {0}", year);
                     break;
                 case DateDimension.Quarter:
-                    result = string.Format(@"WHERE DATEPART(qq,fdtmDate) = DATEPART(qq, '{0:yyyyMMdd}') ", ((_clsLogin)clsLogin).CurDate) + string.Format(@" AND YEAR(fdtmDate) = {0}", year);
+                    result = string.Format(@"WHERE DATEPART(qq,fdtmDate) = DATEPART(qq, '{0:yyyyMMdd}') ", clsLogin.CurDate) + string.Format(@" AND YEAR(fdtmDate) = {0}", year);
                     break;
                 case DateDimension.Year:
                     result = string.Format(@"WHERE YEAR(fdtmDate) = {0}", year);
