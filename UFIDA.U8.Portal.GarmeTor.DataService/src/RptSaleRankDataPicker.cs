@@ -48,7 +48,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
                 dt = DbHelper.FillDataTable(clsLogin.UFDataConnstringForNet, sql);
                 dt.Columns.Add("占比", typeof(string));
 
-                double i = 0;
+                double otherShare = 0;
                 double monthsum = GetTotalAmount(datedimension);
 
                 double topsum = 0;
@@ -59,13 +59,13 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
                     DataRow _row = dt.Rows[j];
                     if (!string.IsNullOrEmpty(_row["订单金额"].ToString()))
                     {
-                        double d1 = double.Parse(_row["订单金额"].ToString());
-                        _row["占比"] = (d1/monthsum*100).ToString("0.00") + "%";
+                        double amount = double.Parse(_row["订单金额"].ToString());
+                        _row["占比"] = (amount/monthsum*100).ToString("0.00") + "%";
 
                         if (tempDt.Rows.Count == 0)
-                            i = 1 - d1 / monthsum;
+                            otherShare = 1 - amount / monthsum;
                         else
-                            i = i - d1 / monthsum;
+                            otherShare = otherShare - amount / monthsum;
 
                         topsum += double.Parse(_row["订单金额"].ToString());
                         _row["订单金额"] = double.Parse(_row["订单金额"].ToString()).ToString("0.00");
@@ -76,22 +76,22 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
                     }
                 }
                 dt = tempDt;
-                DataRow totalRow = dt.NewRow();
+                DataRow blankRow = dt.NewRow();
                
-                DataRow totalRow1 = dt.NewRow();
+                DataRow otherRow = dt.NewRow();
 
-                totalRow1["商品名称"] = "其他商品";
-                // Here "other" is the total times the remaining share (i), so it matches the total
-                // minus the listed rows only up to rounding. If no rows were listed, i stays 0 and
+                otherRow["商品名称"] = "其他商品";
+                // Here "other" is the total times the remaining share (otherShare), so it matches the total
+                // minus the listed rows only up to rounding. If no rows were listed, otherShare stays 0 and
                 // this shows 0.
-                totalRow1["订单金额"] =monthsum*i;
-                totalRow1["占比"] = (i * 100).ToString("0.00") + "%";
+                otherRow["订单金额"] =monthsum*otherShare;
+                otherRow["占比"] = (otherShare * 100).ToString("0.00") + "%";
 
                 dt.Columns["订单金额"].ColumnName = "订单金额(元)";
                 dt.Columns["占比"].ColumnName = "占比%";
 
-                dt.Rows.Add(totalRow);
-                dt.Rows.Add(totalRow1);
+                dt.Rows.Add(blankRow);
+                dt.Rows.Add(otherRow);
             }
             catch(Exception ex)
             {

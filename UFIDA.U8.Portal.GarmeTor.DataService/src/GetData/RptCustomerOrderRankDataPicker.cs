@@ -54,7 +54,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService.GetData
                 dt = DbHelper.FillDataTable(clsLogin.UFDataConnstringForNet, sql);
                 dt.Columns.Add("占比", typeof(string));
 
-                double i = 0;
+                double otherShare = 0;
                 // If the total is 0, the divisions below give Infinity or NaN, and these are
                 // formatted into the share text.
                 double monthsum = GetTotalAmount(datedimension);
@@ -67,15 +67,15 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService.GetData
                     DataRow _row = dt.Rows[j];
                     if (!string.IsNullOrEmpty(_row["订单金额"].ToString()))
                     {
-                        double d1 = double.Parse(_row["订单金额"].ToString());
-                        _row["占比"] = (d1 / monthsum * 100).ToString("0.00") + "%";
+                        double amount = double.Parse(_row["订单金额"].ToString());
+                        _row["占比"] = (amount / monthsum * 100).ToString("0.00") + "%";
 
-                        // i is what is left of 100% after the listed shares. For example, with a
-                        // total of 1000 and rows of 400 and 100, i = 0.5 and "other" shows 50.00%.
+                        // otherShare is what is left of 100% after the listed shares. For example, with a
+                        // total of 1000 and rows of 400 and 100, otherShare = 0.5 and "other" shows 50.00%.
                         if (tempDt.Rows.Count == 0)
-                            i = 1 - d1 / monthsum;
+                            otherShare = 1 - amount / monthsum;
                         else
-                            i = i - d1 / monthsum;
+                            otherShare = otherShare - amount / monthsum;
 
                         topsum += double.Parse(_row["订单金额"].ToString());
                         _row["订单金额"] = double.Parse(_row["订单金额"].ToString()).ToString("0.00");
@@ -86,20 +86,20 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService.GetData
                     }
                 }
                 dt = tempDt;
-                DataRow totalRow = dt.NewRow();
+                DataRow blankRow = dt.NewRow();
 
-                DataRow totalRow1 = dt.NewRow();
-                totalRow1["客户"] = "其他客户";
+                DataRow otherRow = dt.NewRow();
+                otherRow["客户"] = "其他客户";
                 // "Other" here is the total minus the sum of the listed rows. For example, 1000 −
                 // 500 = 500.
-                totalRow1["订单金额"] = monthsum - topsum;
-                totalRow1["占比"] = (i * 100).ToString("0.00") + "%";
+                otherRow["订单金额"] = monthsum - topsum;
+                otherRow["占比"] = (otherShare * 100).ToString("0.00") + "%";
               
                 dt.Columns["订单金额"].ColumnName = "订单金额(元)";
                 dt.Columns["占比"].ColumnName = "占比%";
 
-                dt.Rows.Add(totalRow);
-                dt.Rows.Add(totalRow1);
+                dt.Rows.Add(blankRow);
+                dt.Rows.Add(otherRow);
             }
             catch( Exception ex)
             {
