@@ -71,7 +71,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
         /// <summary>
         /// 开票收入/发货收入 同比增长
         /// </summary>
-        private float GetIncrease(DateDimension datedimension, string gccode, string type)
+        private float GetIncrease(DateDimension datedimension, string orgCode, string type)
         {
             string tableName = string.Empty;
             switch (type)
@@ -92,7 +92,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
             string lastyear = (clsLogin.CurDate.Year - 1).ToString();
 
             // Quotes are doubled because the code is placed inside a SQL string literal.
-            gccode = gccode.Replace("'", "''");
+            orgCode = orgCode.Replace("'", "''");
             switch (datedimension)
             {
                 case DateDimension.Month:
@@ -103,21 +103,21 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
                            SELECT @sum1 = SUM(isum) FROM {3} WHERE MONTH(fdtmDate) = {0} AND YEAR(fdtmDate) = {1} AND cOrgCode = '{2}';
                            SELECT @sum2 = SUM(isum) FROM {3} WHERE MONTH(fdtmDate) = {0} AND YEAR(fdtmDate) = {4} AND cOrgCode = '{2}';
                            SELECT (@sum1-@sum2)/NULLIF(@sum2,0)*100";
-                   sql = string.Format(sql, currentmonth,  currentyear, gccode,tableName,lastyear);
+                   sql = string.Format(sql, currentmonth,  currentyear, orgCode,tableName,lastyear);
                               break;
                 case DateDimension.Quarter:
                     sql = @"DECLARE @sum1 FLOAT,@sum2 FLOAT
                            SELECT @sum1 = SUM(isum) FROM {2} WHERE DATEPART(qq,fdtmDate) = DATEPART(qq,'{0:yyyyMMdd}') AND YEAR(fdtmDate) = {3} AND cOrgCode = '{1}';
                            SELECT @sum2 = SUM(isum) FROM {2} WHERE DATEPART(qq,fdtmDate) = DATEPART(qq,'{0:yyyyMMdd}') AND YEAR(fdtmDate) = {4} AND cOrgCode = '{1}';
                            SELECT (@sum1-@sum2)/NULLIF(@sum2,0)*100";
-                    sql = string.Format(sql,clsLogin.CurDate, gccode,tableName, currentyear, lastyear);
+                    sql = string.Format(sql,clsLogin.CurDate, orgCode,tableName, currentyear, lastyear);
                     break;
                 case DateDimension.Year:
                     sql = @"DECLARE @sum1 FLOAT,@sum2 FLOAT
                            SELECT @sum1 = SUM(isum) FROM {2} WHERE YEAR(fdtmDate) = {0} AND cOrgCode = '{1}';
                            SELECT @sum2 = SUM(isum) FROM {2} WHERE YEAR(fdtmDate) = {3} AND cOrgCode = '{1}';
                            SELECT (@sum1-@sum2)/NULLIF(@sum2,0)*100";
-                    sql = string.Format(sql,currentyear, gccode,tableName, lastyear);
+                    sql = string.Format(sql,currentyear, orgCode,tableName, lastyear);
                     break;
                 default:
                     break;
@@ -185,8 +185,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
             
             if(obj != null)
             {
-                string date = obj.ToString();
-                return date ;
+                return obj.ToString();
             }
             return "";
         }
