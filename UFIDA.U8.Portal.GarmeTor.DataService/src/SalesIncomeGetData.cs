@@ -63,11 +63,10 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
             List<RowData> rows = new List<RowData>();
             for (int i = 11; i >= 0; i--)
             {
-                // This local dt is a month, not the cached table field.
-                DateTime dt = nowdate.AddMonths(-i);
-                double countorder = GetBillingsByMonth(dt);
-                double countSale = GetGoodsByMonth(dt);
-                RowData row = new RowData(dt.ToString("y"), countorder, countSale);
+                DateTime month = nowdate.AddMonths(-i);
+                double billingAmount = GetBillingsByMonth(month);
+                double goodsAmount = GetGoodsByMonth(month);
+                RowData row = new RowData(month.ToString("y"), billingAmount, goodsAmount);
                 rows.Add(row);
             }
 
@@ -135,24 +134,24 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
         public float GetMaxData()
         {
             float income = 0;
-            float billing = 0;
+            float goods = 0;
             if (dt == null)
             {
                 dt = this.GetData();
             }
             //最大开票金额
             string income_str = dt.Compute("Max(开票金额)", "").ToString();
-            string pay_str = dt.Compute("Max(发货金额)", "").ToString();
+            string goods_str = dt.Compute("Max(发货金额)", "").ToString();
             // Max over an empty table is DBNull, whose text is empty, so that peak stays 0.
             if (!string.IsNullOrEmpty(income_str))
             {
                 income = float.Parse(dt.Compute("Max(开票金额)", "").ToString());
             }
-            if (!string.IsNullOrEmpty(pay_str))
+            if (!string.IsNullOrEmpty(goods_str))
             {
-                billing = float.Parse(dt.Compute("Max(发货金额)", "").ToString());
+                goods = float.Parse(dt.Compute("Max(发货金额)", "").ToString());
             }
-            return income > billing ? income : billing;
+            return income > goods ? income : goods;
         }
 
         /// <summary>
