@@ -17,8 +17,8 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
             // An order is counted once per organisation and order number, because the same number
             // may exist in several organisations.
             string sql = string.Format(@"SELECT COUNT(1) FROM (SELECT DISTINCT cOrgCode,csocode FROM Org_SO_SOdata {0} )t", wheresql);
-            string result2 = DbHelper.ExecuteScalar(clsLogin.UFDataConnstringForNet, sql).ToString();
-            if (result2 != null&&!string.IsNullOrEmpty(result2.ToString()))
+            string countText = DbHelper.ExecuteScalar(clsLogin.UFDataConnstringForNet, sql).ToString();
+            if (countText != null&&!string.IsNullOrEmpty(countText))
                 result = Double.Parse(DbHelper.ExecuteScalar(clsLogin.UFDataConnstringForNet, sql).ToString());
             else
                 result = 0.00;
