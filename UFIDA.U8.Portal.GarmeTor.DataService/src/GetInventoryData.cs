@@ -64,7 +64,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
             try
             {
                 GetdailyCapitalData TSController = new GetdailyCapitalData(clsLogin);
-                DataTable dt = TSController.GetDateForMainPortal(clsLogin.UFDataConnstringForNet, clsLogin.cIYear, clsLogin.cServer.ToString());
+                DataTable dt = TSController.GetDataForMainPortal(clsLogin.UFDataConnstringForNet, clsLogin.cIYear, clsLogin.cServer.ToString());
                 double fundCash = GetCashAmount(dt);
                 this.fundCash = fundCash;
                 return fundCash;
@@ -91,7 +91,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
             try
             {
                 GetdailyCapitalData TSController = new GetdailyCapitalData(clsLogin);
-                DataTable dt = TSController.GetDateForMainPortal(clsLogin.UFDataConnstringForNet, clsLogin.cIYear, clsLogin.cServer.ToString());
+                DataTable dt = TSController.GetDataForMainPortal(clsLogin.UFDataConnstringForNet, clsLogin.cIYear, clsLogin.cServer.ToString());
                 double fundDeposit = GetDepositAmount(dt);
                 this.fundDeposit = fundDeposit;
                 return fundDeposit;

@@ -20,7 +20,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
 
         public DataTable GetData()
         {
-            return GetDateForMainPortal(clsLogin.UFDataConnstringForNet, clsLogin.cIYear, clsLogin.cServer);
+            return GetDataForMainPortal(clsLogin.UFDataConnstringForNet, clsLogin.cIYear, clsLogin.cServer);
         }
 
         /// <summary>
@@ -34,7 +34,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
         /// <summary>
         /// 取年度 year 的资金日报行；server 为登录的应用服务器（数据已由各组织上传到本账套，不再按服务器区分）。
         /// </summary>
-        public DataTable GetDateForMainPortal(string connStr, string year, string server)
+        public DataTable GetDataForMainPortal(string connStr, string year, string server)
         {
             string sql = @"SELECT t.ccode, t.ccode_name, t.cOrgCode, ISNULL(r.gcName, t.cOrgCode) AS cOrgName,
                                   t.mb_f, t.md, t.mc, t.me_f
