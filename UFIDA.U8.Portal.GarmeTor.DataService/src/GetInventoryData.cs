@@ -129,8 +129,8 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
                     result = string.Format(@"WHERE MONTH(fdtmDate) = {0} ", month) + string.Format(@" AND YEAR(fdtmDate) = {0}", year);
                     break;
                 case DateDimension.Quarter:
-                    // CurDate is formatted with the current culture and put inside quotes, so SQL
-                    // Server has to be able to parse that text as a date.
+                    // CurDate is put inside quotes as yyyyMMdd text, which SQL Server reads as a
+                    // date whatever its language setting.
                     result = string.Format(@"WHERE DATEPART(qq,fdtmDate) = DATEPART(qq, '{0:yyyyMMdd}') ", clsLogin.CurDate) + string.Format(@" AND YEAR(fdtmDate) = {0}", year);
                     break;
                 case DateDimension.Year:
