@@ -22,7 +22,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
             // The date filter is built but not placed in the query because the format string has
             // no {0}, so the count covers all dates.
             string sql = string.Format(@"SELECT count (1)  FROM (SELECT DISTINCT(cInvCode) FROM Org_StocksAmount)t", wheresql);
-            object obj = DbHelper.ExecuteScalar(((_clsLogin)clsLogin).UFDataConnstringForNet, sql);
+            object obj = DbHelper.ExecuteScalar(clsLogin.UFDataConnstringForNet, sql);
 
             // SUM returns DBNull when there are no rows, and DBNull converts to an empty string,
             // so that case gives 0.
@@ -39,7 +39,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
             string wheresql = GetSqlWhere(dd, false);
             // Like the count above, this total ignores the chosen date range.
             string sql = string.Format(@"SELECT SUM(iAtty) FROM Org_StocksAmount ", wheresql);
-            object obj = DbHelper.ExecuteScalar(((_clsLogin)clsLogin).UFDataConnstringForNet, sql);
+            object obj = DbHelper.ExecuteScalar(clsLogin.UFDataConnstringForNet, sql);
 
             if (obj != null && !string.IsNullOrEmpty(obj.ToString()))
                 result = Double.Parse(obj.ToString());
@@ -54,8 +54,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
         /// </summary>
         public double GetFundBalances(clsLogin clsLogin, DateDimension dd)
         {
-            double result = fundCash + fundDeposit;
-            return result;
+            return fundCash + fundDeposit;
         }
 
         public double GetFundCash(clsLogin clsLogin, DateDimension dd)
@@ -65,8 +64,8 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
             try
             {
                 GetdailyCapitalData TSController = new GetdailyCapitalData(clsLogin);
-                DataTable dt = TSController.GetDateForMainPortal(((_clsLogin)clsLogin).UFDataConnstringForNet, ((_clsLogin)clsLogin).cIYear, ((_clsLogin)clsLogin).cServer.ToString());
-                double fundCash = GetAmount1(dt);
+                DataTable dt = TSController.GetDataForMainPortal(clsLogin.UFDataConnstringForNet, clsLogin.cIYear, clsLogin.cServer.ToString());
+                double fundCash = GetCashAmount(dt);
                 this.fundCash = fundCash;
                 return fundCash;
             }
@@ -77,7 +76,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
                 return 0;
             }
         }
-        private double GetAmount1(DataTable dt)
+        private double GetCashAmount(DataTable dt)
         {
             double fundCash = 0.00;
             DataRow[] dr1 = dt.Select("ccode='1001'");
@@ -92,8 +91,8 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
             try
             {
                 GetdailyCapitalData TSController = new GetdailyCapitalData(clsLogin);
-                DataTable dt = TSController.GetDateForMainPortal(((_clsLogin)clsLogin).UFDataConnstringForNet, ((_clsLogin)clsLogin).cIYear, ((_clsLogin)clsLogin).cServer.ToString());
-                double fundDeposit = GetAmount2(dt);
+                DataTable dt = TSController.GetDataForMainPortal(clsLogin.UFDataConnstringForNet, clsLogin.cIYear, clsLogin.cServer.ToString());
+                double fundDeposit = GetDepositAmount(dt);
                 this.fundDeposit = fundDeposit;
                 return fundDeposit;
             }
@@ -104,10 +103,10 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
                 return 0;
             }
         }
-        public double GetAmount2(DataTable dt)
+        public double GetDepositAmount(DataTable dt)
         {
             double fundDeposit = 0.00;
-            // Account code 1002 sums the me_f column, the same way as GetAmount1 does.
+            // Account code 1002 sums the me_f column, the same way as GetCashAmount does.
             DataRow[] dr1 = dt.Select("ccode='1002'");
             foreach (DataRow dr in dr1)
             {
@@ -121,8 +120,8 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
         /// </summary>
         private string GetSqlWhere(DateDimension dd, bool and=false)
         {
-            string month = ((_clsLogin)clsLogin).CurDate.Month.ToString();
-            string year = ((_clsLogin)clsLogin).CurDate.Year.ToString();
+            string month = clsLogin.CurDate.Month.ToString();
+            string year = clsLogin.CurDate.Year.ToString();
             string result = "";
             switch (dd)
             {
@@ -130,9 +129,9 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
                     result = string.Format(@"WHERE MONTH(fdtmDate) = {0} ", month) + string.Format(@" AND YEAR(fdtmDate) = {0}", year);
                     break;
                 case DateDimension.Quarter:
-                    // CurDate is formatted with the current culture and put inside quotes, so SQL
-                    // Server has to be able to parse that text as a date.
-                    result = string.Format(@"WHERE DATEPART(qq,fdtmDate) = DATEPART(qq, '{0:yyyyMMdd}') ", ((_clsLogin)clsLogin).CurDate) + string.Format(@" AND YEAR(fdtmDate) = {0}", year);
+                    // CurDate is put inside quotes as yyyyMMdd text, which SQL Server reads as a
+                    // date whatever its language setting.
+                    result = string.Format(@"WHERE DATEPART(qq,fdtmDate) = DATEPART(qq, '{0:yyyyMMdd}') ", clsLogin.CurDate) + string.Format(@" AND YEAR(fdtmDate) = {0}", year);
                     break;
                 case DateDimension.Year:
                     result = string.Format(@"WHERE YEAR(fdtmDate) = {0}", year);

@@ -45,10 +45,10 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
                                         FROM    #temp
                                         ORDER BY CAST(排名 AS INT)", count < 10 ? count : 10, GetSqlWhere(datedimension));
 
-                dt = DbHelper.FillDataTable(((_clsLogin)clsLogin).UFDataConnstringForNet, sql);
+                dt = DbHelper.FillDataTable(clsLogin.UFDataConnstringForNet, sql);
                 dt.Columns.Add("占比", typeof(string));
 
-                double i = 0;
+                double otherShare = 0;
                 double monthsum = GetTotalAmount(datedimension);
 
                 double topsum = 0;
@@ -59,13 +59,13 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
                     DataRow _row = dt.Rows[j];
                     if (!string.IsNullOrEmpty(_row["订单金额"].ToString()))
                     {
-                        double d1 = double.Parse(_row["订单金额"].ToString());
-                        _row["占比"] = (d1/monthsum*100).ToString("0.00") + "%";
+                        double amount = double.Parse(_row["订单金额"].ToString());
+                        _row["占比"] = (amount/monthsum*100).ToString("0.00") + "%";
 
                         if (tempDt.Rows.Count == 0)
-                            i = 1 - d1 / monthsum;
+                            otherShare = 1 - amount / monthsum;
                         else
-                            i = i - d1 / monthsum;
+                            otherShare = otherShare - amount / monthsum;
 
                         topsum += double.Parse(_row["订单金额"].ToString());
                         _row["订单金额"] = double.Parse(_row["订单金额"].ToString()).ToString("0.00");
@@ -76,22 +76,22 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
                     }
                 }
                 dt = tempDt;
-                DataRow totalRow = dt.NewRow();
+                DataRow blankRow = dt.NewRow();
                
-                DataRow totalRow1 = dt.NewRow();
+                DataRow otherRow = dt.NewRow();
 
-                totalRow1["商品名称"] = "其他商品";
-                // Here "other" is the total times the remaining share (i), so it matches the total
-                // minus the listed rows only up to rounding. If no rows were listed, i stays 0 and
+                otherRow["商品名称"] = "其他商品";
+                // Here "other" is the total times the remaining share (otherShare), so it matches the total
+                // minus the listed rows only up to rounding. If no rows were listed, otherShare stays 0 and
                 // this shows 0.
-                totalRow1["订单金额"] =monthsum*i;
-                totalRow1["占比"] = (i * 100).ToString("0.00") + "%";
+                otherRow["订单金额"] =monthsum*otherShare;
+                otherRow["占比"] = (otherShare * 100).ToString("0.00") + "%";
 
                 dt.Columns["订单金额"].ColumnName = "订单金额(元)";
                 dt.Columns["占比"].ColumnName = "占比%";
 
-                dt.Rows.Add(totalRow);
-                dt.Rows.Add(totalRow1);
+                dt.Rows.Add(blankRow);
+                dt.Rows.Add(otherRow);
             }
             catch(Exception ex)
             {
@@ -108,7 +108,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
             int result = 0;
             string sql = string.Format(@"SELECT COUNT(*) FROM
                                         (SELECT cInvCode FROM Org_SO_SOdata {0} GROUP BY cInvCode ) t", GetSqlWhere(datedimension));
-            object obj = DbHelper.ExecuteScalar(((_clsLogin)clsLogin).UFDataConnstringForNet, sql);
+            object obj = DbHelper.ExecuteScalar(clsLogin.UFDataConnstringForNet, sql);
 
             if (obj != null)
                 result = int.Parse(obj.ToString());
@@ -119,7 +119,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
         {
             double result = 0.00;
             string sql = string.Format(@"SELECT SUM(isum) FROM    Org_SO_SOdata {0}", GetSqlWhere(datedimension));
-            object obj = DbHelper.ExecuteScalar(((_clsLogin)clsLogin).UFDataConnstringForNet, sql);
+            object obj = DbHelper.ExecuteScalar(clsLogin.UFDataConnstringForNet, sql);
 
             if (obj != null &&!string.IsNullOrEmpty(obj.ToString()))
                 result = Double.Parse(obj.ToString());
@@ -130,8 +130,8 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
 
         private string GetSqlWhere(DateDimension datedimension)
         {
-            string month = ((_clsLogin)clsLogin).CurDate.Month.ToString();
-            string year = ((_clsLogin)clsLogin).CurDate.Year.ToString();
+            string month = clsLogin.CurDate.Month.ToString();
+            string year = clsLogin.CurDate.Year.ToString();
             string result = "";
             switch (datedimension)
             {
@@ -139,7 +139,7 @@ namespace UFIDA.U8.Portal.GarmeTor.DataService
                     result = string.Format(@"WHERE MONTH(fdtmDate) = {0} ", month) + string.Format(@" AND YEAR(fdtmDate) = {0}", year);
                     break;
                 case DateDimension.Quarter:
-                    result = string.Format(@"WHERE DATEPART(qq,fdtmDate) = DATEPART(qq, '{0:yyyyMMdd}') ", ((_clsLogin)clsLogin).CurDate) + string.Format(@" AND YEAR(fdtmDate) = {0}", year);
+                    result = string.Format(@"WHERE DATEPART(qq,fdtmDate) = DATEPART(qq, '{0:yyyyMMdd}') ", clsLogin.CurDate) + string.Format(@" AND YEAR(fdtmDate) = {0}", year);
                     break;
                 case DateDimension.Year:
                     result = string.Format(@"WHERE YEAR(fdtmDate) = {0}", year);
