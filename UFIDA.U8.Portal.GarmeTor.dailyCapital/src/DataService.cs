@@ -45,8 +45,8 @@ namespace UFIDA.U8.Portal.GarmeTor.dailyCapital
                 fAmount = Convert.ToDouble(m_dt.Compute("sum(me_f)", "true"));
                 // The static copy is shared by every instance, so the last Init to run wins.
                 m_fAmount = fAmount;
-                f1001 = GetAmount1(m_dt);
-                f1002 = GetAmount2(m_dt);
+                f1001 = GetCashAmount(m_dt);
+                f1002 = GetDepositAmount(m_dt);
             }
             
             Debug.WriteLine("资金日报：基本数据");
@@ -406,7 +406,7 @@ namespace UFIDA.U8.Portal.GarmeTor.dailyCapital
         /// </summary>
         /// <param name="dt"></param>
         /// <returns></returns>
-        public Double GetAmount1(System.Data.DataTable dt)
+        public Double GetCashAmount(System.Data.DataTable dt)
         {
             double amount = 0;
             DataRow[] data = dt.Select("ccode='1001'");
@@ -421,7 +421,7 @@ namespace UFIDA.U8.Portal.GarmeTor.dailyCapital
         /// </summary>
         /// <param name="dt"></param>
         /// <returns></returns>
-        public Double GetAmount2(System.Data.DataTable dt)
+        public Double GetDepositAmount(System.Data.DataTable dt)
         {
             double amount = 0;
             DataRow[] data = dt.Select("ccode='1002'");
