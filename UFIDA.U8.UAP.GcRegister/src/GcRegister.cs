@@ -56,19 +56,19 @@ namespace UFIDA.U8.UAP.GcRegister
                 DataSet ds= voucherObject.GetData(false, false);
                 EnumerableRowCollection<DataRow> existsrow = ds.Tables[0].AsEnumerable();
                 
-                string str = "";
+                string dataSourceXml = "";
                 // If the server's data source list cannot be read, the message is shown and the
                 // pick list is skipped.
                 try
                 {
-                    str = voucherObject.NetLoginObject.GetDataSource(appServer);
+                    dataSourceXml = voucherObject.NetLoginObject.GetDataSource(appServer);
                 }
                 catch (Exception ex)
                 {
                     System.Windows.Forms.MessageBox.Show(ex.Message, "peldavik U8");
                     return false;
                 }
-                XElement xe = XElement.Parse(str);
+                XElement xe = XElement.Parse(dataSourceXml);
                 IEnumerable<XElement> xes = xe.Element("data").Elements("DataSource");
                 List<string> datasources = new List<string>();
                 List<AccountInfo> list = new List<AccountInfo>();
@@ -108,8 +108,8 @@ namespace UFIDA.U8.UAP.GcRegister
                     // DB PROVIDER keyword.
                     conStr = conStr.Replace("PROVIDER=SQLOLEDB;", "");
                     //取出启用集团管控的账套
-                    string str1 = "SELECT DISTINCT cAcc_ID FROM UFSystem..UA_Account_sub WITH (NOLOCK) WHERE cSub_ID='gc' AND  iYear='9999' AND NOT dSubSysUsed IS NULL";
-                    DataSet dtgc = SqlHelper.ExecuteDataset(conStr, CommandType.Text, str1);
+                    string gcAccountSql = "SELECT DISTINCT cAcc_ID FROM UFSystem..UA_Account_sub WITH (NOLOCK) WHERE cSub_ID='gc' AND  iYear='9999' AND NOT dSubSysUsed IS NULL";
+                    DataSet dtgc = SqlHelper.ExecuteDataset(conStr, CommandType.Text, gcAccountSql);
                     EnumerableRowCollection<DataRow> existsrow1 = dtgc.Tables[0].AsEnumerable();
                     //标记启用了集团管控的账套
                     foreach (AccountInfo accountInfo in list)
@@ -256,8 +256,8 @@ namespace UFIDA.U8.UAP.GcRegister
                     throw new Exception("请填写应用服务器");
                 }
                 string appServer = businessObject.Rows[para.RowKey].Cells["appServer"].Value;
-                string str = voucherObject.NetLoginObject.GetDataSource(appServer);
-				XElement xe = XElement.Parse(str);
+                string dataSourceXml = voucherObject.NetLoginObject.GetDataSource(appServer);
+				XElement xe = XElement.Parse(dataSourceXml);
 				IEnumerable<XElement> xes = xe.Element("data").Elements("DataSource");
 
                 // More than one match means the same id exists in several data sources. The user
@@ -278,19 +278,19 @@ namespace UFIDA.U8.UAP.GcRegister
                 string conStr = voucherObject.NetLoginObject.GetDataSourceConnstring(conStrKey, dataSource);
                 conStr = conStr.Replace("PROVIDER=SQLOLEDB;", "");
                 //取出启用集团管控的账套
-                string str1 = "SELECT DISTINCT cAcc_ID FROM UFSystem..UA_Account_sub WITH (NOLOCK) WHERE cSub_ID='gc' AND  iYear='9999' AND NOT dSubSysUsed IS NULL";
-                DataSet ds = SqlHelper.ExecuteDataset(conStr, CommandType.Text, str1);
+                string gcAccountSql = "SELECT DISTINCT cAcc_ID FROM UFSystem..UA_Account_sub WITH (NOLOCK) WHERE cSub_ID='gc' AND  iYear='9999' AND NOT dSubSysUsed IS NULL";
+                DataSet ds = SqlHelper.ExecuteDataset(conStr, CommandType.Text, gcAccountSql);
                 EnumerableRowCollection<DataRow> existsrow = ds.Tables[0].AsEnumerable();
-                int c =existsrow.Count(dr => dr["cAcc_ID"].ToString() == para.NewValue);
-                if (c == 0)
+                int gcCount =existsrow.Count(dr => dr["cAcc_ID"].ToString() == para.NewValue);
+                if (gcCount == 0)
                 {
                     throw new Exception("账套号" + para.NewValue + "没有启用集团管控");
                 }
 
                 ds = voucherObject.GetData(false, false);
                  existsrow = ds.Tables[0].AsEnumerable();
-                 int c1 = existsrow.Count(dr => dr["account"].ToString().ToLower() == para.NewValue);
-                 if (c1 > 0)
+                 int sameAccountCount = existsrow.Count(dr => dr["account"].ToString().ToLower() == para.NewValue);
+                 if (sameAccountCount > 0)
                  {
                      throw new Exception("账套号不能重复");
                  }
@@ -360,21 +360,21 @@ namespace UFIDA.U8.UAP.GcRegister
                 else
                 {
                     string appServer = businessObject.Rows[para.RowKey].Cells["appServer"].Value;
-                    string str = voucherObject.NetLoginObject.GetDataSource(appServer);
-                    XElement xe = XElement.Parse(str);
+                    string dataSourceXml = voucherObject.NetLoginObject.GetDataSource(appServer);
+                    XElement xe = XElement.Parse(dataSourceXml);
                     IEnumerable<XElement> xes = xe.Element("data").Elements("DataSource");
 
                     // CellChanging has already confirmed that exactly one match exists, so de is
                     // assumed not null here.
                     XElement de = xes.FirstOrDefault(item => item.Attribute("code").Value.Split('@')[1] == para.NewValue);
-                    string dataSource = de.Attribute("code").Value;
+                    string code = de.Attribute("code").Value;
                     string dataName = de.Attribute("name").Value;
-                    string[] codeArr = dataSource.Split('@');
-                    string code = codeArr[0];
+                    string[] codeArr = code.Split('@');
+                    string dataSource = codeArr[0];
                     string id = codeArr[1];
-                    string accountName = dataName.Replace("[" + id + "]" + code,"");
+                    string accountName = dataName.Replace("[" + id + "]" + dataSource,"");
                     businessObject.Rows[para.RowKey].Cells["accountName"].Value = accountName;
-                    businessObject.Rows[para.RowKey].Cells["nDatasource"].Value = code;
+                    businessObject.Rows[para.RowKey].Cells["nDatasource"].Value = dataSource;
                 }
             }
             else if (para.ColumnName == "defaultOperator")
@@ -486,19 +486,12 @@ namespace UFIDA.U8.UAP.GcRegister
                 SqlHelper.ExecuteNonQuery(conStr, CommandType.Text, sql);
             }
 
-
-
-            string result = "";
-            return result;
+            return "";
 		}
 		public string Excuting(VoucherProxy ReceiptObject)
 		{
             // Always lets the save go ahead. Checks are done per cell while editing.
-            string str = "<result><system result=\"true\" errinfo=\"\"/></result>";
-
-            
-            
-            return str;
+            return "<result><system result=\"true\" errinfo=\"\"/></result>";
 
 		}
 	}
