@@ -34,13 +34,13 @@ namespace UFIDA.U8.UAP.GcRegister
                 throw new Exception("请先设置主账套");
             }
             DataRow dr = ds.Tables[0].Rows[0];
-            string appSever = dr["nAppServer"].ToString();
+            string appServer_main = dr["nAppServer"].ToString();
             string datasource_main = dr["nDataSource"].ToString();
             string account_main = dr["nAccount"].ToString();
 
             // The key is the main account's application server, a tab, and the value from
             // GenerateKeyEx.
-            string key = appSever + "\t" + GcRegisterCommon.GenerateKeyEx();
+            string key = appServer_main + "\t" + GcRegisterCommon.GenerateKeyEx();
             string conn = new UFSoft.U8.Framework.Login.UI.clsLogin().GetDataSourceConnstring(key, datasource_main);
             // The OLE DB provider prefix is removed so the string can be used with SqlClient.
             // GetAccountDataName removes it again, which does nothing once it is gone.
@@ -50,7 +50,7 @@ namespace UFIDA.U8.UAP.GcRegister
             // year, so the lookup cannot go on.
             if ( dbName == "" )
             {
-                throw new Exception( "应用服务器(" + appSever + ")上的账套(" + account_main + ")没有" + login.cIYear + "年的会计期间" );
+                throw new Exception( "应用服务器(" + appServer_main + ")上的账套(" + account_main + ")没有" + login.cIYear + "年的会计期间" );
             }
             // The database name is spliced into the SQL text inside brackets. The filter values
             // are passed as parameters, and a null argument becomes an empty string.
@@ -81,17 +81,17 @@ namespace UFIDA.U8.UAP.GcRegister
                 throw new Exception("请先设置主账套");
             }
             DataRow dr = ds.Tables[0].Rows[0];
-            string appSever = dr["nAppServer"].ToString();
+            string appServer_main = dr["nAppServer"].ToString();
             string datasource_main = dr["nDataSource"].ToString();
             string account_main = dr["nAccount"].ToString();
 
-            string key = appSever + "\t" + GcRegisterCommon.GenerateKeyEx();
+            string key = appServer_main + "\t" + GcRegisterCommon.GenerateKeyEx();
             string conn = new UFSoft.U8.Framework.Login.UI.clsLogin().GetDataSourceConnstring(key, datasource_main);
             conn = conn.Replace("PROVIDER=SQLOLEDB;", "");
             string dbName = GcRegisterCommon.GetAccountDataName(account_main, login.cIYear, conn);
             if (dbName == "")
             {
-                throw new Exception("应用服务器(" + appSever + ")上的账套(" + account_main + ")没有" + login.cIYear + "年的会计期间");
+                throw new Exception("应用服务器(" + appServer_main + ")上的账套(" + account_main + ")没有" + login.cIYear + "年的会计期间");
             }
             // A null gcCode is sent as an empty string, so it matches only rows whose gcCode is
             // empty.
@@ -114,17 +114,17 @@ namespace UFIDA.U8.UAP.GcRegister
                 throw new Exception("请先设置主账套");
             }
             DataRow dr = ds.Tables[0].Rows[0];
-            string appSever = dr["nAppServer"].ToString();
+            string appServer_main = dr["nAppServer"].ToString();
             string datasource_main = dr["nDataSource"].ToString();
             string account_main = dr["nAccount"].ToString();
 
-            string key = appSever + "\t" + GcRegisterCommon.GenerateKeyEx();
+            string key = appServer_main + "\t" + GcRegisterCommon.GenerateKeyEx();
             string conn = new UFSoft.U8.Framework.Login.UI.clsLogin().GetDataSourceConnstring(key, datasource_main);
             conn = conn.Replace("PROVIDER=SQLOLEDB;", "");
             string dbName = GcRegisterCommon.GetAccountDataName(account_main, login.cIYear, conn);
             if (dbName == "")
             {
-                throw new Exception("应用服务器(" + appSever + ")上的账套(" + account_main + ")没有" + login.cIYear + "年的会计期间");
+                throw new Exception("应用服务器(" + appServer_main + ")上的账套(" + account_main + ")没有" + login.cIYear + "年的会计期间");
             }
             // Every row flagged as main is returned, so the set can hold none, one or several
             // rows.
@@ -145,17 +145,17 @@ namespace UFIDA.U8.UAP.GcRegister
                 throw new Exception("请先设置主账套");
             }
             DataRow dr = ds.Tables[0].Rows[0];
-            string appSever = dr["nAppServer"].ToString();
+            string appServer_main = dr["nAppServer"].ToString();
             string datasource_main = dr["nDataSource"].ToString();
             string account_main = dr["nAccount"].ToString();
 
-            string key = appSever + "\t" + GcRegisterCommon.GenerateKeyEx();
+            string key = appServer_main + "\t" + GcRegisterCommon.GenerateKeyEx();
             string conn = new UFSoft.U8.Framework.Login.UI.clsLogin().GetDataSourceConnstring(key, datasource_main);
             conn = conn.Replace("PROVIDER=SQLOLEDB;", "");
             string dbName = GcRegisterCommon.GetAccountDataName(account_main, login.cIYear, conn);
             if (dbName == "")
             {
-                throw new Exception("应用服务器(" + appSever + ")上的账套(" + account_main + ")没有" + login.cIYear + "年的会计期间");
+                throw new Exception("应用服务器(" + appServer_main + ")上的账套(" + account_main + ")没有" + login.cIYear + "年的会计期间");
             }
             string quotedDbName = GcRegisterCommon.QuoteDatabaseName(dbName);
             // The inner join drops customer headers that have no sub rows and repeats a header
@@ -180,17 +180,17 @@ namespace UFIDA.U8.UAP.GcRegister
                 throw new Exception("请先设置主账套");
             }
             DataRow dr = ds.Tables[0].Rows[0];
-            string appSever = dr["nAppServer"].ToString();
+            string appServer_main = dr["nAppServer"].ToString();
             string datasource_main = dr["nDataSource"].ToString();
             string account_main = dr["nAccount"].ToString();
 
-            string key = appSever + "\t" + GcRegisterCommon.GenerateKeyEx();
+            string key = appServer_main + "\t" + GcRegisterCommon.GenerateKeyEx();
             string conn = new UFSoft.U8.Framework.Login.UI.clsLogin().GetDataSourceConnstring(key, datasource_main);
             conn = conn.Replace("PROVIDER=SQLOLEDB;", "");
             string dbName = GcRegisterCommon.GetAccountDataName(account_main, login.cIYear, conn);
             if (dbName == "")
             {
-                throw new Exception("应用服务器(" + appSever + ")上的账套(" + account_main + ")没有" + login.cIYear + "年的会计期间");
+                throw new Exception("应用服务器(" + appServer_main + ")上的账套(" + account_main + ")没有" + login.cIYear + "年的会计期间");
             }
             string quotedDbName = GcRegisterCommon.QuoteDatabaseName(dbName);
             // The inner join drops vendor headers that have no sub rows and repeats a header once
@@ -216,17 +216,17 @@ namespace UFIDA.U8.UAP.GcRegister
                 throw new Exception("请先设置主账套");
             }
             DataRow dr = ds.Tables[0].Rows[0];
-            string appSever = dr["nAppServer"].ToString();
+            string appServer_main = dr["nAppServer"].ToString();
             string datasource_main = dr["nDataSource"].ToString();
             string account_main = dr["nAccount"].ToString();
 
-            string key = appSever + "\t" + GcRegisterCommon.GenerateKeyEx();
+            string key = appServer_main + "\t" + GcRegisterCommon.GenerateKeyEx();
             string conn = new UFSoft.U8.Framework.Login.UI.clsLogin().GetDataSourceConnstring(key, datasource_main);
             conn = conn.Replace("PROVIDER=SQLOLEDB;", "");
             string dbName = GcRegisterCommon.GetAccountDataName(account_main, login.cIYear, conn);
             if (dbName == "")
             {
-                throw new Exception("应用服务器(" + appSever + ")上的账套(" + account_main + ")没有" + login.cIYear + "年的会计期间");
+                throw new Exception("应用服务器(" + appServer_main + ")上的账套(" + account_main + ")没有" + login.cIYear + "年的会计期间");
             }
             string quotedDbName = GcRegisterCommon.QuoteDatabaseName(dbName);
             string strSql = "SELECT  *  from " + quotedDbName+ @"..GC_AccountCustomer a INNER JOIN "+quotedDbName+ @"..GC_AccountCustomerSub b on a.U870_0015_E001_PK =b.U870_0015_E001_PK 
@@ -249,17 +249,17 @@ namespace UFIDA.U8.UAP.GcRegister
                 throw new Exception("请先设置主账套");
             }
             DataRow dr = ds.Tables[0].Rows[0];
-            string appSever = dr["nAppServer"].ToString();
+            string appServer_main = dr["nAppServer"].ToString();
             string datasource_main = dr["nDataSource"].ToString();
             string account_main = dr["nAccount"].ToString();
 
-            string key = appSever + "\t" + GcRegisterCommon.GenerateKeyEx();
+            string key = appServer_main + "\t" + GcRegisterCommon.GenerateKeyEx();
             string conn = new UFSoft.U8.Framework.Login.UI.clsLogin().GetDataSourceConnstring(key, datasource_main);
             conn = conn.Replace("PROVIDER=SQLOLEDB;", "");
             string dbName = GcRegisterCommon.GetAccountDataName(account_main, login.cIYear, conn);
             if (dbName == "")
             {
-                throw new Exception("应用服务器(" + appSever + ")上的账套(" + account_main + ")没有" + login.cIYear + "年的会计期间");
+                throw new Exception("应用服务器(" + appServer_main + ")上的账套(" + account_main + ")没有" + login.cIYear + "年的会计期间");
             }
             string quotedDbName = GcRegisterCommon.QuoteDatabaseName(dbName);
             string strSql = "SELECT  *  from " + quotedDbName+ @"..GC_AccountVendor a INNER JOIN "+quotedDbName+ @"..GC_AccountVendorSub b   on a.U870_0016_E001_PK =b.U870_0016_E001_PK 
