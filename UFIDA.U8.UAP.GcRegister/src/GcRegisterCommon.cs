@@ -63,20 +63,19 @@ namespace UFIDA.U8.UAP.GcRegister
         public static  string GetAccountDataName(string account, string beginYear, string conn)
         {
            
-                string per = conn.Replace("PROVIDER=SQLOLEDB;", "");
+                string connStr = conn.Replace("PROVIDER=SQLOLEDB;", "");
                // Picks the newest database whose start year is not after the given year. With rows
                // for 2018 and 2021 and a login year of 2020, the 2018 database is returned.
                string strAccount = "SELECT TOP 1 cDatabase FROM UFSystem.dbo.UA_AccountDatabase WITH (NOLOCK) WHERE cAcc_ID=@account"
                    + " AND iBeginYear<=@beginYear"
                    + " ORDER BY iBeginYear DESC";               
 
-                object obj = UFIDA.U8.UAP.Common.SqlHelper.ExecuteScalar(per, CommandType.Text, strAccount,
+                object database = UFIDA.U8.UAP.Common.SqlHelper.ExecuteScalar(connStr, CommandType.Text, strAccount,
                     new SqlParameter("@account", (object)account ?? string.Empty),
                     new SqlParameter("@beginYear", (object)beginYear ?? string.Empty));
                 // When no row matches, the result is an empty string, which callers take to mean
                 // the account has no period for that year.
-                string res = obj == null ? "" : obj.ToString();
-                return res;
+                return database == null ? "" : database.ToString();
         }
 
         internal static string QuoteDatabaseName(string dbName)
