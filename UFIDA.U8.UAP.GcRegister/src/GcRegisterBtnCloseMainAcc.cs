@@ -25,7 +25,7 @@ namespace UFIDA.U8.UAP.GcRegister
             string strUpdateSql = "update  GC_AccountRegister set bMainAccount=0 where bMainAccount=1";
             SqlHelper.ExecuteNonQuery(ReceiptObject.LoginInfo.UFDataSqlConStr, CommandType.Text, strUpdateSql);
 
-            string insertMainAccSql = "delete from [UFSystem].[dbo].[GC_MainAccount];";
+            string deleteMainAccSql = "delete from [UFSystem].[dbo].[GC_MainAccount];";
             //循环组织构造语句
             DataSet dsData = ReceiptObject.GetData(false, false);
             // Distinct collapses rows sharing the same server and data source pair, so each
@@ -37,7 +37,7 @@ namespace UFIDA.U8.UAP.GcRegister
                 // The provider prefix is removed because SqlClient rejects the PROVIDER keyword
                 // that an OLE DB string carries.
                 connStr = connStr.Replace("PROVIDER=SQLOLEDB;", "");
-                SqlHelper.ExecuteNonQuery(connStr, System.Data.CommandType.Text, insertMainAccSql);
+                SqlHelper.ExecuteNonQuery(connStr, System.Data.CommandType.Text, deleteMainAccSql);
             }
 
             // Refreshing after the updates lets the list show the cleared main-account flags.
