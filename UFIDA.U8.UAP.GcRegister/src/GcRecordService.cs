@@ -96,9 +96,8 @@ namespace UFIDA.U8.UAP.GcRegister
             // A null gcCode is sent as an empty string, so it matches only rows whose gcCode is
             // empty.
             string strSql = "SELECT  *  from  " + GcRegisterCommon.QuoteDatabaseName(dbName) + @"..GC_AccountRegister where gcCode =@gcCode";
-            DataSet ds1 = UFIDA.U8.UAP.Common.SqlHelper.ExecuteDataset(conn, CommandType.Text, strSql,
+            return UFIDA.U8.UAP.Common.SqlHelper.ExecuteDataset(conn, CommandType.Text, strSql,
                 new SqlParameter("@gcCode", (object)gcCode ?? string.Empty));
-            return ds1;
         }
 
         /// <summary>
@@ -129,8 +128,7 @@ namespace UFIDA.U8.UAP.GcRegister
             // Every row flagged as main is returned, so the set can hold none, one or several
             // rows.
             string strSql = "SELECT  *  from  " + GcRegisterCommon.QuoteDatabaseName(dbName) + @"..GC_AccountRegister where bMainAccount = 1";
-            DataSet ds1 = UFIDA.U8.UAP.Common.SqlHelper.ExecuteDataset(conn, CommandType.Text, strSql);
-            return ds1;
+            return UFIDA.U8.UAP.Common.SqlHelper.ExecuteDataset(conn, CommandType.Text, strSql);
         }
         /// <summary>
         /// Returns customer links whose header start code matches gcStart, looked up in the main
@@ -163,9 +161,8 @@ namespace UFIDA.U8.UAP.GcRegister
             // tables, the key column appears twice in the result.
             string strSql = "SELECT  *  from " + quotedDbName+ @"..GC_AccountCustomer a INNER JOIN "+quotedDbName+ @"..GC_AccountCustomerSub b on a.U870_0015_E001_PK =b.U870_0015_E001_PK 
                                          WHERE a.gcStart =@gcStart";
-            DataSet ds1 = UFIDA.U8.UAP.Common.SqlHelper.ExecuteDataset(conn, CommandType.Text, strSql,
+            return UFIDA.U8.UAP.Common.SqlHelper.ExecuteDataset(conn, CommandType.Text, strSql,
                 new SqlParameter("@gcStart", (object)gcStart ?? string.Empty));
-            return ds1;
         }
         /// <summary>
         /// Returns vendor links whose header start code matches gcStart, looked up in the main
@@ -197,9 +194,8 @@ namespace UFIDA.U8.UAP.GcRegister
             // for each of its sub rows.
             string strSql = "SELECT  *  from " + quotedDbName+ @"..GC_AccountVendor a INNER JOIN "+quotedDbName+ @"..GC_AccountVendorSub b   on a.U870_0016_E001_PK =b.U870_0016_E001_PK 
                                          WHERE a.gcStart =@gcStart";
-            DataSet ds1 = UFIDA.U8.UAP.Common.SqlHelper.ExecuteDataset(conn, CommandType.Text, strSql,
+            return UFIDA.U8.UAP.Common.SqlHelper.ExecuteDataset(conn, CommandType.Text, strSql,
                 new SqlParameter("@gcStart", (object)gcStart ?? string.Empty));
-            return ds1;
         }
 
 
@@ -231,9 +227,8 @@ namespace UFIDA.U8.UAP.GcRegister
             string quotedDbName = GcRegisterCommon.QuoteDatabaseName(dbName);
             string strSql = "SELECT  *  from " + quotedDbName+ @"..GC_AccountCustomer a INNER JOIN "+quotedDbName+ @"..GC_AccountCustomerSub b on a.U870_0015_E001_PK =b.U870_0015_E001_PK 
                                          WHERE b.gcReceive =@gcReceive";
-            DataSet ds1 = UFIDA.U8.UAP.Common.SqlHelper.ExecuteDataset(conn, CommandType.Text, strSql,
+            return UFIDA.U8.UAP.Common.SqlHelper.ExecuteDataset(conn, CommandType.Text, strSql,
                 new SqlParameter("@gcReceive", (object)gcReceive ?? string.Empty));
-            return ds1;
         }
 
         /// <summary>
@@ -264,9 +259,8 @@ namespace UFIDA.U8.UAP.GcRegister
             string quotedDbName = GcRegisterCommon.QuoteDatabaseName(dbName);
             string strSql = "SELECT  *  from " + quotedDbName+ @"..GC_AccountVendor a INNER JOIN "+quotedDbName+ @"..GC_AccountVendorSub b   on a.U870_0016_E001_PK =b.U870_0016_E001_PK 
                                          WHERE b.gcReceive =@gcReceive";
-            DataSet ds1 = UFIDA.U8.UAP.Common.SqlHelper.ExecuteDataset(conn, CommandType.Text, strSql,
+            return UFIDA.U8.UAP.Common.SqlHelper.ExecuteDataset(conn, CommandType.Text, strSql,
                 new SqlParameter("@gcReceive", (object)gcReceive ?? string.Empty));
-            return ds1;
         }
 
     }
