@@ -23,8 +23,6 @@ namespace UFIDA.U8.Portal.GarmeTor.WelroDor.CustomerOrderRank
         public override void SetLogin(U8Login.clsLogin u8login)
         {
             this.u8login = u8login;
-            if (null == this.u8login)
-                this.u8login = this.u8login;
         }
 
         public override void InitData()
