@@ -67,7 +67,7 @@ namespace U8UploadUpdaterSelf
                         if (udIdentifier == "1")
                         {
                             U8UpLoadUtils.Loga.WriteFile("--测试处理自12.1的自升级");
-                            DeleConfigAllNote();
+                            DeleConfigAllNode();
                         }
                         U8UpLoadUtils.Loga.WriteFile("--测试完成自更新");
                     }
@@ -86,7 +86,7 @@ namespace U8UploadUpdaterSelf
         /// <summary>
         /// 移除DLLs节点的所有节点
         /// </summary>
-        private static void DeleConfigAllNote()
+        private static void DeleConfigAllNode()
         {
             try
             {

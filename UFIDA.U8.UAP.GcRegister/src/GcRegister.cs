@@ -110,13 +110,13 @@ namespace UFIDA.U8.UAP.GcRegister
                     //取出启用集团管控的账套
                     string gcAccountSql = "SELECT DISTINCT cAcc_ID FROM UFSystem..UA_Account_sub WITH (NOLOCK) WHERE cSub_ID='gc' AND  iYear='9999' AND NOT dSubSysUsed IS NULL";
                     DataSet dtgc = SqlHelper.ExecuteDataset(conStr, CommandType.Text, gcAccountSql);
-                    EnumerableRowCollection<DataRow> existsrow1 = dtgc.Tables[0].AsEnumerable();
+                    EnumerableRowCollection<DataRow> gcAccountRows = dtgc.Tables[0].AsEnumerable();
                     //标记启用了集团管控的账套
                     foreach (AccountInfo accountInfo in list)
                     {
                         // An account set is marked only when both its data source and its id
                         // match, because the same id can exist in several data sources.
-                        if (accountInfo.Datasource == datasource && existsrow1.Count(dr => dr["cAcc_ID"].ToString() == accountInfo.AccountId) > 0)
+                        if (accountInfo.Datasource == datasource && gcAccountRows.Count(dr => dr["cAcc_ID"].ToString() == accountInfo.AccountId) > 0)
                         {
                             accountInfo.EnableGC = true;
                         }

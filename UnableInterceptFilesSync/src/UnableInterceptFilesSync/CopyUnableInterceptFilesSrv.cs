@@ -180,13 +180,13 @@ namespace UnableInterceptFilesSync
                 string WindowsDirectory = SystemDirectory.ToUpper().Split(new string[] { @"WINDOWS" }, StringSplitOptions.None)[0] + @"WINDOWS";
 
                 DialogResult result;
-                int showTime = 0;
+                int copyPass = 0;
                 // Each pass recopies every row whose source still exists in the temp folder.
                 // Successful copies delete their source, so a retry effectively only touches the
                 // files that failed before.
                 while (true)
                 {
-                    showTime++;
+                    copyPass++;
                     strExistsFilesMessage = string.Empty;
                     foreach (DataRow dr in dt.Rows)
                     {
@@ -268,7 +268,7 @@ namespace UnableInterceptFilesSync
                         {
                             // OK retries only on the first pass. After the second pass, or on any
                             // other answer, the loop ends, giving at most two copy attempts.
-                            if (showTime < 2)
+                            if (copyPass < 2)
                             {
                                 //重试
                                 continue;
