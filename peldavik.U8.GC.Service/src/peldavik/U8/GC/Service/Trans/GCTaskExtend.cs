@@ -89,8 +89,8 @@ namespace peldavik.U8.GC.Service.Trans
             //判断任务对应的产生的单据是否已经存在
             if (ctask != null)
             {
-                var tagetVoucherInfo = nextNode.Voucher;
-                var vch = VoucherData.GetVoucherData(tagetVoucherInfo, ctask.cVoucherId.Value, false, context.VBLogin.UFDataConnstringForNet);
+                var targetVoucherInfo = nextNode.Voucher;
+                var vch = VoucherData.GetVoucherData(targetVoucherInfo, ctask.cVoucherId.Value, false, context.VBLogin.UFDataConnstringForNet);
                 if (vch != null)
                 {
                     log.Info("任务目标单据已存在但任务状态未更新，仅更新状态。");
