@@ -46,7 +46,7 @@ namespace SqlServerStandIn
         { "NOLOCK", "ROWLOCK", "UPDLOCK", "READPAST", "HOLDLOCK", "TABLOCK", "TABLOCKX", "XLOCK", "PAGLOCK", "READUNCOMMITTED", "READCOMMITTED", "REPEATABLEREAD", "SERIALIZABLE", "NOWAIT", "INDEX", "FORCESEEK", "NOEXPAND" };
 
         static readonly HashSet<string> TextFunctions = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
-        { "LTRIM", "RTRIM", "UPPER", "LOWER", "SUBSTRING", "REPLACE", "RTRIM", "TRIM", "STR", "SPACE", "REPLICATE", "NEWID", "GETDATE" };
+        { "LTRIM", "RTRIM", "UPPER", "LOWER", "SUBSTRING", "REPLACE", "TRIM", "STR", "SPACE", "REPLICATE", "NEWID", "GETDATE" };
 
         // ---------- 词法 ----------
         public static List<Token> Lex(string s)
