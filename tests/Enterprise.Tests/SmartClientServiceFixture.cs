@@ -69,7 +69,7 @@ namespace Enterprise.Tests
         /// <summary>向显示器上按标题找到的顶层窗口发送一次按键（DISPLAY 未设时什么也不做）</summary>
         internal static class X11
         {
-            [DllImport("libX11.so.6")] static extern IntPtr XOpenDisplay(IntPtr name);
+            [DllImport("libX11.so.6")] internal static extern IntPtr XOpenDisplay(IntPtr name);
             [DllImport("libX11.so.6")] static extern IntPtr XDefaultRootWindow(IntPtr d);
             [DllImport("libX11.so.6")] static extern int XQueryTree(IntPtr d, IntPtr w, out IntPtr root, out IntPtr parent, out IntPtr children, out int n);
             [DllImport("libX11.so.6")] static extern int XFetchName(IntPtr d, IntPtr w, out IntPtr name);

@@ -21,7 +21,6 @@ namespace Enterprise.Tests.Patchsync
         static readonly Random random = new Random();
 
         // Xvfb 在最后一个客户断开时重置，其间打开显示会失败：测试期间一直连着一个
-        [System.Runtime.InteropServices.DllImport("libX11.so.6")] static extern IntPtr XOpenDisplay(IntPtr name);
         static IntPtr display;
 
         sealed class Env : IDisposable
@@ -108,7 +107,7 @@ namespace Enterprise.Tests.Patchsync
         {
             TestEnv.Init();
             if (display == IntPtr.Zero && !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")))
-                display = XOpenDisplay(IntPtr.Zero);
+                display = SmartClientServiceFixture.X11.XOpenDisplay(IntPtr.Zero);
             return new Env(clientGuid, serverGuid, pending);
         }
 
